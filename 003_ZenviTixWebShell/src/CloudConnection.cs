@@ -1,0 +1,13 @@
+/*
+ * Holds cloud backup connection settings. ToString is overridden, so formatting a connection never
+ * shows its token, recovery key or email.
+ */
+using System;
+
+namespace ZenviTix.WebShell
+{
+    internal sealed record CloudConnection(
+        bool Enabled = true, string? Token = null, Guid UserId = default, string? Email = null,
+        string? RecoveryKey = null, int Revision = 0, string? LastHash = null, DateTimeOffset? LastBackupAt = null)
+    { public override string ToString() => "[Cloud connection: redacted]"; }
+}
