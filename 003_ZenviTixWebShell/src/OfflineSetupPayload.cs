@@ -19,4 +19,10 @@ public static class OfflineSetupPayload
         }
         return (PortableSetupStore.Read(bytes),null);
     }
+    public static PortableSetup ParseSetup(byte[] bytes,out string? licenseKey)
+    {
+        var (setup,license)=Read(bytes);
+        licenseKey=license;
+        return setup;
+    }
 }
