@@ -18,7 +18,7 @@ internal sealed class BackupTransferView : StackPanel
     public readonly TextBlock PasswordStatus = Label("", 14, "#637CAB");
     public readonly TextBlock Message = Label("", 14, "#B42E49");
     readonly TextBlock code = Label("", 30, "#091C50", true);
-    readonly TextBlock expires = Label("", 13, "#637CAB");
+    public readonly TextBlock Countdown = Label("", 13, "#637CAB");
     readonly StackPanel codePanel = new() { Visibility = Visibility.Collapsed, Margin = new Thickness(0, 8, 0, 8) };
 
     public BackupTransferView()
@@ -27,7 +27,7 @@ internal sealed class BackupTransferView : StackPanel
         Children.Add(Label("Generate a single-use code here, then enter it in InboxCabin on the other computer. Your setup is encrypted for that computer alone.", 14, "#637CAB"));
         Children.Add(Generate);
         AutomationProperties.SetName(code, "Transfer code");
-        foreach (var element in new UIElement[] { code, expires, Copy, Email, Print, CancelTransfer }) codePanel.Children.Add(element);
+        foreach (var element in new UIElement[] { code, Countdown, Copy, Email, Print, CancelTransfer }) codePanel.Children.Add(element);
         Children.Add(codePanel);
         Children.Add(PasswordStatus);
         Children.Add(RestoreCode);
@@ -50,7 +50,7 @@ internal sealed class BackupTransferView : StackPanel
     public void ShowCode(string value, long expiresAtMs)
     {
         code.Text = value.Length == 8 ? value[..4] + "-" + value[4..] : value;
-        expires.Text = "Expires at " + DateTimeOffset.FromUnixTimeMilliseconds(expiresAtMs).ToLocalTime().ToString("t") + ". Single use.";
+        Countdown.Text = "Expires at " + DateTimeOffset.FromUnixTimeMilliseconds(expiresAtMs).ToLocalTime().ToString("t") + ". Single use.";
         codePanel.Visibility = Visibility.Visible;
         Generate.IsEnabled = false;
     }
@@ -62,7 +62,7 @@ internal sealed class BackupTransferView : StackPanel
     public void HideCode()
     {
         codePanel.Visibility = Visibility.Collapsed;
-        code.Text = expires.Text = "";
+        code.Text = Countdown.Text = "";
         Generate.IsEnabled = true;
     }
 }

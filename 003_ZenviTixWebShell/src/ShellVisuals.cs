@@ -87,6 +87,13 @@ internal static class ShellVisuals
         Width = size, Height = size, Fill = new ImageBrush(image) { Stretch = Stretch.UniformToFill }
     };
 
+    /// <summary>Rounds the corners of a borderless window, square when maximized.</summary>
+    public static void RoundWindow(Window window, bool rounded)
+    {
+        if (System.Windows.Shell.WindowChrome.GetWindowChrome(window) is { } chrome)
+            chrome.CornerRadius = new CornerRadius(rounded ? 12 : 0);
+    }
+
     /// <summary>Gives a window the shell's font and colours and the <c>BareButton</c> style: a button that shows only its content.</summary>
     public static void Theme(Window window)
     {

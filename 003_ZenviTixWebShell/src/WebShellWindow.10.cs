@@ -23,6 +23,11 @@ public sealed partial class WebShellWindow : Window
 {
     private sealed partial class BackupTransferSession
     {
+        public BackupTransferView view = null!;
+        public WebShellWindow transfers = null!;
+        public Window owner = null!;
+        public string? currentCode;
+
         /// <summary>
         /// Does nothing when no code exists or the print dialog is cancelled. Any exception from
         /// the dialog or from printing is swallowed and turned into a message.
@@ -219,7 +224,7 @@ public sealed partial class WebShellWindow : Window
         {
             await window.RefreshUnreadAsync();
             window.RefreshSessionRecovery();
-            await window.IdentifySelectedAsync();
+            await window.ReconcileAccountEmailFromPageAsync();
         }
 
         internal void SelectionSaveTimer_Tick(object? sender, EventArgs e)
@@ -236,7 +241,7 @@ public sealed partial class WebShellWindow : Window
             if (window.startupOpened) return;
             window.startupOpened = true;
             window.ApplyEntitlementState();
-            await window.FinishPendingRemovalsAsync();
+            await window.RemoveQueuedAccountsAsync();
             await window.OpenStartupMailboxesAsync();
             // The directory refresh is not awaited. Update checks are skipped if shutdown began
             // during the earlier awaits.

@@ -35,7 +35,7 @@ public sealed partial class WebShellWindow : Window
             viewport.Children.Remove(view);
             view.Dispose();
         }
-        await FinishPendingRemovalsAsync();
+        await RemoveQueuedAccountsAsync();
         RenderRail();
         if (selected == null && accounts.Count > 0)
         {

@@ -4,7 +4,7 @@
  * signature and the link. It allows copying only after sharingApproved is set, which happens only
  * when accept-terms succeeds. Reward rows use dt to filter, and du and ds carry one reward into
  * the claim and credit requests sent through adj. dw swaps a password between a masked and a plain
- * box behind an unlock check, and dx and dy choose a backup file and open it with a passphrase. ea
+ * box behind an unlock check, and dx and dy choose a backup file and open it with a passphrase. SettingsSession
  * tracks a settings dialog whose controls preview preferences live, while loading suppresses both
  * the preview and the dirty flag.
  */
@@ -106,16 +106,16 @@ public sealed partial class WebShellWindow : Window
    ShellVisuals.Theme(choice.dialog);
    var panel=new StackPanel{Margin=new(22)};
    choice.dialog.Content=panel;
-   panel.Children.Add(WebShellWindow.lw("Choose one reward. Your choice is final.",19,true));
+   panel.Children.Add(WebShellWindow.Label("Choose one reward. Your choice is final.",19,true));
    choice.consent=new CheckBox{Content="I am 18+, live in the US, and agree to the program terms.",Margin=new(0,10,0,12)};
    panel.Children.Add(choice.consent);
-   WebShellWindow.lx(panel,"Read program terms",this.ado.adk);
-   WebShellWindow.lx(panel,"Claim $20 Amazon gift card",choice.adz);
-   var credit=WebShellWindow.lx(panel,"Claim $25 InboxCabin credit",choice.aea);
+   WebShellWindow.AddButton(panel,"Read program terms",this.ado.adk);
+   WebShellWindow.AddButton(panel,"Claim $20 Amazon gift card",choice.adz);
+   var credit=WebShellWindow.AddButton(panel,"Claim $25 InboxCabin credit",choice.aea);
    // The same canApplyCredit flag also picks the help line below, so the button and the text stay
    // in agreement.
    credit.IsEnabled=this.data.GetProperty("canApplyCredit").GetBoolean();
-   panel.Children.Add(WebShellWindow.lw(credit.IsEnabled?"Gift cards arrive 48–72 hours after your claim.":"No eligible annual renewal. Choose a gift card instead.",14,false));
+   panel.Children.Add(WebShellWindow.Label(credit.IsEnabled?"Gift cards arrive 48–72 hours after your claim.":"No eligible annual renewal. Choose a gift card instead.",14,false));
    choice.dialog.ShowDialog();
   }
   /// <summary>
@@ -126,22 +126,22 @@ public sealed partial class WebShellWindow : Window
   {var filter=new dt{aeb=this,tab=tab};
    this.list.Children.Clear();
    var rewards=this.data.GetProperty("rewards").EnumerateArray().Where(filter.aec).ToArray();
-   if(rewards.Length==0)this.list.Children.Add(WebShellWindow.lw("No "+filter.tab+" rewards yet.",14,false));
+   if(rewards.Length==0)this.list.Children.Add(WebShellWindow.Label("No "+filter.tab+" rewards yet.",14,false));
    foreach(var item in rewards)
    {var row=new du{aed=filter,reward=item};
-    var card=this.ado.ade("Referral purchase · "+WebShellWindow.ly(row.reward,"paid_at"),this.list,"#FFFFFF");
-    if(row.aed.tab=="pending")card.Children.Add(WebShellWindow.lw("Available no earlier than "+WebShellWindow.ly(row.reward,"eligible_at")+". Subject to eligibility review.",14,false));
-    if(row.aed.tab=="available")WebShellWindow.lx(card,"Claim Reward",row.aee);
+    var card=this.ado.ade("Referral purchase · "+WebShellWindow.LocalTime(row.reward,"paid_at"),this.list,"#FFFFFF");
+    if(row.aed.tab=="pending")card.Children.Add(WebShellWindow.Label("Available no earlier than "+WebShellWindow.LocalTime(row.reward,"eligible_at")+". Subject to eligibility review.",14,false));
+    if(row.aed.tab=="available")WebShellWindow.AddButton(card,"Claim Reward",row.aee);
     // GetProperty throws if the key is missing, so every reward must include blocked_reason, even
     // as null. Only a string value shows the hold notice.
-    if(row.reward.GetProperty("blocked_reason").ValueKind==JsonValueKind.String)card.Children.Add(WebShellWindow.lw("This reward is on hold. Contact support for review.",14,false));
-    if(row.reward.GetProperty("choice").GetString()=="amazon_20")card.Children.Add(WebShellWindow.lw("$20 Amazon gift card · "+row.reward.GetProperty("fulfillment_status").GetString()+" · Due "+WebShellWindow.ly(row.reward,"due_at"),14,false));
+    if(row.reward.GetProperty("blocked_reason").ValueKind==JsonValueKind.String)card.Children.Add(WebShellWindow.Label("This reward is on hold. Contact support for review.",14,false));
+    if(row.reward.GetProperty("choice").GetString()=="amazon_20")card.Children.Add(WebShellWindow.Label("$20 Amazon gift card · "+row.reward.GetProperty("fulfillment_status").GetString()+" · Due "+WebShellWindow.LocalTime(row.reward,"due_at"),14,false));
     if(row.reward.GetProperty("choice").GetString()=="credit_25")
-    {card.Children.Add(WebShellWindow.lw("$25 credit · "+row.reward.GetProperty("credit_status").GetString(),14,false));
+    {card.Children.Add(WebShellWindow.Label("$25 credit · "+row.reward.GetProperty("credit_status").GetString(),14,false));
      // The apply button appears only when this credit is available and the account can take
      // credit. The keep-for-later note is shown either way.
-     if(row.reward.GetProperty("credit_status").GetString()=="available"&&this.data.GetProperty("canApplyCredit").GetBoolean())WebShellWindow.lx(card,"Apply to next renewal",row.aef);
-     card.Children.Add(WebShellWindow.lw("To keep credit for later, no action is needed.",14,false));
+     if(row.reward.GetProperty("credit_status").GetString()=="available"&&this.data.GetProperty("canApplyCredit").GetBoolean())WebShellWindow.AddButton(card,"Apply to next renewal",row.aef);
+     card.Children.Add(WebShellWindow.Label("To keep credit for later, no action is needed.",14,false));
     }
    }
   }
@@ -258,7 +258,7 @@ public sealed partial class WebShellWindow : Window
  /// State for the settings dialog. The preview handlers write to the window's preferences, and
  /// committedPreferences holds the values to fall back to.
  /// </summary>
- sealed class ea{
+ sealed partial class SettingsSession{
   public Grid resizeLayer;
   public Window dialog;
   public bool transferPage;
@@ -300,40 +300,40 @@ public sealed partial class WebShellWindow : Window
   /// Re-clips to the new size with 13-pixel corners on every resize, since a fixed clip would cut
   /// or expose the edges.
   /// </summary>
-  internal void aex(object a,System.Windows.SizeChangedEventArgs b){this.resizeLayer.Clip=new RectangleGeometry(new Rect(0,0,this.resizeLayer.ActualWidth,this.resizeLayer.ActualHeight),13,13);}
+  internal void OnLayerSizeChanged(object a,System.Windows.SizeChangedEventArgs b){this.resizeLayer.Clip=new RectangleGeometry(new Rect(0,0,this.resizeLayer.ActualWidth,this.resizeLayer.ActualHeight),13,13);}
   /// <summary>
   /// Drags only with the left button and not when the press started on a Button. DragMove throws
   /// InvalidOperationException when the button is no longer pressed, so that exception is ignored.
   /// </summary>
-  internal void aey(object a,System.Windows.Input.MouseButtonEventArgs e){if(e.ChangedButton==System.Windows.Input.MouseButton.Left&&e.OriginalSource is not System.Windows.Controls.Button){try{this.dialog.DragMove();}catch(System.InvalidOperationException){}}}
+  internal void OnHeaderMouseDown(object a,System.Windows.Input.MouseButtonEventArgs e){if(e.ChangedButton==System.Windows.Input.MouseButton.Left&&e.OriginalSource is not System.Windows.Controls.Button){try{this.dialog.DragMove();}catch(System.InvalidOperationException){}}}
   /// <summary>
   /// On the transfer page, reloads preferences.v1 from the store and keeps the old value if it
   /// deserializes to null. Reassigning committedPreferences and applying it discards uncommitted
   /// previews.
   /// </summary>
-  internal void aez(object a,EventArgs b){if(this.transferPage){var saved=this.aeu.store.Read("preferences.v1");if(saved!=null)this.committedPreferences=JsonSerializer.Deserialize<ShellPreferences>(saved)??this.committedPreferences;}this.aeu.preferences=this.committedPreferences;this.aeu.ApplyPreferences();}
+  internal void OnDialogClosed(object a,EventArgs b){if(this.transferPage){var saved=this.aeu.store.Read("preferences.v1");if(saved!=null)this.committedPreferences=JsonSerializer.Deserialize<ShellPreferences>(saved)??this.committedPreferences;}this.aeu.preferences=this.committedPreferences;this.aeu.ApplyPreferences();}
   /// <summary>
   /// Marks dirty and previews the width, with the cast truncating the slider value. For example,
   /// 231.7 becomes SidebarWidth 231.
   /// </summary>
-  internal void afa(object a,System.Windows.RoutedPropertyChangedEventArgs<double> b){this.afb();if(!this.loading){this.aeu.preferences=this.aeu.preferences with{SidebarWidth=(int)this.sidebarWidth.Value};this.aeu.ApplyPreferences();}}
+  internal void OnSidebarWidthChanged(object a,System.Windows.RoutedPropertyChangedEventArgs<double> b){this.afb();if(!this.loading){this.aeu.preferences=this.aeu.preferences with{SidebarWidth=(int)this.sidebarWidth.Value};this.aeu.ApplyPreferences();}}
   internal void afb(){if(!this.loading)this.dirty=true;}
-  internal void afc(object a,System.Windows.Controls.TextChangedEventArgs b)=>this.afb();
-  internal void afd(object a,System.Windows.Controls.TextChangedEventArgs b)=>this.afb();
-  internal void afe(object a,System.Windows.Controls.TextChangedEventArgs b)=>this.afb();
-  internal void aff(object a,System.Windows.RoutedPropertyChangedEventArgs<double> b){this.afb();if(!this.loading){this.aeu.preferences=this.aeu.preferences with{IconSize=(int)this.iconSize.Value};this.aeu.ApplyPreferences();}}
+  internal void OnNameChanged(object a,System.Windows.Controls.TextChangedEventArgs b)=>this.afb();
+  internal void OnEmailChanged(object a,System.Windows.Controls.TextChangedEventArgs b)=>this.afb();
+  internal void OnDownloadFolderChanged(object a,System.Windows.Controls.TextChangedEventArgs b)=>this.afb();
+  internal void OnIconSizeChanged(object a,System.Windows.RoutedPropertyChangedEventArgs<double> b){this.afb();if(!this.loading){this.aeu.preferences=this.aeu.preferences with{IconSize=(int)this.iconSize.Value};this.aeu.ApplyPreferences();}}
   /// <summary>
   /// These checked and unchecked pairs set a single flag to true or false and preview it, and they
   /// do not call afb.
   /// </summary>
-  internal void afg(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.aeu.preferences=this.aeu.preferences with{ThinLowerBar=true};this.aeu.ApplyPreferences();}}
-  internal void afh(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.aeu.preferences=this.aeu.preferences with{ThinLowerBar=false};this.aeu.ApplyPreferences();}}
-  internal void afi(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.aeu.preferences=this.aeu.preferences with{Thin=true};this.aeu.ApplyPreferences();}}
-  internal void afj(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.aeu.preferences=this.aeu.preferences with{Thin=false};this.aeu.ApplyPreferences();}}
-  internal void afk(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.aeu.preferences=this.aeu.preferences with{ShowAccent=true};this.aeu.ApplyPreferences();}}
-  internal void afl(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.aeu.preferences=this.aeu.preferences with{ShowAccent=false};this.aeu.ApplyPreferences();}}
-  internal void afm(object a,System.Windows.RoutedEventArgs b)=>this.afb();
-  internal void afn(object a,System.Windows.RoutedEventArgs b)=>this.afb();
+  internal void OnThinLowerChecked(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.aeu.preferences=this.aeu.preferences with{ThinLowerBar=true};this.aeu.ApplyPreferences();}}
+  internal void OnThinLowerUnchecked(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.aeu.preferences=this.aeu.preferences with{ThinLowerBar=false};this.aeu.ApplyPreferences();}}
+  internal void OnThinChecked(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.aeu.preferences=this.aeu.preferences with{Thin=true};this.aeu.ApplyPreferences();}}
+  internal void OnThinUnchecked(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.aeu.preferences=this.aeu.preferences with{Thin=false};this.aeu.ApplyPreferences();}}
+  internal void OnAccentChecked(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.aeu.preferences=this.aeu.preferences with{ShowAccent=true};this.aeu.ApplyPreferences();}}
+  internal void OnAccentUnchecked(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.aeu.preferences=this.aeu.preferences with{ShowAccent=false};this.aeu.ApplyPreferences();}}
+  internal void OnOptionChecked(object a,System.Windows.RoutedEventArgs b)=>this.afb();
+  internal void OnOptionUnchecked(object a,System.Windows.RoutedEventArgs b)=>this.afb();
   /// <summary>
   /// Returns true when nothing changed or when the user agrees to discard.
   /// </summary>
@@ -341,13 +341,13 @@ public sealed partial class WebShellWindow : Window
   /// <summary>
   /// Setting Cancel keeps the dialog open when the user declines to discard.
   /// </summary>
-  internal void afp(object a,System.ComponentModel.CancelEventArgs e){if(!this.afo())e.Cancel=true;}
-  internal void afq(object a,System.Windows.RoutedEventArgs b){this.dialog.Close();}
-  internal void afr(object a,System.Windows.RoutedEventArgs b){this.dialog.Close();}
+  internal void OnDialogClosing(object a,System.ComponentModel.CancelEventArgs e){if(!this.afo())e.Cancel=true;}
+  internal void OnCloseClick(object a,System.Windows.RoutedEventArgs b){this.dialog.Close();}
+  internal void OnCancelClick(object a,System.Windows.RoutedEventArgs b){this.dialog.Close();}
   /// <summary>
   /// Marks Escape handled, so it does not reach other handlers, and then closes.
   /// </summary>
-  internal void afs(object a,System.Windows.Input.KeyEventArgs e){if(e.Key==System.Windows.Input.Key.Escape){e.Handled=true;this.dialog.Close();}}
+  internal void OnDialogPreviewKeyDown(object a,System.Windows.Input.KeyEventArgs e){if(e.Key==System.Windows.Input.Key.Escape){e.Handled=true;this.dialog.Close();}}
   /// <summary>
   /// Adds a bordered section with a glyph header to content and returns the inner panel that
   /// callers fill with rows.
@@ -362,7 +362,7 @@ public sealed partial class WebShellWindow : Window
   internal void afu(System.Windows.Controls.StackPanel p,string label,System.Windows.FrameworkElement input,string help)
   {var row=new Grid{Margin=new(0,0,0,8)};row.ColumnDefinitions.Add(new(){Width=new(this.dialog.Width>1000?145:110)});row.ColumnDefinitions.Add(new());
    var t=ShellVisuals.Text(label,13,"#102345",false);t.VerticalAlignment=System.Windows.VerticalAlignment.Top;t.Margin=new(0,10,8,0);row.Children.Add(t);
-   var right=new StackPanel();Grid.SetColumn(right,1);row.Children.Add(right);right.Children.Add(input);right.Children.Add(WebShellWindow.mb(help));p.Children.Add(row);
+   var right=new StackPanel();Grid.SetColumn(right,1);row.Children.Add(right);right.Children.Add(input);right.Children.Add(WebShellWindow.Note(help));p.Children.Add(row);
    // Gives the input the label text as its accessible name, since the label is a separate
    // TextBlock.
    System.Windows.Automation.AutomationProperties.SetName(input,label);

@@ -1,6 +1,6 @@
 /*
  * Builds the settings page inside the dialog's content panel, either for one mailbox or, when no
- * mailbox is given, for the global options. afw tears the page down and rebuilds it from scratch
+ * mailbox is given, for the global options. ShowAccount tears the page down and rebuilds it from scratch
  * each time. It moves a fixed set of shared controls into freshly built sections, fills them from
  * the account or from aeu.preferences, and ends with loading and dirty cleared. A theme click
  * previews the change at once on aeu.preferences. Opening a page or leaving for the transfer pane
@@ -24,16 +24,16 @@ namespace ZenviTix.WebShell
 {
     public sealed partial class WebShellWindow : Window
     {
-        private sealed partial class ea
+        private sealed partial class SettingsSession
         {
             /// <summary>
             /// Rebuilds the whole page for the given account, or the global page when account is
             /// null; the image and webmail-address handlers call it again so the page shows the
             /// updated values.
             /// </summary>
-            internal void afw(WebAccount account)
+            internal void ShowAccount(WebAccount account)
             {
-                // agd sets these flags, hides Save and renames Cancel to Close, so they are
+                // ShowTransferPage sets these flags, hides Save and renames Cancel to Close, so they are
                 // restored before anything else.
                 transferPage = false;
                 referralPage = false;
@@ -84,7 +84,7 @@ namespace ZenviTix.WebShell
                     nameStack.Children.Add(ShellVisuals.Text(account.Email ?? "Sign in to identify your mailbox", 14, "#647694"));
                     // Any provider other than Other, Yahoo or Google falls through to the
                     // Microsoft subtitle.
-                    nameStack.Children.Add(WebShellWindow.mb(account.Provider == "Other" ? "Other webmail · sign-in may be required each day" : account.Provider == "Yahoo" ? "Yahoo Mail · separate saved session" : account.Provider == "Google" ? "Gmail website · separate saved session" : "Microsoft website · separate saved session"));
+                    nameStack.Children.Add(WebShellWindow.Note(account.Provider == "Other" ? "Other webmail · sign-in may be required each day" : account.Provider == "Yahoo" ? "Yahoo Mail · separate saved session" : account.Provider == "Google" ? "Gmail website · separate saved session" : "Microsoft website · separate saved session"));
                     identity.Children.Add(nameStack);
                     content.Children.Add(identity);
 
@@ -93,7 +93,7 @@ namespace ZenviTix.WebShell
                     afu(identitySection, "Email label", email, "Used for the name and icon only. This does not change the signed-in account.");
                     if (aeu.cloud.Email != null)
                     {
-                        identitySection.Children.Add(WebShellWindow.mb(
+                        identitySection.Children.Add(WebShellWindow.Note(
                             string.Equals(account.Email, aeu.cloud.Email, StringComparison.OrdinalIgnoreCase)
                                 ? "Primary account email · " + aeu.cloud.Email + " · managed on the website"
                                 : "Primary InboxCabin account: " + aeu.cloud.Email + " · managed on the website"));
@@ -114,33 +114,29 @@ namespace ZenviTix.WebShell
                     choose.Margin = new Thickness(0, 0, 8, 8);
                     actions.Children.Add(choose);
                     Button useEmail = ShellVisuals.Action("Use email profile picture", "building", false);
-                    // After afvh runs, the account's IconFile is copied into chosenIcon and the
-                    // page is rebuilt through afw to show the new picture.
-                    useEmail.Click += (_, _) => { afvh(account); chosenIcon = account.IconFile; content.Children.Clear(); afw(account); };
+                    // Clearing the custom image shows the picture taken from the mailbox's own email.
+                    var accountActions = new eb { account = account, ago = this };
+                    useEmail.Click += accountActions.agp;
                     actions.Children.Add(useEmail);
-                    photoActions.Children.Add(WebShellWindow.mb("Uses the photo displayed in Gmail, Outlook or Yahoo when available. Custom images override it. Square image recommended (256 × 256)."));
+                    photoActions.Children.Add(WebShellWindow.Note("Uses the photo displayed in Gmail, Outlook or Yahoo when available. Custom images override it. Square image recommended (256 × 256)."));
 
                     // The editable webmail address section exists only for mailboxes of the Other
                     // provider.
                     if (account.Provider == "Other")
                     {
                         StackPanel webmail = aft("Webmail address", "globe");
-                        webmail.Children.Add(WebShellWindow.mb(account.WebmailUrl + "\nPassword filling: " + account.LoginOrigin));
+                        webmail.Children.Add(WebShellWindow.Note(account.WebmailUrl + "\nPassword filling: " + account.LoginOrigin));
                         Button editUrl = ShellVisuals.Action("Edit webmail address", "settings", false);
-                        // After EditWebmail returns, the page is rebuilt so the new address and
-                        // login origin appear.
-                        editUrl.Click += (_, _) => { aeu.EditWebmail(account); afw(account); };
+                        editUrl.Click += accountActions.agq;
                         webmail.Children.Add(editUrl);
                     }
 
                     StackPanel passwordSection = aft("Saved Login & Password", "lock");
                     passwordSection.Children.Add(password);
-                    passwordSection.Children.Add(WebShellWindow.mb("Save passwords in InboxCabin after a successful sign-in. Saved logins are encrypted for your Windows user and included in transfers. Passwords saved only by older browser prompts must be saved again once."));
+                    passwordSection.Children.Add(WebShellWindow.Note("Save passwords in InboxCabin after a successful sign-in. Saved logins are encrypted for your Windows user and included in transfers. Passwords saved only by older browser prompts must be saved again once."));
                     Button savedFields = ShellVisuals.Action("View saved logins…", "key", false);
                     savedFields.HorizontalAlignment = HorizontalAlignment.Left;
-                    // The handler awaits the call, so the saved-logins view opens without blocking
-                    // the dialog.
-                    savedFields.Click += async (_, _) => await aeu.SavedCredentialsAsync(account);
+                    savedFields.Click += accountActions.agr;
                     passwordSection.Children.Add(savedFields);
                     agj();
                 }
@@ -206,15 +202,15 @@ namespace ZenviTix.WebShell
                             {
                                 picker.Button.BorderBrush = ShellVisuals.Brush(picker.Theme.Id == selectedTheme ? "#0785FF" : "#DCE6F0");
                             }
-                            afj();
+                            afb();
                         };
                     }
                     appearance.Children.Add(thin);
                     appearance.Children.Add(thinLower);
                     appearance.Children.Add(accent);
-                    appearance.Children.Add(WebShellWindow.mb("Mailbox icon size"));
+                    appearance.Children.Add(WebShellWindow.Note("Mailbox icon size"));
                     appearance.Children.Add(iconSize);
-                    appearance.Children.Add(WebShellWindow.mb("Sidebar width"));
+                    appearance.Children.Add(WebShellWindow.Note("Sidebar width"));
                     appearance.Children.Add(sidebarWidth);
                     StackPanel downloads = aft("Downloads", "download");
                     Button choose = ShellVisuals.Action("Choose folder…", "download", false);
@@ -233,11 +229,11 @@ namespace ZenviTix.WebShell
                     folderRow.Children.Add(choose);
                     folderRow.Children.Add(downloadFolder);
                     downloads.Children.Add(folderRow);
-                    downloads.Children.Add(WebShellWindow.mb("Applies to new downloads as soon as you click Save Settings. No restart needed."));
+                    downloads.Children.Add(WebShellWindow.Note("Applies to new downloads as soon as you click Save Settings. No restart needed."));
 
                     StackPanel security = aft("New mailboxes", "shield");
                     security.Children.Add(globalPasswords);
-                    security.Children.Add(WebShellWindow.mb("Each existing mailbox can override this preference in its own settings."));
+                    security.Children.Add(WebShellWindow.Note("Each existing mailbox can override this preference in its own settings."));
                     StackPanel passwords = aft("Password manager password", "lock");
                     aeu.AddPasswordManagerSettings(passwords, dialog);
                     StackPanel startupSection = aft("Windows startup", "settings");
@@ -247,7 +243,7 @@ namespace ZenviTix.WebShell
                     if (!TransferFeatures.Enabled)
                     {
                         StackPanel cloud = aft("Primary account & cloud backup", "lock");
-                        cloud.Children.Add(WebShellWindow.mb("Primary email: " + (aeu.cloud.Email ?? "Not connected") + ". Encrypted backup is " + (aeu.cloud.Enabled ? "enabled after setup." : "off on this computer.")));
+                        cloud.Children.Add(WebShellWindow.Note("Primary email: " + (aeu.cloud.Email ?? "Not connected") + ". Encrypted backup is " + (aeu.cloud.Enabled ? "enabled after setup." : "off on this computer.")));
                         Button manage = ShellVisuals.Action("Manage account & encrypted backup", "lock", false);
                         manage.Click += (_, _) =>
                         {
@@ -265,15 +261,15 @@ namespace ZenviTix.WebShell
                     // "Not available" when there is none.
                     string releaseDate = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyMetadataAttribute), false)
                         .Cast<AssemblyMetadataAttribute>().FirstOrDefault(x => x.Key == "ReleaseDate")?.Value ?? "Not available";
-                    info.Children.Add(WebShellWindow.mb("InboxCabin " + WebShellWindow.InstalledVersion + " · Released " + releaseDate));
+                    info.Children.Add(WebShellWindow.Note("InboxCabin " + WebShellWindow.InstalledVersion + " · Released " + releaseDate));
                     // A null subscription means the internal development build text is shown in
                     // place of a license key.
-                    info.Children.Add(WebShellWindow.mb("License: " + (aeu.subscription?.LicenseKeyDisplay ?? "Internal development build")));
+                    info.Children.Add(WebShellWindow.Note("License: " + (aeu.subscription?.LicenseKeyDisplay ?? "Internal development build")));
                     LicenseLease lease = aeu.subscription?.Current;
                     // The expiry line is built by aga from the current lease.
-                    var expiry = WebShellWindow.mb(aga());
+                    var expiry = WebShellWindow.Note(aga());
                     info.Children.Add(expiry);
-                    agt();
+                    _ = new ec { lease = lease, expiry = expiry, ags = new eb { ago = this } }.agt();
                     Button updates = ShellVisuals.Action("Check for Updates", "refresh-cw", false);
                     updates.Click += async (_, _) =>
                     {
@@ -304,7 +300,7 @@ namespace ZenviTix.WebShell
                             : currentLease.AccessEndsAt != null
                                 ? "Subscription Active - Valid through " + currentLease.AccessEndsAt.Value.ToLocalTime().ToString("d")
                                 : "Subscription Active - Connect to refresh the validity date";
-                    license.Children.Add(WebShellWindow.mb(accessText));
+                    license.Children.Add(WebShellWindow.Note(accessText));
                     // The renew button appears only when billing is connected and the lease is
                     // missing, a trial or in its grace period; active paid and lifetime leases get
                     // no button.
@@ -404,7 +400,7 @@ namespace ZenviTix.WebShell
             /// <summary>
             /// Replaces the settings page with the transfer pane, keeping the dialog open.
             /// </summary>
-            internal void agd()
+            internal void ShowTransferPage()
             {
                 // If afo returns false, the settings page stays as it is.
                 if (!afo()) return;
@@ -415,7 +411,7 @@ namespace ZenviTix.WebShell
                 aeu.ApplyPreferences();
                 dirty = false;
                 // With no account being edited and transferPage set, the dialog is in transfer
-                // mode; afw resets these flags when a settings page is opened again.
+                // mode; ShowAccount resets these flags when a settings page is opened again.
                 editing = null;
                 referralPage = false;
                 transferPage = true;

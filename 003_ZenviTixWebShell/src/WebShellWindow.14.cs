@@ -1,7 +1,7 @@
 /*
  * Builds the settings dialog's sidebar and runs its save, remove and page-switch actions. `age`
- * rebuilds the sidebar from the shared `ea` state (`editing`, `referralPage`, `transferPage`), and
- * the click handlers change that state before calling it again. The save handler `agl` has two
+ * rebuilds the sidebar from the shared `SettingsSession` state (`editing`, `referralPage`, `transferPage`), and
+ * the click handlers change that state before calling it again. The save handler `OnSaveClick` has two
  * branches. It either stores one mailbox's label, email, icon and password choice through
  * `aeu.catalog`, or writes the global preferences to `aeu.store` and keeps `committedPreferences`
  * in step. The small helper classes carry one captured account, theme, lease or id into click
@@ -25,7 +25,7 @@ using ZenviTix.Infrastructure;
 namespace ZenviTix.WebShell;
 
 public sealed partial class WebShellWindow : Window {
-    private sealed partial class ea {
+    private sealed partial class SettingsSession {
         /// <summary>
         /// Both panels are cleared first so that calling this again after a state change, as `agg`
         /// does, replaces the entries instead of adding a second copy of them.
@@ -75,10 +75,10 @@ public sealed partial class WebShellWindow : Window {
                     BorderBrush = editing?.Id == account.Id ? ShellVisuals.Brush("#0785FF") : System.Windows.Media.Brushes.Transparent,
                     BorderThickness = new(3, 0, 0, 0)
                 };
-                // The account is looked up again by Id when clicked, so `afw` receives the record
+                // The account is looked up again by Id when clicked, so `ShowAccount` receives the record
                 // currently in `aeu.accounts` and not the one captured when the sidebar was built.
                 // `First` throws if that Id is no longer in the list.
-                b.Click += new((_, _) => afw(aeu.accounts.First(x => x.Id == account.Id)));
+                b.Click += new((_, _) => ShowAccount(aeu.accounts.First(x => x.Id == account.Id)));
                 nav.Children.Add(b);
             }
             var referral = new DockPanel();
@@ -154,11 +154,11 @@ public sealed partial class WebShellWindow : Window {
         }
 
         internal void agf(object a, RoutedEventArgs b) {
-            // Stops at once when `afo()` returns false. `agg` and `agm` use the same check.
+            // Stops at once when `afo()` returns false. `agg` and `OnRemoveClick` use the same check.
             if (!afo()) {
                 return;
             }
-            // `dirty` is cleared before `Close`, in the same order as `agm` and `agl`. The add
+            // `dirty` is cleared before `Close`, in the same order as `OnRemoveClick` and `OnSaveClick`. The add
             // menu is then opened with `aeu.@add`.
             dirty = false;
             dialog.Close();
@@ -184,12 +184,12 @@ public sealed partial class WebShellWindow : Window {
             age();
             aeu.ShowReferralPane(content, dialog);
         }
-        internal void agh(object a, RoutedEventArgs b) => agd();
+        internal void agh(object a, RoutedEventArgs b) => ShowTransferPage();
         /// <summary>
-        /// Passing null to `afw` selects no mailbox, which `age` shows as Global Settings being
+        /// Passing null to `ShowAccount` selects no mailbox, which `age` shows as Global Settings being
         /// selected.
         /// </summary>
-        internal void agi(object a, RoutedEventArgs b) => afw(null);
+        internal void agi(object a, RoutedEventArgs b) => ShowAccount(null);
         internal void agj() {
             // Adds a Terms & Conditions card whose button opens the agreement with `dialog` passed
             // as the owner.
@@ -201,7 +201,7 @@ public sealed partial class WebShellWindow : Window {
             read.Click += (_, _) => TermsAcceptance.ShowAgreement(dialog);
             card.Children.Add(read);
         }
-        internal async void agm(object a, RoutedEventArgs b) {
+        internal async void OnRemoveClick(object a, RoutedEventArgs b) {
             // Acts only while a mailbox is being edited and `afo()` returns true. The Id is copied
             // to a local before the dialog closes, and removal is awaited only after the dialog
             // has closed.
@@ -212,7 +212,7 @@ public sealed partial class WebShellWindow : Window {
                 await aeu.RemoveAccountAsync(id);
             }
         }
-        internal void agl(object a, RoutedEventArgs b) {
+        internal void OnSaveClick(object a, RoutedEventArgs b) {
             // On the referral page there is nothing to store, so Save just closes the dialog.
             if (referralPage) {
                 dirty = false;
@@ -262,7 +262,7 @@ public sealed partial class WebShellWindow : Window {
                     };
                     // `SavePasswords` is set after the `with` copy, and an indeterminate checkbox
                     // counts as false.
-                    labelled.SavePasswords = password.IsChecked ?? false;
+                    labelled = labelled with { SavePasswords = password.IsChecked ?? false };
                     var updated = labelled;
                     // Whenever an email is present, `Name` is derived from it again through
                     // `CompanyName`. A mailbox with no email keeps its `Name`.
@@ -321,16 +321,16 @@ public sealed partial class WebShellWindow : Window {
         /// Matches against `accountId` when it is set, otherwise against the selected mailbox. If
         /// both are null, the lifted comparison is false for every account.
         /// </summary>
-        internal bool agn(WebAccount a) => a.Id == (accountId ?? aeu.selected?.Id);
+        internal bool IsRequestedAccount(WebAccount a) => a.Id == (accountId ?? aeu.selected?.Id);
     }
 
     /// <summary>
-    /// Pairs one mailbox with the `ea` state so that its icon-reset, other-address and saved-login
+    /// Pairs one mailbox with the `SettingsSession` state so that its icon-reset, other-address and saved-login
     /// buttons reach both.
     /// </summary>
     private sealed class eb {
         public WebAccount account;
-        public ea ago;
+        public SettingsSession ago;
 
         public eb() {
         }
@@ -389,7 +389,7 @@ public sealed partial class WebShellWindow : Window {
         }
         /// <summary>
         /// Applies the theme to `aeu.preferences` at once as a live preview, without writing it to
-        /// the store. Only `agl` saves it, and `agg` rolls it back to `committedPreferences`.
+        /// the store. Only `OnSaveClick` saves it, and `agg` rolls it back to `committedPreferences`.
         /// </summary>
         internal void agv(object a, RoutedEventArgs b) {
             agu.ags.ago.selectedTheme = theme.Id;
@@ -407,19 +407,19 @@ public sealed partial class WebShellWindow : Window {
     }
 
     /// <summary>
-    /// Carries one mailbox into a click handler that opens it through `afw`.
+    /// Carries one mailbox into a click handler that opens it through `ShowAccount`.
     /// </summary>
     private sealed class ee {
         public WebAccount a;
-        public ea agw;
+        public SettingsSession agw;
 
         public ee() {
         }
 
         internal void agy(object b, RoutedEventArgs c) {
-            // Looks the mailbox up again by Id, so `afw` gets the current record. `First` throws
+            // Looks the mailbox up again by Id, so `ShowAccount` gets the current record. `First` throws
             // if it has been removed.
-            agw.afw(agw.aeu.accounts.First(agz => agz.Id == a.Id));
+            agw.ShowAccount(agw.aeu.accounts.First(agz => agz.Id == a.Id));
         }
         internal bool agz(WebAccount x) {
             return x.Id == a.Id;

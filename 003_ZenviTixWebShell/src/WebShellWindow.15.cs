@@ -31,10 +31,10 @@ public sealed partial class WebShellWindow : Window
         accountImages.Remove(id); websiteTitles.Remove(id); failedViews.Remove(id);
         if (selected?.Id == id) selected = null;
         foreach (var popup in popupAccounts.Where(p => p.Value == id).Select(p => p.Key).ToArray()) popup.Close();
-        // The view is disposed before FinishPendingRemovalsAsync runs, so no live view of this
+        // The view is disposed before RemoveQueuedAccountsAsync runs, so no live view of this
         // mailbox remains while that work runs.
         if (views.Remove(id, out var view)) { viewport.Children.Remove(view); view.Dispose(); }
-        await FinishPendingRemovalsAsync();
+        await RemoveQueuedAccountsAsync();
         RenderRail();
         if (selected is null && accounts.Count > 0) await SelectAsync(accounts[0]);
         else if (selected is null) { if (TransferFeatures.Enabled && !viewport.Children.OfType<TransferWelcomeView>().Any()) AddTransferWelcome(); title.Text = ""; foreach (UIElement c in viewport.Children) c.Visibility = Visibility.Visible; }

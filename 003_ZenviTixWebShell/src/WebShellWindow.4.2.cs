@@ -172,6 +172,14 @@ public sealed partial class WebShellWindow : Window
     {
         var title = routeId == "Zoho" ? "Zoho (US)" : routeId == "GoDaddyTitan" ? "GoDaddy Titan" : "Other Webmail";
         var (dialog, panel) = PortableDialog(this, "Add " + title + " · Preview");
+        TextBox Field(string label, string value = "")
+        {
+            panel.Children.Add(BackupTransferView.Label(label, 14, "#091C50", true));
+            var box = new TextBox { Text = value, Margin = new Thickness(0,8,0,12), Padding = new Thickness(8) };
+            panel.Children.Add(box);
+            return box;
+        }
+        static string Key(WebAccount item) => item.Provider + "|" + item.WebmailUrl + "|" + item.Email?.ToLowerInvariant();
         panel.Children.Add(BackupTransferView.Label("Your mailbox, in its own saved place", 22, "#091C50", true));
         panel.Children.Add(BackupTransferView.Label("Sessions are kept when the provider allows. If it asks you to sign in again, use Fill Email and Fill Password. MFA may still be required.", 14, "#637CAB", false));
         var email = Field("Email address", ""); var name = Field("Mailbox name (optional)", "");
@@ -204,8 +212,8 @@ public sealed partial class WebShellWindow : Window
             }
             if (string.IsNullOrWhiteSpace(name.Text) && !System.Net.Mail.MailAddress.TryCreate(email.Text?.Trim(), out _))
             { error.Text = string.IsNullOrWhiteSpace(email.Text) ? "Enter the email address first." : "Enter a valid email address."; return; }
-            var account = new WebAccount(Guid.NewGuid(), string.IsNullOrWhiteSpace(name.Text) ? new System.Net.Mail.MailAddress(email.Text!.Trim()).Address : name.Text!.Trim(), "Other", mailbox, domain, routeId, null, null, string.IsNullOrWhiteSpace(email.Text) ? null : email.Text.Trim());
-            created = BrowserPolicy.CanLaunch(account) ? account : null;
+            var account = new WebAccount(Guid.NewGuid(), string.IsNullOrWhiteSpace(name.Text) ? new System.Net.Mail.MailAddress(email.Text!.Trim()).Address : name.Text!.Trim(), "Other", string.IsNullOrWhiteSpace(email.Text) ? null : email.Text.Trim(), null, null, null, null, null, null, PlaceholderPalette.Next(accounts), mailbox, domain, routeId);
+            created = ProviderDirectory.ValidAccount(account) ? account : null;
             if (created is null) { if (string.IsNullOrWhiteSpace(email.Text)) error.Text = "Enter the email address first."; else if (!new System.ComponentModel.DataAnnotations.EmailAddressAttribute().IsValid(email.Text.Trim())) error.Text = "Enter a valid email address."; else if (!ProviderDirectory.ValidOther(url.Text ?? "", origin.Text ?? "")) error.Text = "Use public HTTPS addresses without query strings; the sign-in origin must contain only the host."; else error.Text = "Check the mailbox details."; return; }
             if (accounts.Any(item => Key(item) == Key(created)))
             { error.Text = "This mailbox is already in your list."; created = null; return; }
@@ -261,7 +269,7 @@ public sealed partial class WebShellWindow : Window
     private void RecordProviderFailure(WebAccount account, string source, int httpStatus)
     {
         if (httpStatus is not (404 or 410) || !Uri.TryCreate(source, UriKind.Absolute, out var uri)) return;
-        var provider = new Uri(Home(account));
+        var provider = new Uri(providerDirectory.Home(account));
         if (uri.Host != provider.Host && uri.GetLeftPart(UriPartial.Authority) != ProviderDirectory.LoginFor(account)) return;
         var key = account.Provider + ":" + httpStatus;
         if (providerFailures.TryGetValue(key, out var when) && DateTimeOffset.UtcNow - when < TimeSpan.FromHours(6)) return;
@@ -310,7 +318,7 @@ public sealed partial class WebShellWindow : Window
         if (latest.Provider != "Other") return BrowserPolicy.IsProviderPage(value);
         if (!BrowserPolicy.IsHttps(value)) return false;
         var uri = new Uri(value);
-        return uri.IsDefaultPort && (uri.GetLeftPart(UriPartial.Authority) == latest.LoginOrigin || uri.Host == new Uri(Home(latest)).Host);
+        return uri.IsDefaultPort && (uri.GetLeftPart(UriPartial.Authority) == latest.LoginOrigin || uri.Host == new Uri(providerDirectory.Home(latest)).Host);
     }
     private bool AccountMail(WebAccount account, string value) => account.Provider == "Other" ? AccountProvider(account, value) : BrowserPolicy.IsMail(value);
     private bool AccountExternal(WebAccount account, string source, string target) => AccountMail(account, source) && BrowserPolicy.IsWebLink(target) && !AccountProvider(account, target);
@@ -318,54 +326,6 @@ public sealed partial class WebShellWindow : Window
     {
         await Task.Delay(TimeSpan.FromMinutes(10));
         if (pendingPasswords.TryGetValue(id, out var candidate) && candidate.CapturedAt == at) pendingPasswords.Remove(id);
-    }
-    private async Task ConfigurePasswordCapture(CoreWebView2 core, WebAccount account)
-    {
-        core.WebMessageReceived += (_, e) =>
-        {
-            try
-            {
-                if (BrowserPolicy.LoginCommand(e.Source) is null) return;
-
-                var message = JsonSerializer.Deserialize<JsonElement>(e.TryGetWebMessageAsString() ?? "{}");
-                if (message.ValueKind != JsonValueKind.Object) return;
-                if (message.TryGetProperty("warning", out var warning) && warning.ValueKind == JsonValueKind.String) status.Text = warning.GetString() == "password" ? "This site filled its own password field. ZendaZa does not read or save it. Use the provider website for protected password updates; Fill Password still works for manual sign-in." : "ZendaZa warning: " + warning.GetString();
-                if (!message.TryGetProperty("username", out var username) || username.ValueKind != JsonValueKind.String || !message.TryGetProperty("password", out var password) || password.ValueKind != JsonValueKind.String) return;
-                var locked = ManagerState();
-                if (locked is null && closing) return;
-                var origin = LoginPolicy.NormalizeOrigin(new Uri(core.Source).GetLeftPart(UriPartial.Authority));
-                if (origin is null || !LoginPolicy.IsAllowed(account.Provider, origin)) return;
-                var candidate = new SavedLogin(origin, username.GetString()!.Trim(), password.GetString()!);
-                if (candidate.Username is not { Length: > 0 and <= 254 } || candidate.Password is not { Length: > 0 and <= 4096 } || !LoginPolicy.AllowedUsernameField(message.TryGetProperty("field", out var field) && field.ValueKind == JsonValueKind.String ? field.GetString()! : "unknown")) return;
-                var loadedAccount = accounts.FirstOrDefault(item => item.Id == account.Id)?.LoginOrigin;
-                if (loadedAccount != origin) return;
-                pendingPasswords[account.Id] = (candidate, DateTimeOffset.UtcNow);
-                _ = ExpirePasswordCandidate(account.Id, pendingPasswords[account.Id].CapturedAt);
-                var existing = AppLogin(account);
-                var prompt = existing is null || existing.Origin == origin ? CreateSavePasswordDialog(account, candidate, existing is not null && existing.Origin == origin) : null;
-                if (prompt is not null)
-                {
-                    prompt.Closed += (_, _) =>
-                    {
-                        if (selected?.Id == account.Id)
-                        {
-                            RefreshSignInTools();
-                        }
-                    };
-                    prompt.Show();
-                }
-            }
-            catch (Exception ex)
-            {
-                Debug.WriteLine(ex);
-            }
-        };
-        core.NavigationStarting += (_, _) => { };
-        await core.AddScriptToExecuteOnDocumentCreatedAsync(PasswordCapturePolicy.ScriptFor(account));
-        core.NavigationCompleted += (_, e) =>
-        {
-            RefreshSignInTools();
-        };
     }
     private Window CreateSavePasswordDialog(WebAccount current, SavedLogin login, bool updating)
     {

@@ -32,20 +32,14 @@ public sealed partial class WebShellWindow:Window{
     /// the API call can tell whether it is still on screen.
     /// </summary>
     private async void ShowReferralPane(StackPanel host,Window owner){
-        var pane=new StackPanel();host.Children.Add(pane);pane.Children.Add(ReferralLayout.Header());
-        var message=Line("Loading your referrals…",14,false);pane.Children.Add(message);
+        var pane=new StackPanel();host.Children.Add(pane);pane.Children.Add(ReferralLayout.Header());var ado=new dn{adc=this,pane=pane,host=host,owner=owner};
+        var message=Label("Loading your referrals…",14,false);pane.Children.Add(message);
         // With no cloud token and no referral license (a null subscription also counts), the pane
         // shows a connect prompt and returns before calling the referral API.
         if(cloud.Token==null&&subscription?.HasReferralLicense!=true){
-            Blocked("Connect your primary ZendaZa account to get your own referral link.",false);
-            // An existing subscription connection is disconnected and cloud cleared first, so
-            // TryConnectCloudAsync starts fresh. The pane is not rebuilt here; the user reopens
-            // Referrals.
-            Button(pane,"Connect primary account",async()=>{if(subscription?.Connected==true){
-                await subscription.DisconnectAsync();
-                cloud=null;
-            }
-            await TryConnectCloudAsync();Blocked("Referral set-up is ready. Open Referrals again to continue.",false);});
+            ado.adf("Connect your primary ZendaZa account to get your own referral link.",false);
+            // The pane is rebuilt once the account dialog closes.
+            AddButton(pane,"Connect primary account",()=>{ShowCloudAccount(owner);ado.adi();});
             return;
         }
         try{
@@ -54,42 +48,40 @@ public sealed partial class WebShellWindow:Window{
             // is dropped.
             if(!host.Children.Contains(pane))return;
             var sig=result.GetProperty("signature");var url=result.GetProperty("url").GetString()!;
-            var sharingApproved=true;
+            var sharingApproved=true;var walletItems=result.GetProperty("wallet").EnumerateArray().ToArray();
             var sharing=new StackPanel();var sharingExpander=new Expander{Header="Sharing eligibility & referral rules",Content=sharing,Margin=new Thickness(0,0,0,12),FontSize=14};
             // GetString() throws InvalidOperationException when "url" is not a JSON string; the
             // catch filter below turns that into the blocked message.
-            var links=ReferralLayout.Overview(result,() =>Clipboard.SetText(url),() =>Process.Start(new ProcessStartInfo(url){UseShellExecute=true}),out var copyLink,out var openLink);
+            var referral=new dq{ado=ado,data=result,sig=sig,url=url,wallet=walletItems,sharing=sharingExpander,sharingApproved=sharingApproved};
+            var links=ReferralLayout.Overview(result,referral.adq,referral.adr,out var copyLink,out var openLink);
             pane.Children.Add(links);
-            pane.Children.Add(Line("One reward per qualifying first paid purchase, after a 90-day hold and eligibility review. Nothing is inserted into your emails automatically.",12,false));
+            pane.Children.Add(Label("One reward per qualifying first paid purchase, after a 90-day hold and eligibility review. Nothing is inserted into your emails automatically.",12,false));
             pane.Children.Add(sharingExpander);
-            var joinConsent=new CheckBox{Content=Line("I am 18+, live in the United States, and agree to the referral rules in the Terms of Use. Participation is optional.",14,false),IsChecked=false};sharing.Children.Add(joinConsent);
-            // The joining flag ignores repeat clicks while the POST is in flight and is reset in
-            // finally. On success the whole pane is rebuilt to show the new state.
-            Button(sharing,"Read referral rules",ShowRewardTerms);bool joining=false;Button(sharing,"Agree and enable sharing",async()=>{if(joinConsent?.IsChecked!=true||joining){Status("Confirm the rules before enabling sharing.");return;}joining=true;try{await Api("join-referrer","POST");ShowReferralPane(host,owner);}catch(Exception error)when(error is HttpRequestException||error is TaskCanceledException||error is InvalidOperationException||error is JsonException){Status(error.Message);}finally{joining=false;}});
+            var joinConsent=new CheckBox{Content=Label("I am 18+, live in the United States, and agree to the referral rules in the Terms of Use. Participation is optional.",14,false),IsChecked=false};sharing.Children.Add(joinConsent);referral.joinConsent=joinConsent;
+            AddButton(sharing,"Read referral rules",ado.adk);AddButton(sharing,"Agree and enable sharing",referral.ads);
             var wallet=new StackPanel();
             pane.Children.Add(new Expander{Header="Your rewards, wallet & history",Content=wallet,Margin=new Thickness(0,0,0,12),FontSize=14});
-            var walletItems=result.GetProperty("wallet").EnumerateArray().ToArray();
             // Totals are cast to decimal and divided by 100, so a total of 1250 is shown as
             // $12.50.
-            wallet.Children.Add(Line($"Wallet available: ${(decimal)WalletTotal("available")/100m:0.00} · Sent to billing: ${(decimal)WalletTotal("sent")/100m:0.00}",14,false));wallet.Children.Add(Line("Credit stays in your wallet until you choose Apply. Sent credit applies to the next finalized invoice. Clicks count consented visits, not email opens.",12,false));
-            var history=Expander("Your Rewards",wallet,"#FFFFFF");
-            var tabBar=new WrapPanel();history.Children.Add(tabBar);var listing=new StackPanel();history.Children.Add(listing);
+            wallet.Children.Add(Label($"Wallet available: ${(decimal)referral.adt("available")/100m:0.00} · Sent to billing: ${(decimal)referral.adt("sent")/100m:0.00}",14,false));wallet.Children.Add(Label("Credit stays in your wallet until you choose Apply. Sent credit applies to the next finalized invoice. Clicks count consented visits, not email opens.",12,false));
+            var history=ado.ade("Your Rewards",wallet,"#FFFFFF");
+            var tabBar=new WrapPanel();history.Children.Add(tabBar);var listing=new StackPanel();history.Children.Add(listing);referral.list=listing;
             // Each button captures its own status string; ToTitleCase turns "pending" into
             // "Pending" for the label.
             foreach(var item in new[]{"pending","available","claimed","void"})
             {
                 var tab=item;
-                Button(tabBar,CultureInfo.CurrentCulture.TextInfo.ToTitleCase(tab),()=>ShowRedemptions(tab));
+                AddButton(tabBar,CultureInfo.CurrentCulture.TextInfo.ToTitleCase(tab),()=>referral.adv(tab));
             }
             // The history list opens on the pending tab.
-            ShowRedemptions("pending");
-            Button(wallet,"Refresh referrals",()=>ShowReferralPane(host,owner));Button(wallet,"Program terms & support",ShowRewardTerms);
-            wallet.Children.Add(Line("Amazon does not sponsor or endorse this program. One reward per qualifying first purchase. No self-referrals, renewals, refunds, or related accounts.",12,false));
+            referral.adv("pending");
+            AddButton(wallet,"Refresh referrals",ado.adi);AddButton(wallet,"Program terms & support",ado.adk);
+            wallet.Children.Add(Label("Amazon does not sponsor or endorse this program. One reward per qualifying first purchase. No self-referrals, renewals, refunds, or related accounts.",12,false));
             // The loading line is hidden only on success; on failure it stays above the blocked
             // message and the Retry button.
             message.Visibility=Visibility.Collapsed;
         }catch(Exception error)when(error is HttpRequestException||error is TaskCanceledException||error is InvalidOperationException||error is JsonException){
-            Blocked(error.Message,true);Button(pane,"Retry",()=>ShowReferralPane(host,owner));
+            ado.adf(error.Message,true);AddButton(pane,"Retry",ado.adi);
         }
     }
     private SavedLogin? ReadSavedLogin(WebAccount account)
@@ -124,13 +116,11 @@ public sealed partial class WebShellWindow:Window{
         var message=BackupTransferView.Label(locked?"Enter a new password to save it, or unlock with Show to view the saved password.":saved==null?"No Password Found":"",13,"#637CAB",false);
         message.Margin=new Thickness(0,8,0,16);body.Children.Add(message);
         body.Children.Add(BackupTransferView.Label("This password is saved in this mailbox's encrypted app storage and travels with your transfer. Changing it here does not change your password at your email provider.",13,"#637CAB",false));
-        // Reveal copies the masked text into the plain box once. Later edits in the plain box are
-        // not copied back, and Copy and Save always read the masked box.
-        reveal.Click+=(_,_)=>{plain.Text=masked.Password;plain.Visibility=Visibility.Visible;masked.Visibility=Visibility.Collapsed;};
-        copy.Click+=(_,_)=>Clipboard.SetText(masked.Password);
-        // The username is the mailbox email (or empty) and the origin is fixed, so SaveAppLogin's
-        // checks decide whether this login is accepted.
-        save.Click+=(_,_)=>{if(PasswordManagerAccess.DecideSave(locked,masked.Password.Length)!=Decision.Save){message.Text="No Password Found";return;}SaveAppLogin(account,new(account.Email??"",masked.Password,"https://outlook.office.com"));message.Text="Password saved.";message.Foreground=BrandColor("#21C489");};
+        // Show, Copy and Save unlock the password manager first; Save uses the provider's sign-in origin.
+        var state=new dw{aei=this,dialog=dialog,account=account,locked=locked,masked=masked,plain=plain,reveal=reveal,message=message};
+        reveal.Click+=state.ael;
+        copy.Click+=state.aem;
+        save.Click+=state.aen;
         // Both password controls are cleared when the dialog closes, followed by a forced
         // collection.
         dialog.Closed+=(_,_)=>{masked.Password="";plain.Text="";GC.Collect();GC.WaitForPendingFinalizers();};dialog.ShowDialog();
@@ -173,7 +163,7 @@ public sealed partial class WebShellWindow:Window{
                 var signIn=ShellVisuals.Action("Sign in again","user",false);signIn.Margin=new Thickness(8,0,0,0);
                 // The view is looked up again at click time by the currently selected id, and
                 // nothing happens unless the user confirms.
-                signIn.Click+=(_,_)=>{if(selected!=null&&MessageBox.Show(this,"Reopen Microsoft sign-in in this mailbox? Finish any unsaved draft first. Your saved profile will be kept.","Sign in again",MessageBoxButton.YesNo)==MessageBoxResult.Yes&&views.TryGetValue(selected.Id,out var recoveredView)&&recoveredView.CoreWebView2!=null)recoveredView.CoreWebView2.Navigate(Home(selected));};
+                signIn.Click+=(_,_)=>{if(selected!=null&&MessageBox.Show(this,"Reopen Microsoft sign-in in this mailbox? Finish any unsaved draft first. Your saved profile will be kept.","Sign in again",MessageBoxButton.YesNo)==MessageBoxResult.Yes&&views.TryGetValue(selected.Id,out var recoveredView)&&recoveredView.CoreWebView2!=null)recoveredView.CoreWebView2.Navigate(providerDirectory.Home(selected));};
                 sessionRecovery.Children.Add(signIn);
             }
             sessionRecovery.Visibility=Visibility.Visible;

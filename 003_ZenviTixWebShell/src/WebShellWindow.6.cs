@@ -27,8 +27,8 @@ public sealed partial class WebShellWindow : Window
     private Window CreateSettingsWindow(Guid? accountId = null, bool transferStart = false)
     {
         // A fresh session per call keeps two open dialogs from sharing controls or flags.
-        var session = new SettingsSession { Shell = this, AccountId = accountId };
-        session.Dialog = new Window
+        var session = new SettingsSession { aeu = this, accountId = accountId };
+        session.dialog = new Window
         {
             Title = "InboxCabin settings",
             FontSize = 14,
@@ -58,13 +58,13 @@ public sealed partial class WebShellWindow : Window
         // Clamped so the whole dialog stays inside the work area. For example, 600 px at scale 1.5
         // gives 400; with a right edge of 1280 and a width of 1250, Min(400, 30) = 30, then Max(0,
         // 30) = 30.
-        session.Dialog.Left = Math.Max(SystemParameters.WorkArea.Left,
-            Math.Min(origin.X / dpi.DpiScaleX, SystemParameters.WorkArea.Right - session.Dialog.Width));
-        session.Dialog.Top = Math.Max(SystemParameters.WorkArea.Top,
-            Math.Min(origin.Y / dpi.DpiScaleY, SystemParameters.WorkArea.Bottom - session.Dialog.Height));
+        session.dialog.Left = Math.Max(SystemParameters.WorkArea.Left,
+            Math.Min(origin.X / dpi.DpiScaleX, SystemParameters.WorkArea.Right - session.dialog.Width));
+        session.dialog.Top = Math.Max(SystemParameters.WorkArea.Top,
+            Math.Min(origin.Y / dpi.DpiScaleY, SystemParameters.WorkArea.Bottom - session.dialog.Height));
         // Runs before the close button looks up BareButton through the dialog's resources, since
         // FindResource throws when the key is missing.
-        ShellVisuals.Theme(session.Dialog);
+        ShellVisuals.Theme(session.dialog);
 
         var card = new Border
         {
@@ -76,13 +76,13 @@ public sealed partial class WebShellWindow : Window
         };
         // The grid sits between the window and the card so the resize grip can be layered over the
         // card.
-        session.ResizeLayer = new Grid();
-        session.Dialog.Content = session.ResizeLayer;
-        session.ResizeLayer.Children.Add(card);
-        AddResizeGrip(session.Dialog, session.ResizeLayer, 0, 0);
+        session.resizeLayer = new Grid();
+        session.dialog.Content = session.resizeLayer;
+        session.resizeLayer.Children.Add(card);
+        AddResizeGrip(session.dialog, session.resizeLayer, 0, 0);
         var root = new DockPanel();
         card.Child = root;
-        session.ResizeLayer.SizeChanged += session.OnLayerSizeChanged;
+        session.resizeLayer.SizeChanged += session.OnLayerSizeChanged;
 
         // Header: drag area, close button, badge and title.
         var header = new DockPanel
@@ -102,7 +102,7 @@ public sealed partial class WebShellWindow : Window
         close.Padding = new Thickness(7);
         close.Margin = new Thickness(8, 12, 14, 0);
         close.VerticalAlignment = VerticalAlignment.Top;
-        close.Style = (Style)session.Dialog.FindResource("BareButton");
+        close.Style = (Style)session.dialog.FindResource("BareButton");
         // DockPanel docks children in the order they are added, so the close button claims the
         // right edge first, then the badge, and the titles fill what is left.
         DockPanel.SetDock(close, Dock.Right);
@@ -130,26 +130,26 @@ public sealed partial class WebShellWindow : Window
         // 230. A 1250-wide dialog with transfers enabled gets 373.
         body.ColumnDefinitions.Add(new ColumnDefinition
         {
-            Width = new GridLength(session.Dialog.Width > 1200
+            Width = new GridLength(session.dialog.Width > 1200
                 ? (TransferFeatures.Enabled ? 373 : 350)
-                : session.Dialog.Width > 1000 ? 300 : 230)
+                : session.dialog.Width > 1000 ? 300 : 230)
         });
         body.ColumnDefinitions.Add(new ColumnDefinition());
         root.Children.Add(body);
 
-        session.Nav = new StackPanel { Margin = new Thickness(12, 25, 12, 20) };
+        session.nav = new StackPanel { Margin = new Thickness(12, 25, 12, 20) };
         var navScroll = new ScrollViewer
         {
-            Content = session.Nav,
+            Content = session.nav,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             Background = ShellVisuals.Gradient("#FCFDFF", "#F3F8FD", 0)
         };
-        session.NavBottom = new StackPanel { Margin = new Thickness(12, 8, 12, 20) };
+        session.navBottom = new StackPanel { Margin = new Thickness(12, 8, 12, 20) };
         // Reuses the scroll viewer's brush so the bottom stack matches. NavBottom is added first
         // and docked at the bottom, so navScroll fills the remaining height.
         var navColumn = new DockPanel { Background = navScroll.Background };
-        DockPanel.SetDock(session.NavBottom, Dock.Bottom);
-        navColumn.Children.Add(session.NavBottom);
+        DockPanel.SetDock(session.navBottom, Dock.Bottom);
+        navColumn.Children.Add(session.navBottom);
         navColumn.Children.Add(navScroll);
         body.Children.Add(navColumn);
 
@@ -163,13 +163,13 @@ public sealed partial class WebShellWindow : Window
         DockPanel.SetDock(footer, Dock.Bottom);
         page.Children.Add(footer);
 
-        session.Remove = ShellVisuals.Action("Remove Inbox", "trash", false);
-        session.Remove.Foreground = ShellVisuals.Brush("#ED2637");
-        session.Remove.BorderBrush = ShellVisuals.Brush("#F3A3AC");
-        DockPanel.SetDock(session.Remove, Dock.Left);
-        footer.Children.Add(session.Remove);
+        session.remove = ShellVisuals.Action("Remove Inbox", "trash", false);
+        session.remove.Foreground = ShellVisuals.Brush("#ED2637");
+        session.remove.BorderBrush = ShellVisuals.Brush("#F3A3AC");
+        DockPanel.SetDock(session.remove, Dock.Left);
+        footer.Children.Add(session.remove);
 
-        session.Save = new Button
+        session.save = new Button
         {
             Content = "Save Settings",
             MinWidth = 130,
@@ -178,54 +178,54 @@ public sealed partial class WebShellWindow : Window
             BorderBrush = ShellVisuals.Brush("#0781F5"),
             FontWeight = FontWeights.SemiBold
         };
-        DockPanel.SetDock(session.Save, Dock.Right);
-        footer.Children.Add(session.Save);
+        DockPanel.SetDock(session.save, Dock.Right);
+        footer.Children.Add(session.save);
 
         // With IsCancel set, pressing Escape raises this button's Click.
-        session.Cancel = new Button
+        session.cancel = new Button
         {
             Content = "Cancel",
             Margin = new Thickness(8, 0, 10, 0),
             IsCancel = true
         };
-        DockPanel.SetDock(session.Cancel, Dock.Right);
-        footer.Children.Add(session.Cancel);
+        DockPanel.SetDock(session.cancel, Dock.Right);
+        footer.Children.Add(session.cancel);
 
         // Pages are built into this stack. Horizontal scrolling is disabled so the page content is
         // measured to the visible width.
-        session.Content = new StackPanel();
+        session.content = new StackPanel();
         page.Children.Add(new ScrollViewer
         {
-            Content = session.Content,
+            Content = session.content,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
         });
 
         // Resets the per-dialog state before any handler is attached. SelectedTheme and
         // CommittedPreferences both start from the preferences in force when the dialog opens.
-        session.TransferPage = false;
-        session.SelectedTheme = preferences.ThemeId;
-        session.CommittedPreferences = preferences;
-        session.Dialog.Closed += session.OnDialogClosed;
-        session.Editing = null;
-        session.Dirty = false;
-        session.Loading = false;
-        session.ChosenIcon = null;
-        session.PendingIcon = null;
+        session.transferPage = false;
+        session.selectedTheme = preferences.ThemeId;
+        session.committedPreferences = preferences;
+        session.dialog.Closed += session.OnDialogClosed;
+        session.editing = null;
+        session.dirty = false;
+        session.loading = false;
+        session.chosenIcon = null;
+        session.pendingIcon = null;
 
         // Editors shared by the pages.
-        session.NameBox = new TextBox();
-        session.EmailBox = new TextBox();
-        session.Password = new CheckBox { Content = "Offer to save new or updated passwords" };
-        session.Preview = new Image { Width = 68, Height = 68 };
-        session.ThinLower = new CheckBox { Content = "Thin Lower Bar", IsChecked = preferences.ThinLowerBar };
-        session.Thin = new CheckBox { Content = "Thin sidebar — icons only", IsChecked = preferences.Thin };
-        session.Accent = new CheckBox { Content = "Show edge and lower diagonal accent", IsChecked = preferences.ShowAccent };
+        session.name = new TextBox();
+        session.email = new TextBox();
+        session.password = new CheckBox { Content = "Offer to save new or updated passwords" };
+        session.preview = new Image { Width = 68, Height = 68 };
+        session.thinLower = new CheckBox { Content = "Thin Lower Bar", IsChecked = preferences.ThinLowerBar };
+        session.thin = new CheckBox { Content = "Thin sidebar — icons only", IsChecked = preferences.Thin };
+        session.accent = new CheckBox { Content = "Show edge and lower diagonal accent", IsChecked = preferences.ShowAccent };
         // A null folder is shown as an empty, read-only box.
-        session.DownloadFolder = new TextBox { Text = preferences.DownloadFolder ?? "", IsReadOnly = true };
+        session.downloadFolder = new TextBox { Text = preferences.DownloadFolder ?? "", IsReadOnly = true };
         // Stored values outside 44–90 are clamped, for example 100 becomes 90. Snapping to ticks
         // of 2 keeps values even.
-        session.IconSize = new Slider
+        session.iconSize = new Slider
         {
             Minimum = 44,
             Maximum = 90,
@@ -234,7 +234,7 @@ public sealed partial class WebShellWindow : Window
             IsSnapToTickEnabled = true,
             Margin = new Thickness(0, 4, 0, 4)
         };
-        session.SidebarWidth = new Slider
+        session.sidebarWidth = new Slider
         {
             Minimum = 72,
             Maximum = 164,
@@ -243,15 +243,15 @@ public sealed partial class WebShellWindow : Window
             IsSnapToTickEnabled = true,
             Margin = new Thickness(0, 4, 0, 4)
         };
-        AutomationProperties.SetName(session.SidebarWidth, "Sidebar width");
-        session.SidebarWidth.ValueChanged += session.OnSidebarWidthChanged;
+        AutomationProperties.SetName(session.sidebarWidth, "Sidebar width");
+        session.sidebarWidth.ValueChanged += session.OnSidebarWidthChanged;
         // Reads the current startup registration rather than a stored preference.
-        session.Startup = new CheckBox
+        session.startup = new CheckBox
         {
             Content = "Start InboxCabin when I sign in to Windows",
             IsChecked = StartupRegistration.Enabled
         };
-        session.GlobalPasswords = new CheckBox
+        session.globalPasswords = new CheckBox
         {
             Content = "Offer to save passwords in new mailboxes",
             IsChecked = preferences.SavePasswords
@@ -259,32 +259,32 @@ public sealed partial class WebShellWindow : Window
 
         // Handlers are attached only after every editor has its initial value, so setting those
         // values raises none of them.
-        session.NameBox.TextChanged += session.OnNameChanged;
-        session.EmailBox.TextChanged += session.OnEmailChanged;
-        session.DownloadFolder.TextChanged += session.OnDownloadFolderChanged;
-        session.IconSize.ValueChanged += session.OnIconSizeChanged;
-        session.ThinLower.Checked += session.OnThinLowerChecked;
-        session.ThinLower.Unchecked += session.OnThinLowerUnchecked;
-        session.Thin.Checked += session.OnThinChecked;
-        session.Thin.Unchecked += session.OnThinUnchecked;
-        session.Accent.Checked += session.OnAccentChecked;
-        session.Accent.Unchecked += session.OnAccentUnchecked;
+        session.name.TextChanged += session.OnNameChanged;
+        session.email.TextChanged += session.OnEmailChanged;
+        session.downloadFolder.TextChanged += session.OnDownloadFolderChanged;
+        session.iconSize.ValueChanged += session.OnIconSizeChanged;
+        session.thinLower.Checked += session.OnThinLowerChecked;
+        session.thinLower.Unchecked += session.OnThinLowerUnchecked;
+        session.thin.Checked += session.OnThinChecked;
+        session.thin.Unchecked += session.OnThinUnchecked;
+        session.accent.Checked += session.OnAccentChecked;
+        session.accent.Unchecked += session.OnAccentUnchecked;
         // These options also get the shared handlers, so toggling Thin, ThinLower or Accent raises
         // both its own handler and the shared one. Password, GlobalPasswords and Startup raise
         // only the shared handlers.
-        foreach (var option in new[] { session.Password, session.Thin, session.ThinLower, session.Accent, session.GlobalPasswords, session.Startup })
+        foreach (var option in new[] { session.password, session.thin, session.thinLower, session.accent, session.globalPasswords, session.startup })
         {
             option.Checked += session.OnOptionChecked;
             option.Unchecked += session.OnOptionUnchecked;
         }
 
-        session.Dialog.Closing += session.OnDialogClosing;
+        session.dialog.Closing += session.OnDialogClosing;
         close.Click += session.OnCloseClick;
-        session.Cancel.Click += session.OnCancelClick;
-        session.Dialog.PreviewKeyDown += session.OnDialogPreviewKeyDown;
-        session.ReferralPage = false;
-        session.Save.Click += session.OnSaveClick;
-        session.Remove.Click += session.OnRemoveClick;
+        session.cancel.Click += session.OnCancelClick;
+        session.dialog.PreviewKeyDown += session.OnDialogPreviewKeyDown;
+        session.referralPage = false;
+        session.save.Click += session.OnSaveClick;
+        session.remove.Click += session.OnRemoveClick;
 
         // When transfers are disabled, a transfer request falls back to an account page.
         if (transferStart && TransferFeatures.Enabled)
@@ -297,7 +297,7 @@ public sealed partial class WebShellWindow : Window
             // ShowAccount receives null.
             session.ShowAccount(accounts.FirstOrDefault(session.IsRequestedAccount) ?? accounts.FirstOrDefault());
         }
-        return session.Dialog;
+        return session.dialog;
     }
 
     private static string DisplayName(WebAccount a)
@@ -314,56 +314,5 @@ public sealed partial class WebShellWindow : Window
             // unsaved SelectedTheme.
             return AppearanceThemes.Find(preferences.ThemeId);
         }
-    }
-
-    // State of one open settings dialog, shared by its pages and handlers.
-    private sealed partial class SettingsSession
-    {
-        public WebShellWindow Shell;
-        public Guid? AccountId;
-        public Window Dialog;
-        public Grid ResizeLayer;
-        public StackPanel Nav;
-        public StackPanel NavBottom;
-        public Button Remove;
-        public Button Save;
-        public Button Cancel;
-        public StackPanel Content;
-        public bool TransferPage;
-        public bool ReferralPage;
-        /// <summary>
-        /// Theme picked in the dialog, which may differ from the committed preferences until saved.
-        /// </summary>
-        public string SelectedTheme;
-        /// <summary>
-        /// Preferences as they stood when the dialog was opened.
-        /// </summary>
-        public ShellPreferences CommittedPreferences;
-        /// <summary>
-        /// Account whose fields the page currently shows; null until ShowAccount or a page sets it.
-        /// </summary>
-        public WebAccount Editing;
-        public bool Dirty;
-        /// <summary>
-        /// Starts false; together with Dirty, it is reset here before any page is shown.
-        /// </summary>
-        public bool Loading;
-        public string ChosenIcon;
-        /// <summary>
-        /// Starts null alongside ChosenIcon when the dialog opens.
-        /// </summary>
-        public string PendingIcon;
-        public TextBox NameBox;
-        public TextBox EmailBox;
-        public CheckBox Password;
-        public Image Preview;
-        public CheckBox ThinLower;
-        public CheckBox Thin;
-        public CheckBox Accent;
-        public TextBox DownloadFolder;
-        public Slider IconSize;
-        public Slider SidebarWidth;
-        public CheckBox Startup;
-        public CheckBox GlobalPasswords;
     }
 }

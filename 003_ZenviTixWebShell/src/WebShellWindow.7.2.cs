@@ -1,4 +1,6 @@
 using System.IO;
+using System.Windows;
+using System.Windows.Controls;
 using System.IO.Compression;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -46,7 +48,7 @@ public sealed partial class WebShellWindow : Window
         signInTools.Children.Clear();
         signInTools.Visibility = Visibility.Collapsed;
         if (selected is null || !views.TryGetValue(selected.Id, out var view) || view.CoreWebView2 is null) return;
-        var account = accounts.FirstOrDefault(a => LoginPolicy.IsMicrosoft(a.Provider));
+        var account = selected;
         if (account is null) return;
         if (!Uri.TryCreate(view.CoreWebView2.Source, UriKind.Absolute, out var current) || !LoginPolicy.IsAllowed(account, current.GetLeftPart(UriPartial.Authority))) return;
         signInTools.Visibility = Visibility.Visible;
@@ -65,16 +67,11 @@ public sealed partial class WebShellWindow : Window
         back.IsEnabled = view.CoreWebView2.CanGoBack; back.ToolTip = back.IsEnabled ? "Go back to the previous sign-in page" : "No previous page";
         var feedback = BackupTransferView.Label("", 12, "#B42E49", false); feedback.VerticalAlignment = VerticalAlignment.Center;
         feedback.Margin = new Thickness(10, 0, 10, 0); signInTools.Children.Add(feedback);
-        string script(string function) => "(function(){var f=window.__inboxcabinFill&&window.__inboxcabinFill." + function + ";return f?f(" + JsonSerializer.Serialize(chooser.Text ?? "") + "):'missing';})()";
-        async void apply(string function)
-        {
-            var result = System.Text.Json.Nodes.JsonNode.Parse(await view.CoreWebView2.ExecuteScriptAsync(script(function)))?.ToString();
-            feedback.Text = result switch { "clicked" => function == "password" ? "Password field selected. Complete sign-in, then choose Gmail or Outlook." : "Email entered. Choose Next.", "clicked-submit" => "Email submitted. Complete sign-in, then choose Gmail or Outlook.", "clicked-create-email" => "Switching to your existing account form.", "clicked-email-option" => "Choosing the saved email account.", "clicked-continue" or "clicked-passkey" => "Continuing with your saved sign-in method.", "typed" => "Email entered. Complete sign-in, then choose Gmail or Outlook.", "ready" => "Microsoft Authenticator is approving this sign-in on your phone. Keep InboxCabin open; we'll continue when approval finishes.", "clicked-polling" => "Keep InboxCabin open about 15 seconds. We'll continue or show the next step.", "backup-code-required" => "This sign-in needs a backup code or another method from your copy of Microsoft Authenticator.", "clicked-email-code" => "Email me a code clicked. Enter the code, then choose Verify.", "clicked-verify" => "Trying the emailed code. We'll continue if it is accepted.", "clicked-next" => "Continuing with the verified email code.", "entered-email-code" => "Code entered. Choose Verify or Next.", _ => "Sign-in form is not ready. Reload, then try again." };
-        }
-        fillEmail.Click += (_, _) => apply("email");
-        fillPassword.Click += (_, _) => apply("password");
-        back.Click += (_, _) => { if (view.CoreWebView2.CanGoBack) view.CoreWebView2.GoBack(); };
-        reload.Click += (_, _) => view.CoreWebView2.Reload();
+        var autofill = new PasswordAutofill { account = account, view = view, feedback = feedback, chooser = chooser, shell = this };
+        fillEmail.Click += autofill.Email_Click;
+        fillPassword.Click += autofill.Password_Click;
+        back.Click += autofill.Back_Click;
+        reload.Click += autofill.Reload_Click;
     }
     private async Task AddMailboxAsync(string provider)
     {
@@ -99,7 +96,7 @@ public sealed partial class WebShellWindow : Window
         if (dialog.ShowDialog() != true || address is null) return;
         var existing = accounts.FirstOrDefault(a => SignInPolicy.SameEmail(a.Email, address));
         if (existing is not null) { await SelectAsync(existing); status.Text = "Opened your existing mailbox."; return; }
-        var account = new WebAccount(Guid.NewGuid(), AccountIdentity.CompanyName(address), provider, address, Placeholder: PlaceholderPalette.Next(accounts));
+        var account = new WebAccount(Guid.NewGuid(), AccountIdentity.CompanyName(address), provider, address, null, null, null, null, null, null, PlaceholderPalette.Next(accounts), null, null, null);
         catalog.CommitLists(accountState, accounts.Append(account), accountState.PendingRemoval, account.Id);
         provisionalAccounts.Add(account.Id);
         RenderRail();
@@ -216,28 +213,29 @@ public sealed partial class WebShellWindow : Window
     private void WireTransferView(BackupTransferView view, Window owner)
     {
         TransferDescriptor active = null;
-        string currentCode = null;
+        var session = new BackupTransferSession { view = view, transfers = this, owner = owner };
         view.CancelTransfer.Click += async (_, _) =>
         {
             try { if (active is not null) await TransferCall("cancel", new { id = active.Id }, CancellationToken.None); view.HideCode(); } catch (Exception) { }
         };
-        view.Copy.Click += (_, _) => { if (currentCode is not null) System.Windows.Clipboard.SetDataObject(currentCode, true); };
-        view.Email.Click += (_, _) => { if (currentCode is not null) OpenRawMail("Your InboxCabin transfer code", "This single-use code expires in 20 minutes. Keep InboxCabin open until the transfer completes.\n\nTransfer code: " + currentCode); };
-        view.Print.Click += (_, _) => { if (currentCode is not null) PrintHtml("InboxCabin transfer code", "<h1>InboxCabin transfer code</h1><p>Keep InboxCabin open while this code is entered on your new computer.</p><p style='font-size:28px;font-weight:bold'>" + WebUtility.HtmlEncode(currentCode) + "</p><p>Expires in 20 minutes. Single use.</p>"); };
+        view.Copy.Click += (_, _) => { if (session.currentCode is not null) System.Windows.Clipboard.SetDataObject(session.currentCode, true); };
+        view.Email.Click += session.OpenPrivateEmail;
+        view.Print.Click += session.PrintToPhysical;
         view.Generate.Click += async (_, _) =>
         {
             if (!await PrepareTransfer(owner, view.PasswordStatus)) return;
             view.PasswordStatus.Text = "Creating a protected code...";
-            await using var stream = new MemoryStream();
-            await store.ExportAsync(stream, new AccountsBackupRequest(catalog, accountState, AppPaths.SettingsFile, this), default);
-            var payload = TransferSetupEnvelope.Create(stream.ToArray(), subscription.ActiveLicenseKey);
+            var payload = OfflineSetupPayload.Serialize(PortableSetupStore.Capture(accounts, preferences, store, root, true), subscription.BackupProductKey);
             var stop = new CancellationTokenSource(TimeSpan.FromMinutes(5)); EventHandler closed = (_, _) => stop.Cancel(); owner.Closed += closed;
             byte[] encrypted = null;
             try
             {
                 active = await TransferCall("create", new { }, stop.Token);
-                currentCode = active.Code; view.ShowCode(active.Code, active.ExpiresAt);
-                view.WaitingForApproval(); active = await TransferPolling.WaitAsync(active, ["paired"], "ready", async () => await TransferCall("status", new { id = active.Id }, stop.Token), stop.Token); encrypted = await TransferRequest("send", new { id = active.Id }, stop.Token);
+                session.currentCode = active.Code; view.ShowCode(active.Code, active.ExpiresAt);
+                var countdown = new TransferCountdown { state = active, request = new TransferStatusRequest { stop = stop, sessionId = active.Id, session = session } };
+                countdown.UpdateCountdown(); var ticker = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) }; ticker.Tick += (_, _) => countdown.UpdateCountdown(); ticker.Start(); stop.Token.Register(ticker.Stop);
+                view.WaitingForApproval(); active = await TransferPolling.WaitAsync(active, ["requested", "paired"], "ready", async () => await TransferCall("status", new { id = active.Id }, stop.Token), stop.Token); ticker.Stop();
+                encrypted = TransferKeys.Seal(active, payload); await TransferRequest("send", null, stop.Token, encrypted, active.Id);
                 view.ShowTransferring();
                 await TransferCall("complete", new { id = active.Id }, stop.Token); view.HideCode(); active = null;
             }
@@ -295,6 +293,40 @@ public sealed partial class WebShellWindow : Window
             if (encrypted is not null) CryptographicOperations.ZeroMemory(encrypted);
             if (plain is not null) CryptographicOperations.ZeroMemory(plain);
             transferTicket = null; portableBusy = false;
+        }
+    }
+    /// <summary>Opens a draft with the transfer code in one of the user's own mailboxes; nothing is sent automatically.</summary>
+    private async Task OpenTransferEmail(Window owner, string code, TextBlock message)
+    {
+        var (picker, panel) = PortableDialog(owner, "Email transfer code in InboxCabin");
+        var choice = new TransferEmailChoice { code = code, picker = picker, window = this };
+        panel.Children.Add(BackupTransferView.Label("Choose the inbox to compose from", 20, "#091C50", true));
+        panel.Children.Add(BackupTransferView.Label("A draft opens inside InboxCabin. Review it and choose your own recipient; nothing is sent automatically.", 14, "#102345", false));
+        foreach (var account in accounts.Where(choice.CanCompose))
+        {
+            var inbox = BackupTransferView.Action($"{DisplayName(account)} — {account.Email}", "mail", false);
+            inbox.Click += new TransferEmailChoiceRow { account = account, choice = choice }.Choose;
+            panel.Children.Add(inbox);
+        }
+        panel.Children.Add(BackupTransferView.Label("For other providers, use Copy and paste the code into a new message in your inbox.", 14, "#102345", false));
+        if (picker.ShowDialog() != true || choice.chosen is not { } chosen) return;
+        if (popups.Count >= 12) { message.Text = "Close an existing website window before opening another."; return; }
+        choice.view = CreateView(chosen); choice.view.Visibility = Visibility.Visible;
+        choice.child = new Window { Title = $"{DisplayName(chosen)} · Transfer email", Owner = owner, Width = 1000, Height = 750, Content = choice.view, Icon = BrandArt.AppImage() };
+        popups.Add(choice.child); popupAccounts[choice.child] = chosen.Id;
+        choice.child.Closed += choice.ChildClosed;
+        try
+        {
+            choice.child.Show();
+            await choice.view.EnsureCoreWebView2Async(await GetEnvironmentAsync());
+            if (choice.closed || closing) return;
+            await Configure(choice.view, chosen, choice.child, null, providerDirectory.Home(chosen));
+            choice.view.CoreWebView2.Navigate(TransferEmail.ComposeUrl(chosen.Provider, code)!);
+        }
+        catch
+        {
+            if (!choice.closed) choice.child.Close();
+            message.Text = "Could not open the draft in InboxCabin. Use Copy and paste the code into your inbox.";
         }
     }
 }

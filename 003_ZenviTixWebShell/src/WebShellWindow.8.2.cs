@@ -9,9 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using ZenviTix.Secrets;
 using ZenviTix.Licensing;
-using ZenviTix.Shared;
 
 namespace ZenviTix.WebShell;
 
@@ -19,6 +17,11 @@ public sealed partial class WebShellWindow : Window
 {
     private sealed partial class BugReportForm
     {
+        public TextBox email, subject, body;
+        public Button send;
+        public TextBlock result;
+        public Border notice;
+
         internal void ShowNotice(string text, string kind = "error")
         {
             result.Text = text;
@@ -60,10 +63,10 @@ public sealed partial class WebShellWindow : Window
         }
     }
 
-    private sealed partial class CloudBackupForm
+    private sealed partial class cr
     {
         public StackPanel panel;
-        public WebShellWindow owner;
+        public WebShellWindow aak;
         public CheckBox enabled;
         public TextBlock message;
         public TextBox connectionCode;
@@ -91,8 +94,8 @@ public sealed partial class WebShellWindow : Window
         {
             try
             {
-                owner.SaveCloud(owner.cloud with { Enabled = enabled.IsChecked == true });
-                message.Text = owner.cloud.Enabled ? "Backup enabled after connection and recovery-key setup." : "Backup is off on this computer. Your existing encrypted cloud copy remains available.";
+                aak.SaveCloud(aak.cloud with { Enabled = enabled.IsChecked == true });
+                message.Text = aak.cloud.Enabled ? "Backup enabled after connection and recovery-key setup." : "Backup is off on this computer. Your existing encrypted cloud copy remains available.";
             }
             catch
             {
@@ -116,7 +119,7 @@ public sealed partial class WebShellWindow : Window
         internal async void Connect(object sender, RoutedEventArgs e)
         {
             connect.IsEnabled = false;
-            var wasEnabled = owner.cloud.Enabled;
+            var wasEnabled = aak.cloud.Enabled;
             var stop = new CancellationTokenSource();
             try
             {
@@ -127,7 +130,7 @@ public sealed partial class WebShellWindow : Window
                     var verifier = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
                     var challenge = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(verifier))).ToLowerInvariant();
                     var deviceName = Environment.MachineName.Length > 60 ? Environment.MachineName.Substring(0, 60) : Environment.MachineName;
-                    var started = await owner.CloudApi<JsonElement>("/api/desktop/connect", new { codeChallenge = challenge, deviceName }, false);
+                    var started = await aak.CloudApi<JsonElement>("/api/desktop/connect", new { codeChallenge = challenge, deviceName }, false);
                     var code = started.GetProperty("userCode").GetString();
                     connectionCode.Text = code;
                     connectionCode.Visibility = copyCode.Visibility = Visibility.Visible;
@@ -137,11 +140,11 @@ public sealed partial class WebShellWindow : Window
                     for (var attempt = 0; attempt < 115; attempt++)
                     {
                         await Task.Delay(5000, stop.Token);
-                        var poll = await owner.CloudApi<JsonElement>("/api/desktop/connect/poll", new { deviceCode = started.GetProperty("deviceCode").GetString(), codeVerifier = verifier }, false);
+                        var poll = await aak.CloudApi<JsonElement>("/api/desktop/connect/poll", new { deviceCode = started.GetProperty("deviceCode").GetString(), codeVerifier = verifier }, false);
                         if (!poll.TryGetProperty("token", out var token)) continue;
                         var user = JsonSerializer.Deserialize<CloudUser>(poll.GetProperty("user"), CloudJson);
-                        if (owner.cloud.UserId != Guid.Empty && owner.cloud.UserId != user.Id) throw new InvalidOperationException("This computer is connected to another account. Use that account to avoid mixing backups.");
-                        owner.SaveCloud(owner.cloud with { Enabled = wasEnabled, Token = token.GetString(), UserId = user.Id, Email = user.Email });
+                        if (aak.cloud.UserId != Guid.Empty && aak.cloud.UserId != user.Id) throw new InvalidOperationException("This computer is connected to another account. Use that account to avoid mixing backups.");
+                        aak.SaveCloud(aak.cloud with { Enabled = wasEnabled, Token = token.GetString(), UserId = user.Id, Email = user.Email });
                         identity.Text = "Primary email: " + user.Email;
                         message.Text = "Connected. Checking your encrypted backup…";
                         if (refreshReadiness != null) await refreshReadiness();
@@ -171,8 +174,8 @@ public sealed partial class WebShellWindow : Window
         {
             try
             {
-                if (owner.cloud.RecoveryKey == null) return;
-                Clipboard.SetText(owner.cloud.RecoveryKey);
+                if (aak.cloud.RecoveryKey == null) return;
+                Clipboard.SetText(aak.cloud.RecoveryKey);
                 message.Text = "Recovery key copied. Save it in your password manager and keep it private.";
             }
             catch
@@ -183,18 +186,18 @@ public sealed partial class WebShellWindow : Window
 
         internal async void CreateBackup(object sender, RoutedEventArgs e)
         {
-            if (owner.cloudBusy)
+            if (aak.cloudBusy)
             {
                 message.Text = "Wait for the current backup to finish.";
                 return;
             }
-            owner.cloudBusy = true;
+            aak.cloudBusy = true;
             create.IsEnabled = false;
             var uploadMyBackup = false;
             try
             {
-                await owner.RefreshCloudIdentity();
-                var current = await owner.CloudApi<CloudRemote>("/api/desktop/vault", null, true);
+                await aak.RefreshCloudIdentity();
+                var current = await aak.CloudApi<CloudRemote>("/api/desktop/vault", null, true);
                 if (current.Revision != 0) throw new InvalidOperationException("A backup already exists. Enter its recovery key and choose Restore.");
                 var key = CloudVaultCrypto.NewRecoveryKey();
                 Window saveKey = new() { Owner = dialog, Title = "Save your recovery key", Width = 580, Height = 290, WindowStartupLocation = WindowStartupLocation.CenterOwner };
@@ -207,7 +210,7 @@ public sealed partial class WebShellWindow : Window
                 saveKey.Content = keyPanel;
                 if (saveKey.ShowDialog() != true) return;
                 // Only enable backup after the user has locally confirmed this key.
-                owner.SaveCloud(owner.cloud with { RecoveryKey = key, Revision = 0, LastHash = null });
+                aak.SaveCloud(aak.cloud with { RecoveryKey = key, Revision = 0, LastHash = null });
                 uploadMyBackup = true;
                 copyRecovery.IsEnabled = true;
                 message.Text = "Recovery key saved locally. Uploading your first encrypted backup…";
@@ -215,18 +218,18 @@ public sealed partial class WebShellWindow : Window
             catch (Exception exception) { message.Text = exception.Message; }
             finally
             {
-                owner.cloudBusy = false;
+                aak.cloudBusy = false;
                 create.IsEnabled = true;
             }
             if (!uploadMyBackup) return;
-            await owner.BackupCloudAsync();
-            message.Text = owner.cloudStatus;
+            await aak.BackupCloudAsync();
+            message.Text = aak.cloudStatus;
             if (refreshReadiness != null) await refreshReadiness();
         }
 
         internal bool HasManualLogin(WebAccount account)
         {
-            return owner.store.Read("manual-login:" + account.Id.ToString("N")) != null;
+            return aak.store.Read("manual-login:" + account.Id.ToString("N")) != null;
         }
 
         internal async void RefreshReadinessClick(object sender, RoutedEventArgs e)
@@ -236,7 +239,7 @@ public sealed partial class WebShellWindow : Window
 
         internal void OpenAccount(object sender, RoutedEventArgs e)
         {
-            owner.OpenExternal("https://mailhub.example/account/");
+            aak.OpenExternal("https://mailhub.example/account/");
         }
 
         internal void ClearRecovery(object sender, EventArgs e)

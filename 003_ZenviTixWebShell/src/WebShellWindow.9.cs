@@ -237,14 +237,14 @@ public sealed partial class WebShellWindow : Window
                 MessageBox.Show(shell, "Return to the inbox homepage? Finish any unsaved draft first.", "Inbox homepage",
                     MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
-                try { view.CoreWebView2.Navigate(shell.Home(shell.selected)); }
+                try { view.CoreWebView2.Navigate(shell.providerDirectory.Home(shell.selected)); }
                 catch { shell.status.Text = "This mailbox needs recovery. Choose Reload when ready."; }
             }
         }
 
         internal async void UpdateButton_Click()
         {
-            await shell.CheckUpdateAsync(true);
+            await shell.CheckForUpdatesAsync(silent: false);
         }
 
         internal void SecurityButton_Click()
@@ -356,52 +356,5 @@ public sealed partial class WebShellWindow : Window
         internal async void Email_Click(object _, RoutedEventArgs __) => await FillAsync(false);
 
         internal async void Password_Click(object _, RoutedEventArgs __) => await FillAsync(true);
-    }
-
-    private sealed partial class BackupPanelState
-    {
-        /// <summary>
-        /// Holds a source only while a send is running, and the current transfer code so Copy can
-        /// put it on the clipboard.
-        /// </summary>
-        internal CancellationTokenSource? active;
-        internal string? currentCode;
-        internal BackupTransferView view = null!;
-        internal WebShellWindow shell = null!;
-        internal Window owner = null!;
-
-        internal void Cancel_Click(object _, RoutedEventArgs __) => active?.Cancel();
-
-        internal void Copy_Click(object _, RoutedEventArgs __)
-        {
-            try { if (currentCode != null) Clipboard.SetText(currentCode); }
-            catch { view.Message.Text = "Could not copy. Select and copy the code manually."; }
-        }
-
-        internal async void Send_Click(object _, RoutedEventArgs __)
-        {
-            // Returns without changing the panel unless the password store unlocks and both its
-            // state and key are present.
-            if (!shell.UnlockShellPasswords(owner) || shell.passwordState == null || shell.passwordKey == null) return;
-            // All three buttons stay disabled until the finally block turns them back on.
-            view.Send.IsEnabled = view.Receive.IsEnabled = view.Cancel.IsEnabled = false;
-            view.Waiting.Visibility = Visibility.Visible; view.ResultPanel.Visibility = Visibility.Collapsed;
-            active = new CancellationTokenSource();
-            try
-            {
-                if (shell.passwordState == null) throw new InvalidOperationException("Unlock ZenviTix before transferring passwords.");
-                var package = shell.passwordExchangeOps.CreateSenderPackage(shell.passwordState, shell.accounts.ToArray());
-                var share = Cryptography.CreateTransferCode();
-                // The display code appears before the upload starts, so it can be read while the
-                // send is waiting.
-                currentCode = share.DisplayCode; view.Code.Text = share.DisplayCode; view.ResultPanel.Visibility = Visibility.Visible;
-                await shell.passwordExchangeOps.SendAsync(share.TransferKey, package, PasswordSyncOptions.Password, CloudEndpoints.ApiBase ?? throw new CloudRelayException("Secure cloud URL is missing."), shell.cloudToken, active.Token);
-                // Under an English culture, 1 gives "Sent 1 secure password." and 1200 gives "Sent
-                // 1,200 secure passwords."
-                view.Message.Text = $"Sent {package.LoginCount:N0} secure {(package.LoginCount == 1 ? "password" : "passwords")}.";
-            }
-            catch (Exception ex) { view.Waiting.Visibility = Visibility.Collapsed; view.Message.Text = shell.FriendlyWebSafetyError(ex); }
-            finally { active.Dispose(); active = null; view.Send.IsEnabled = view.Receive.IsEnabled = view.Cancel.IsEnabled = true; }
-        }
     }
 }

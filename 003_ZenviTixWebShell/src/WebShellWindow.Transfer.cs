@@ -150,61 +150,6 @@ public sealed partial class WebShellWindow
         }
     }
 
-    private async Task ChoosePortableRestore(Window owner, TextBlock message)
-    {
-        if (portableBusy) return;
-        var picker = new Microsoft.Win32.OpenFileDialog
-        {
-            Title = "Choose an ZendaZa backup",
-            Filter = "ZendaZa encrypted backup (*.icbackup)|*.icbackup"
-        };
-        if (picker.ShowDialog(owner) != true) return;
-        var passphrase = AskBackupPassphrase(owner, false, out _);
-        if (passphrase is null) return;
-        portableBusy = true;
-        byte[]? plain = null;
-        try
-        {
-            message.Text = "Unlocking and restoring your mailboxes...";
-            byte[] encrypted;
-            try { encrypted = await File.ReadAllBytesAsync(picker.FileName); }
-            catch (IOException)
-            {
-                message.Text = "This backup could not be read. Choose the .icbackup file created by ZendaZa.";
-                return;
-            }
-            try { plain = OfflineBackupCrypto.Open(encrypted, passphrase); }
-            catch (System.Security.Cryptography.CryptographicException)
-            {
-                message.Text = "This backup could not be unlocked. Check the recovery passphrase; your inboxes are unchanged.";
-                return;
-            }
-            PortableSetup parsed;
-            string? entitlementProductKey;
-            try
-            {
-                parsed = OfflineSetupPayload.ParseSetup(plain, out entitlementProductKey);
-                PortableSetupStore.Validate(parsed);
-            }
-            catch (ArgumentException)
-            {
-                message.Text = "The decrypted backup is unreadable or uses a newer unsupported format.";
-                return;
-            }
-            await ImportPortableSetup(owner, parsed, message);
-            if (!await ImportBackupEntitlement(owner, entitlementProductKey)) return;
-        }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException or System.Text.Json.JsonException or ArgumentException or NotSupportedException)
-        {
-            message.Text = "The backup could not be restored. Your inboxes are unchanged.";
-        }
-        finally
-        {
-            if (plain is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(plain);
-            portableBusy = false;
-        }
-    }
-
     private async Task<bool> ImportPortableSetup(Window owner, PortableSetup setup, TextBlock message, bool confirm = true)
     {
         if (confirm && MessageBox.Show(owner,

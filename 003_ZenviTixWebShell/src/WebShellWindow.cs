@@ -43,9 +43,9 @@ public sealed partial class WebShellWindow : Window
     /// same environment task.
     /// </summary>
     private Task<CoreWebView2Environment>? environment;
-    private readonly HashSet<Guid> failedViews;
-    private readonly Dictionary<Window,Guid> popupAccounts;
-    private readonly Dictionary<Guid,string> websiteTitles;
+    private readonly HashSet<Guid> failedViews = [];
+    private readonly Dictionary<Window,Guid> popupAccounts = [];
+    private readonly Dictionary<Guid,string> websiteTitles = [];
     private bool browserExited;
     private bool startupOpened;
     private bool openingStartupMailboxes;
@@ -58,33 +58,33 @@ public sealed partial class WebShellWindow : Window
     private bool cloudBusy;
     private string? cloudStatus;
     private readonly DispatcherTimer cloudTimer;
-    private static readonly JsonSerializerOptions CloudJson;
-    private static readonly HttpClient CloudHttp;
-    private readonly HashSet<string> pendingDownloadPaths;
+    private static readonly JsonSerializerOptions CloudJson = new(JsonSerializerDefaults.Web);
+    private static readonly HttpClient CloudHttp = new() { Timeout = TimeSpan.FromMinutes(2), BaseAddress = new Uri("https://zendaza.example/") };
+    private readonly HashSet<string> pendingDownloadPaths = [];
     private readonly Button entitlementButton;
     private Border? entitlementGate;
-    private readonly HashSet<Window> subscriptionHiddenPopups;
+    private readonly HashSet<Window> subscriptionHiddenPopups = [];
     private bool isolatedNotice;
     const string MailboxDragFormat = "ZendaZa.InternalMailboxOrder";
-    private readonly object mailboxDragToken;
+    private readonly object mailboxDragToken = new();
     private Guid? draggingMailbox;
-    private readonly ProviderDirectory providerDirectory;
-    private readonly Dictionary<string,DateTimeOffset> providerFailures;
-    private readonly Dictionary<Guid,(SavedLogin,DateTimeOffset)> pendingPasswords;
+    private readonly ProviderDirectory providerDirectory = new();
+    private readonly Dictionary<string,DateTimeOffset> providerFailures = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<Guid,(SavedLogin Login,DateTimeOffset CapturedAt)> pendingPasswords = [];
     private const string ManagerKey = "password-manager-lock.v1";
     private int managerFailures;
     private DateTimeOffset managerRetry;
-    private readonly Dictionary<Guid,DateTimeOffset> avatarAttempts;
+    private readonly Dictionary<Guid,DateTimeOffset> avatarAttempts = [];
     private readonly StackPanel sessionRecovery;
     private readonly BrowserProbe sessionRecoveryProbe;
     private Guid? recoveryAccount;
-    private string? recoverySource;
+    private string? recoverySource = "";
     private readonly RailBackdrop railBackdrop;
     private readonly ColumnDefinition railColumn;
     private readonly RowDefinition footerRow;
     private readonly Grid shellFooter;
     private readonly Grid shellCaption;
-    private readonly List<(Button,string,string)> footerActions;
+    private readonly List<(Button Button,string Label,string Icon)> footerActions = [];
     private readonly TextBlock brandSubtitle;
     private readonly TextBlock footerEmail;
     private readonly Image footerImage;
@@ -94,7 +94,7 @@ public sealed partial class WebShellWindow : Window
     private readonly WrapPanel signInTools;
     private string? transferTicket;
     private TransferIdentity? transferIdentity;
-    private readonly Dictionary<WebView2,BrowserProbe> unreadProbes;
+    private readonly Dictionary<WebView2,BrowserProbe> unreadProbes = [];
     private readonly DispatcherTimer updateTimer;
     private bool updateCheckRunning;
     private bool updateAvailable;
@@ -130,7 +130,7 @@ public sealed partial class WebShellWindow : Window
     private readonly DispatcherTimer identityTimer;
     private bool identifying;
     private readonly DispatcherTimer selectionSaveTimer;
-    private readonly Dictionary<Guid,(WebAccount,ImageSource)> accountImages;
+    private readonly Dictionary<Guid,(WebAccount Account,ImageSource Image)> accountImages = [];
     private readonly SubscriptionClient? subscription;
     private readonly DispatcherTimer subscriptionTimer;
     private bool checkingSubscription;
@@ -435,4 +435,59 @@ public sealed partial class WebShellWindow : Window
     /// task, even a faulted one.
     /// </summary>
     Task<CoreWebView2Environment> GetEnvironmentAsync()=>environment??=CreateEnvironmentAsync();
+
+    private async Task ChoosePortableRestore(Window owner, TextBlock message)
+    {
+        if (portableBusy) return;
+        var picker = new Microsoft.Win32.OpenFileDialog
+        {
+            Title = "Choose an ZendaZa backup",
+            Filter = "ZendaZa encrypted backup (*.icbackup)|*.icbackup"
+        };
+        if (picker.ShowDialog(owner) != true) return;
+        var passphrase = AskBackupPassphrase(owner, false, out _);
+        if (passphrase is null) return;
+        portableBusy = true;
+        byte[]? plain = null;
+        try
+        {
+            message.Text = "Unlocking and restoring your mailboxes...";
+            byte[] encrypted;
+            try { encrypted = await File.ReadAllBytesAsync(picker.FileName); }
+            catch (IOException)
+            {
+                message.Text = "This backup could not be read. Choose the .icbackup file created by ZendaZa.";
+                return;
+            }
+            try { plain = OfflineBackupCrypto.Open(encrypted, passphrase); }
+            catch (System.Security.Cryptography.CryptographicException)
+            {
+                message.Text = "This backup could not be unlocked. Check the recovery passphrase; your inboxes are unchanged.";
+                return;
+            }
+            PortableSetup parsed;
+            string? entitlementProductKey;
+            try
+            {
+                parsed = OfflineSetupPayload.ParseSetup(plain, out entitlementProductKey);
+                PortableSetupStore.Validate(parsed);
+            }
+            catch (ArgumentException)
+            {
+                message.Text = "The decrypted backup is unreadable or uses a newer unsupported format.";
+                return;
+            }
+            await ImportPortableSetup(owner, parsed, message);
+            if (!await ImportBackupEntitlement(owner, entitlementProductKey)) return;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException or System.Text.Json.JsonException or ArgumentException or NotSupportedException)
+        {
+            message.Text = "The backup could not be restored. Your inboxes are unchanged.";
+        }
+        finally
+        {
+            if (plain is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(plain);
+            portableBusy = false;
+        }
+    }
 }
