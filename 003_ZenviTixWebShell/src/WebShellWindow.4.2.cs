@@ -158,10 +158,8 @@ public sealed partial class WebShellWindow : Window
             marker.Visibility = Visibility.Collapsed;
             if (e.Data.GetData(DataFormats.Text) is not string saved || !Guid.TryParse(saved, out var dragged) || dragged == account.Id) return;
             var after = e.GetPosition(grid).Y >= button.ActualHeight / 2;
-            var listed = accounts.ToList();
-            var source = listed.FindIndex(item => item.Id == dragged); if (source < 0) return;
-            var moved = listed[source]; listed.RemoveAt(source); var target = listed.FindIndex(item => item.Id == account.Id);
-            listed.Insert(target + (after ? 1 : 0), moved);
+            var moved = accounts.FirstOrDefault(item => item.Id == dragged); if (moved is null) return;
+            var listed = MailboxOrdering.Insert(accounts, dragged, account.Id, after);
             catalog.CommitLists(accountState, listed, accountState.PendingRemoval, selected?.Id);
             RenderRail();
             status.Text = moved.Name + " moved. Launch order saved.";

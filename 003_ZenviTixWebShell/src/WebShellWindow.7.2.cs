@@ -252,7 +252,7 @@ public sealed partial class WebShellWindow : Window
     private async Task RestoreTransferCode(Window owner, string code, TextBlock message)
     {
         code = TransferFeatures.NormalizeCode(code);
-        if (code.Length != 8 || code.Any(c => !"ABCDEFGHJKLMNPQRSTUVWXYZ23456789".Contains(c))) { message.Text = "Enter the eight-character code from your old computer."; return; }
+        if (!TransferFeatures.IsCode(code)) { message.Text = "Enter the eight-character code from your old computer."; return; }
         if (portableBusy) { message.Text = "A backup or transfer is already in progress."; return; }
         portableBusy = true; var received = false; string id = null; using var stop = new CancellationTokenSource(TimeSpan.FromMinutes(20));
         EventHandler closed = (_, _) => stop.Cancel(); owner.Closed += closed;
