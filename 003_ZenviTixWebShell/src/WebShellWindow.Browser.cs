@@ -44,6 +44,7 @@ public sealed partial class WebShellWindow : Window
         core.NavigationCompleted += (_, e) =>
         {
             if (popup is null && e.IsSuccess) failedViews.Remove(account.Id);
+            RecordProviderFailure(account, core.Source, e.HttpStatusCode);
             // A password captured on the sign-in page is offered once the mailbox itself has loaded.
             if (pendingPasswords.TryGetValue(account.Id, out var pending) && PasswordCapturePolicy.IsMailbox(account, core.Source))
             {

@@ -439,27 +439,28 @@ public sealed partial class WebShellWindow : Window
     private async Task ChoosePortableRestore(Window owner, TextBlock message)
     {
         if (portableBusy) return;
-        var picker = new Microsoft.Win32.OpenFileDialog
-        {
-            Title = "Choose an ZendaZa backup",
-            Filter = "ZendaZa encrypted backup (*.icbackup)|*.icbackup"
-        };
-        if (picker.ShowDialog(owner) != true) return;
-        var passphrase = AskBackupPassphrase(owner, false, out _);
-        if (passphrase is null) return;
+        // The chooser takes a backup file, or hands over to the older cloud restore.
+        var (chooser, options) = PortableDialog(owner, "Restore a backup");
+        var choice = new dx { dialog = chooser };
+        var pick = BackupTransferView.Action("Choose backup file…", "upload", true); pick.Click += choice.aep; options.Children.Add(pick);
+        var legacy = BackupTransferView.Action("Restore an older cloud backup", "cloud"); legacy.Click += choice.aeq; options.Children.Add(legacy);
+        if (chooser.ShowDialog() != true) return;
+        if (choice.legacy) { await RestoreLegacyBackup(owner, message); return; }
+        choice.passphrase = AskBackupPassphrase(owner, false, out _);
+        if (choice.passphrase is null) return;
         portableBusy = true;
         byte[]? plain = null;
         try
         {
             message.Text = "Unlocking and restoring your mailboxes...";
             byte[] encrypted;
-            try { encrypted = await File.ReadAllBytesAsync(picker.FileName); }
+            try { encrypted = await File.ReadAllBytesAsync(choice.path); }
             catch (IOException)
             {
                 message.Text = "This backup could not be read. Choose the .icbackup file created by ZendaZa.";
                 return;
             }
-            try { plain = OfflineBackupCrypto.Open(encrypted, passphrase); }
+            try { plain = await Task.Run(new dy { encrypted = encrypted, aer = choice }.aes); }
             catch (System.Security.Cryptography.CryptographicException)
             {
                 message.Text = "This backup could not be unlocked. Check the recovery passphrase; your inboxes are unchanged.";
