@@ -71,7 +71,7 @@ public sealed partial class WebShellWindow:Window{
             foreach(var item in new[]{"pending","available","claimed","void"})
             {
                 var tab=item;
-                AddButton(tabBar,CultureInfo.CurrentCulture.TextInfo.ToTitleCase(tab),()=>referral.adv(tab));
+                AddButton(tabBar,CultureInfo.CurrentCulture.TextInfo.ToTitleCase(tab),new dv{tab=tab,aeg=referral}.aeh);
             }
             // The history list opens on the pending tab.
             referral.adv("pending");
