@@ -213,9 +213,11 @@ public sealed partial class WebShellWindow : Window
     private void WireTransferView(BackupTransferView view, Window owner)
     {
         TransferDescriptor active = null;
+        CancellationTokenSource running = null;
         var session = new BackupTransferSession { view = view, transfers = this, owner = owner };
         view.CancelTransfer.Click += async (_, _) =>
         {
+            running?.Cancel();
             try { if (active is not null) await TransferCall("cancel", new { id = active.Id }, CancellationToken.None); view.HideCode(); } catch (Exception) { }
         };
         view.Copy.Click += (_, _) => { if (session.currentCode is not null) System.Windows.Clipboard.SetDataObject(session.currentCode, true); };
@@ -226,14 +228,14 @@ public sealed partial class WebShellWindow : Window
             if (!await PrepareTransfer(owner, view.PasswordStatus)) return;
             view.PasswordStatus.Text = "Creating a protected code...";
             var payload = OfflineSetupPayload.Serialize(PortableSetupStore.Capture(accounts, preferences, store, root, true), subscription.BackupProductKey);
-            var stop = new CancellationTokenSource(TimeSpan.FromMinutes(5)); EventHandler closed = (_, _) => stop.Cancel(); owner.Closed += closed;
-            byte[] encrypted = null;
+            var stop = running = new CancellationTokenSource(TimeSpan.FromMinutes(5)); EventHandler closed = (_, _) => stop.Cancel(); owner.Closed += closed;
+            byte[] encrypted = null; var ticker = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             try
             {
                 active = await TransferCall("create", new { }, stop.Token);
                 session.currentCode = active.Code; view.ShowCode(active.Code, active.ExpiresAt);
                 var countdown = new TransferCountdown { state = active, request = new TransferStatusRequest { stop = stop, sessionId = active.Id, session = session } };
-                countdown.UpdateCountdown(); var ticker = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) }; ticker.Tick += (_, _) => countdown.UpdateCountdown(); ticker.Start(); stop.Token.Register(ticker.Stop);
+                countdown.UpdateCountdown(); ticker.Tick += (_, _) => countdown.UpdateCountdown(); ticker.Start();
                 view.WaitingForApproval(); active = await TransferPolling.WaitAsync(active, ["requested", "paired"], "ready", async () => await TransferCall("status", new { id = active.Id }, stop.Token), stop.Token); ticker.Stop();
                 encrypted = TransferKeys.Seal(active, payload); await TransferRequest("send", null, stop.Token, encrypted, active.Id);
                 view.ShowTransferring();
@@ -243,7 +245,7 @@ public sealed partial class WebShellWindow : Window
             catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException) { view.PasswordStatus.Text = ex is InvalidOperationException ? ex.Message : TransferError(""); }
             finally
             {
-                owner.Closed -= closed; stop.Dispose(); CryptographicOperations.ZeroMemory(payload); if (encrypted is not null) CryptographicOperations.ZeroMemory(encrypted);
+                ticker.Stop(); running = null; owner.Closed -= closed; stop.Dispose(); CryptographicOperations.ZeroMemory(payload); if (encrypted is not null) CryptographicOperations.ZeroMemory(encrypted);
                 if (active is not null)
                     try { await TransferCall("cancel", new { id = active.Id }, CancellationToken.None); } catch { }
             }
