@@ -69,7 +69,7 @@ public sealed partial class WebShellWindow : Window
     void Save() => catalog.CommitLists(accountState, accounts, accountState.PendingRemoval, selected?.Id);
 
     /// <summary>Reads each mailbox's unread count from its page title, e.g. "Inbox (3)", and badges the rail when one changes.</summary>
-    async Task RefreshUnreadAsync()
+    Task RefreshUnreadAsync()
     {
         var changed = false;
         foreach (var (id, view) in views.ToArray())
@@ -88,8 +88,8 @@ public sealed partial class WebShellWindow : Window
             }
             catch (Exception e) when (e is InvalidOperationException or System.Runtime.InteropServices.COMException or JsonException) { }
         }
-        await Task.CompletedTask;
         if (changed) RenderRail();
+        return Task.CompletedTask;
     }
 
     /// <summary>The provider menu of the Add button.</summary>
