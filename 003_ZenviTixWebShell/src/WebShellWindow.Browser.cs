@@ -104,23 +104,24 @@ public sealed partial class WebShellWindow : Window
     {
         var window = new Window { Owner = this, Title = DisplayName(account), Width = 900, Height = 720, Icon = BrandArt.AppImage(), WindowStartupLocation = WindowStartupLocation.CenterOwner };
         var view = new WebView2 { CreationProperties = opener.CreationProperties };
+        window.Content = view;
+        popups.Add(window);
+        popupAccounts[window] = account.Id;
+        window.Closed += (_, _) => { popups.Remove(window); popupAccounts.Remove(window); view.Dispose(); };
         try
         {
-            window.Content = view;
+            // The view starts once its window is shown.
+            window.Show();
             await view.EnsureCoreWebView2Async(await GetEnvironmentAsync());
             if (closing) throw new OperationCanceledException();
             await Configure(view, account, window, request.Uri.StartsWith("blob:", StringComparison.Ordinal) ? request.Uri : null, openerSource);
             request.NewWindow = view.CoreWebView2;
             request.Handled = true;
-            popups.Add(window);
-            popupAccounts[window] = account.Id;
-            window.Closed += (_, _) => { popups.Remove(window); popupAccounts.Remove(window); view.Dispose(); };
-            window.Show();
         }
         catch (Exception error) when (error is OperationCanceledException or COMException or InvalidOperationException or WebView2RuntimeNotFoundException)
         {
             request.Handled = true;
-            view.Dispose();
+            window.Close();
         }
         finally { CompleteBrowserDeferral(deferral); }
     }
