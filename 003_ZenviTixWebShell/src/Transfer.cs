@@ -32,7 +32,7 @@ public sealed class TransferKeys : IDisposable
         using var receiver = ECDiffieHellman.Create();
         receiver.ImportSubjectPublicKeyInfo(Convert.FromBase64String(destination.DestinationKey ?? throw new CryptographicException("The other computer has not joined.")), out _);
         var senderKey = sender.ExportSubjectPublicKeyInfo();
-        var secret = sender.DeriveKeyFromHash(receiver.PublicKey, HashAlgorithmName.SHA256, null, Encoding.UTF8.GetBytes("InboxCabin/transfer/v1"));
+        var secret = Secret(sender, receiver.PublicKey);
         try
         {
             var output = new byte[2 + senderKey.Length + 12 + 16 + plain.Length];
@@ -55,7 +55,7 @@ public sealed class TransferKeys : IDisposable
         if (sealedSetup.Length < at + 28) throw new CryptographicException("The transfer is damaged.");
         using var sender = ECDiffieHellman.Create();
         sender.ImportSubjectPublicKeyInfo(sealedSetup.AsSpan(2, length), out _);
-        var secret = key.DeriveKeyFromHash(sender.PublicKey, HashAlgorithmName.SHA256, null, Encoding.UTF8.GetBytes("InboxCabin/transfer/v1"));
+        var secret = Secret(key, sender.PublicKey);
         var plain = new byte[sealedSetup.Length - at - 28];
         try
         {
@@ -66,6 +66,9 @@ public sealed class TransferKeys : IDisposable
         catch { CryptographicOperations.ZeroMemory(plain); throw; }
         finally { CryptographicOperations.ZeroMemory(secret); }
     }
+
+    static byte[] Secret(ECDiffieHellman own, ECDiffieHellmanPublicKey other) =>
+        own.DeriveKeyFromHash(other, HashAlgorithmName.SHA256, null, Encoding.UTF8.GetBytes("InboxCabin/transfer/v1"));
 
     static byte[] Bound(TransferDescriptor transfer) => Encoding.UTF8.GetBytes("InboxCabin/transfer/v1/" + transfer.Id);
 
