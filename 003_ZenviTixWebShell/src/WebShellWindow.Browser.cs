@@ -68,8 +68,8 @@ public sealed partial class WebShellWindow : Window
         {
             try
             {
-                var folder = preferences.DownloadFolder is { } chosen && Directory.Exists(chosen) ? chosen : AppPaths.Downloads;
-                var path = DownloadFileNames.Available(folder, Path.GetFileName(e.ResultFilePath), pendingDownloadPaths);
+                // ApplyDownloadFolder has already pointed the profile at the chosen folder.
+                var path = DownloadFileNames.Available(Path.GetDirectoryName(e.ResultFilePath)!, Path.GetFileName(e.ResultFilePath), pendingDownloadPaths);
                 pendingDownloadPaths.Add(path);
                 e.ResultFilePath = path;
                 e.DownloadOperation.StateChanged += (_, _) =>
