@@ -63,7 +63,7 @@ public sealed class ProviderDirectory {
         Revision = m.Revision; return true;
     }
     public static async Task<ProviderManifest?> FetchAsync(Uri endpoint) {
-        if (!PublicHttps(endpoint.AbsoluteUri) || endpoint.Host != "updates.example") return null;
+        if (!PublicHttps(endpoint.AbsoluteUri) || endpoint.Host != "zendaza.example") return null;
         var handler = new HttpClientHandler { AllowAutoRedirect = false };
         using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(5) };
         using var response = await http.GetAsync(endpoint, HttpCompletionOption.ResponseHeadersRead);

@@ -50,6 +50,7 @@ public sealed partial class WebShellWindow : Window {
         foreach (var account in accountState.PendingRemoval.ToArray()) {
             if (closing || browserExited) break;
             var view = CreateView(account);
+            viewport.Children.Add(view);
             try {
                 var environment = await GetEnvironmentAsync();
                 await view.EnsureCoreWebView2Async(environment);
@@ -58,7 +59,7 @@ public sealed partial class WebShellWindow : Window {
                 store.Delete($"manual-login:{account.Id:N}");
                 catalog.CommitLists(accountState, accounts, accountState.PendingRemoval.Where(q => q.Id != account.Id), selected?.Id ?? accountState.SelectedId);
             } catch { status.Text = "A removed mailbox is hidden; its local cleanup will be retried next time. Other mailboxes are unchanged."; }
-            finally { view.Dispose(); }
+            finally { viewport.Children.Remove(view); view.Dispose(); }
         }
     }
 

@@ -107,7 +107,7 @@ public sealed partial class WebShellWindow : Window
         openingStartupMailboxes = true;
         try
         {
-            if (selected is null) await SelectAsync(accounts[0]);
+            if (selected is null) await SelectAsync(accounts.FirstOrDefault(a => a.Id == accountState.SelectedId) ?? accounts[0]);
             foreach (var account in accounts.ToArray())
             {
                 if (closing || browserExited || requiredUpdateVersion is not null ||

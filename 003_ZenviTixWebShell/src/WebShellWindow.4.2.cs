@@ -208,8 +208,8 @@ public sealed partial class WebShellWindow : Window
                 else error.Text = "Use public HTTPS addresses without query strings; the sign-in origin must contain only the host.";
                 return;
             }
-            if (string.IsNullOrWhiteSpace(name.Text) && !System.Net.Mail.MailAddress.TryCreate(email.Text?.Trim(), out _))
-            { error.Text = string.IsNullOrWhiteSpace(email.Text) ? "Enter the email address first." : "Enter a valid email address."; return; }
+            if (string.IsNullOrWhiteSpace(name.Text) && mail.Length == 0 || mail.Length > 0 && AccountIdentity.EmailFromLabel(mail) != mail.ToLowerInvariant())
+            { error.Text = mail.Length == 0 ? "Enter the email address first." : "Enter a valid email address."; return; }
             var account = new WebAccount(Guid.NewGuid(), string.IsNullOrWhiteSpace(name.Text) ? new System.Net.Mail.MailAddress(email.Text!.Trim()).Address : name.Text!.Trim(), "Other", string.IsNullOrWhiteSpace(email.Text) ? null : email.Text.Trim(), null, null, null, null, null, null, PlaceholderPalette.Next(accounts), mailbox, domain, routeId);
             created = ProviderDirectory.ValidAccount(account) ? account : null;
             if (created is null) { if (string.IsNullOrWhiteSpace(email.Text)) error.Text = "Enter the email address first."; else if (!new System.ComponentModel.DataAnnotations.EmailAddressAttribute().IsValid(email.Text.Trim())) error.Text = "Enter a valid email address."; else if (!ProviderDirectory.ValidOther(url.Text ?? "", origin.Text ?? "")) error.Text = "Use public HTTPS addresses without query strings; the sign-in origin must contain only the host."; else error.Text = "Check the mailbox details."; return; }

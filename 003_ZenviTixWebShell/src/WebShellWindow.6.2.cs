@@ -22,13 +22,14 @@ public sealed partial class WebShellWindow:Window{
  left.Children.Add(new ScrollViewer{Content=rs2,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled});
  var titleBar=shellCaption;titleBar.Background=ShellVisuals.Gradient("#EEF6FD","#1C79B3",0);Grid.SetColumn(titleBar,1);root.Children.Add(titleBar);
  entitlementButton.Style=(Style)FindResource("BareButton");entitlementButton.Content=subscription?.StatusLabel??"";entitlementButton.Foreground=Brushes.White;
- entitlementButton.Click+=(_,_)=>ShowSubscription();WindowChrome.SetIsHitTestVisibleInChrome(entitlementButton,true);titleBar.Children.Add(entitlementButton);
+ entitlementButton.Click+=handlers.SubscriptionButton_Click;WindowChrome.SetIsHitTestVisibleInChrome(entitlementButton,true);titleBar.Children.Add(entitlementButton);
  var chrome=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right};
  foreach(var item in new[]{("−","Minimize"),("□","Maximize or restore"),("×","Close")}){var b=new Button{Content=item.Item1,Width=46,Height=32,FontSize=19,Foreground=Brushes.White,Style=(Style)FindResource("BareButton"),ToolTip=item.Item2};
  AutomationProperties.SetName(b,item.Item2);WindowChrome.SetIsHitTestVisibleInChrome(b,true);b.Click+=(_,_)=>{if(item.Item1=="−")WindowState=WindowState.Minimized;
  else if(item.Item1=="□")WindowState=WindowState==WindowState.Maximized?WindowState.Normal:WindowState.Maximized;else Close();};chrome.Children.Add(b);}titleBar.Children.Add(chrome);
  var content=new DockPanel();Grid.SetRow(content,1);Grid.SetColumn(content,1);root.Children.Add(content);status.FontSize=11;status.Foreground=ShellVisuals.Brush("#4F6680");status.TextWrapping=TextWrapping.Wrap;status.Margin=new Thickness(10,3,10,3);status.Visibility=Visibility.Collapsed;DockPanel.SetDock(status,Dock.Bottom);content.Children.Add(status);
  DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty,typeof(TextBlock)).AddValueChanged(status,(_,_)=>{if(status.Visibility!=Visibility.Collapsed&&(string.IsNullOrWhiteSpace(status.Text)||status.Text.StartsWith("Loading")||status.Text.StartsWith("Open mailbox"))){status.Visibility=Visibility.Collapsed;ApplyShellTheme();}});
+ DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty,typeof(TextBlock)).AddValueChanged(status,handlers.Status_TargetUpdated);
  DockPanel.SetDock(sessionRecovery,Dock.Top);content.Children.Add(sessionRecovery);DockPanel.SetDock(signInTools,Dock.Top);content.Children.Add(signInTools);
  content.Children.Add(viewport);
  var footer=shellFooter;footer.Background=ShellVisuals.Gradient("#123A61","#0A2845",0);Grid.SetRow(footer,2);Grid.SetColumnSpan(footer,2);root.Children.Add(footer);footer.ColumnDefinitions.Add(new ColumnDefinition());footer.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});

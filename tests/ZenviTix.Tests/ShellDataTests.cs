@@ -237,6 +237,14 @@ public class ProviderDirectoryTests
         Assert.True(directory.Apply(new ProviderManifest(1, 2, Now.AddDays(1), [new ProviderRoute("Google", "https://mail.google.com/", "9.0")]), Now, new Version(1, 0)));
         Assert.True(directory.UpdateRequired);
     }
+
+    [Fact]
+    public async Task FetchAsksOnlyTheProgramsOwnHost()
+    {
+        Assert.Null(await ProviderDirectory.FetchAsync(new Uri("https://updates.example/preview/providers-v1.json")));
+        // The window's own address is asked for real; a .example host never resolves, so the request fails.
+        await Assert.ThrowsAsync<HttpRequestException>(() => ProviderDirectory.FetchAsync(new Uri("https://zendaza.example/preview/providers-v1.json")));
+    }
 }
 
 public class PasswordManagerTests
