@@ -8,9 +8,9 @@ using ZenviTix.Licensing;
 namespace ZenviTix.WebShell;
 
 /// <summary>
-/// The subscription check. The vendor's licence server activates a key for this device, or refreshes the
+/// The subscription check. The vendor's license server activates a key for this device, or refreshes the
 /// lease, and answers with a lease signed by the vendor; only a lease whose signature, product, device and
-/// dates hold gives access. A refusal clears the lease; without a server nothing is granted.
+/// dates hold gives access. A refused refresh of the saved key clears the lease; without a server nothing is granted.
 /// </summary>
 public sealed class SubscriptionClient : IDisposable
 {
@@ -23,15 +23,17 @@ public sealed class SubscriptionClient : IDisposable
 
     readonly ProtectedStore store;
     readonly string publicKey;
-    readonly HttpClient http = new() { BaseAddress = new Uri(Server), Timeout = TimeSpan.FromSeconds(20) };
+    readonly HttpClient http;
     string? licenseKey;
     string? deviceKey;
 
     public SubscriptionClient(string dataRoot) : this(dataRoot, VendorPublicKey) { }
 
-    internal SubscriptionClient(string dataRoot, string publicKey)
+    internal SubscriptionClient(string dataRoot, string publicKey, HttpMessageHandler? handler = null, string? deviceKey = null)
     {
         this.publicKey = publicKey;
+        this.deviceKey = deviceKey;
+        http = new(handler ?? new HttpClientHandler()) { BaseAddress = new Uri(Server), Timeout = TimeSpan.FromSeconds(20) };
         store = new ProtectedStore(Path.Combine(dataRoot, "settings"));
         if (store.Read(StoreKey) is { } saved)
         {
@@ -43,12 +45,13 @@ public sealed class SubscriptionClient : IDisposable
 
     sealed record SavedLicense(string Key, SignedLicense Lease);
 
-    /// <summary>The verified lease, or null.</summary>
-    public LicenseLease? Current { get; private set; }
+    LicenseLease? lease;
+    /// <summary>The verified lease while its access lasts, or null.</summary>
+    public LicenseLease? Current { get => lease is { } l && DateTimeOffset.UtcNow < l.ExpiresAt && (l.AccessEndsAt is null || DateTimeOffset.UtcNow < l.AccessEndsAt) ? l : null; private set => lease = value; }
     public string Message { get; private set; } = "";
     public bool LastVerificationSucceeded { get; private set; }
 
-    public bool HasAccess => Current is { } lease && DateTimeOffset.UtcNow < lease.ExpiresAt && (lease.AccessEndsAt is null || DateTimeOffset.UtcNow < lease.AccessEndsAt);
+    public bool HasAccess => Current is not null;
     public bool InstallTrialActive => HasAccess && Current!.Kind == "Trial";
     public bool HasReferralLicense => HasAccess && Current!.Kind == "Subscription";
     public string StatusLabel => !HasAccess ? "Activate InboxCabin" : Current!.Lifetime ? "Licensed"
@@ -64,22 +67,23 @@ public sealed class SubscriptionClient : IDisposable
 
     public void AuthorizeReferrals(HttpRequestMessage request)
     {
-        request.Headers.Authorization = new AuthenticationHeaderValue("License", licenseKey);
+        request.Headers.Authorization ??= new AuthenticationHeaderValue("License", licenseKey);
         request.Headers.Add("X-Device-Id", TransferDeviceId.ToString());
     }
 
-    /// <summary>Activates <paramref name="key"/> when <paramref name="activate"/>, else refreshes the saved lease when it is due. True when this computer has access afterwards.</summary>
-    public async Task<bool> RefreshAsync(string? key = null, bool activate = false)
+    /// <summary>Activates <paramref name="key"/> when one is given, else refreshes the saved key's lease when it is due, or at once with <paramref name="force"/>. True when this computer has access afterwards.</summary>
+    public async Task<bool> RefreshAsync(string? key = null, bool force = false)
     {
-        key = activate ? key?.Trim() : licenseKey;
+        var activate = key is not null;
+        key = activate ? key!.Trim() : licenseKey;
         if (activate && !LicenseAuthority.IsKeyFormatValid(key))
         {
             LastVerificationSucceeded = false;
-            Message = "Enter the licence key from your purchase email (IDK- and 48 letters or digits).";
+            Message = "Enter the license key from your purchase email (IDK- and 48 letters or digits).";
             return false;
         }
         if (key is null) { Message = "This computer is not activated."; return false; }
-        if (!activate && Current is { } due && DateTimeOffset.UtcNow < due.RefreshAfter) { LastVerificationSucceeded = true; return HasAccess; }
+        if (!activate && !force && Current is { } due && DateTimeOffset.UtcNow < due.RefreshAfter) { LastVerificationSucceeded = true; return HasAccess; }
         try
         {
             using var response = await http.PostAsJsonAsync(activate ? "activate" : "refresh",
@@ -87,12 +91,12 @@ public sealed class SubscriptionClient : IDisposable
             if (!response.IsSuccessStatusCode)
             {
                 LastVerificationSucceeded = false;
-                Message = "The licence server refused this key for this computer.";
-                if ((int)response.StatusCode is >= 400 and < 500) { Current = null; store.Delete(StoreKey); }
+                Message = "The license server refused this key for this computer.";
+                if (!activate && (int)response.StatusCode is >= 400 and < 500) { Current = null; store.Delete(StoreKey); }
                 return false;
             }
             var signed = await response.Content.ReadFromJsonAsync<SignedLicense>();
-            var lease = Verify(signed) ?? throw new InvalidDataException("The licence server's answer could not be verified.");
+            var lease = Verify(signed) ?? throw new InvalidDataException("The license server's answer could not be verified.");
             store.Write(StoreKey, JsonSerializer.SerializeToUtf8Bytes(new SavedLicense(key, signed!)));
             (licenseKey, Current, LastVerificationSucceeded, Message) = (key, lease, true, "");
             return HasAccess;
@@ -100,7 +104,7 @@ public sealed class SubscriptionClient : IDisposable
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException or InvalidDataException or NotSupportedException)
         {
             LastVerificationSucceeded = false;
-            Message = "The licence could not be verified. Check the internet connection, then try again.";
+            Message = "The license could not be verified. Check the internet connection, then try again.";
             return activate ? false : HasAccess;
         }
     }

@@ -5,14 +5,14 @@ using System.Windows.Controls;
 
 namespace ZenviTix.WebShell;
 
-/// <summary>The licence-key dialog. It closes with true only when the client has access afterwards.</summary>
+/// <summary>The license-key dialog. It closes with true only when the client has access afterwards.</summary>
 public sealed class SubscriptionWindow : Window
 {
     readonly SubscriptionClient client;
     readonly TextBox key = new() { MaxLength = 64, FontSize = 16, Padding = new Thickness(10), Margin = new Thickness(0, 12, 0, 8) };
     readonly TextBlock message = BackupTransferView.Label("", 14, "#B42E49");
 
-    /// <summary>Set when the user chose to bring the setup and licence over from another computer instead.</summary>
+    /// <summary>Set when the user chose to bring the setup and license over from another computer instead.</summary>
     public bool RestoreRequested { get; private set; }
 
     public SubscriptionWindow(SubscriptionClient client)
@@ -25,9 +25,9 @@ public sealed class SubscriptionWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         ShellVisuals.Theme(this);
         var panel = new StackPanel { Margin = new Thickness(24) };
-        panel.Children.Add(BackupTransferView.Label(client.HasAccess ? client.StatusLabel : "Enter your licence key", 22, "#091C50", true));
+        panel.Children.Add(BackupTransferView.Label(client.HasAccess ? client.StatusLabel : "Enter your license key", 22, "#091C50", true));
         panel.Children.Add(BackupTransferView.Label("Your key is in your purchase email. Activation registers this computer with your subscription.", 14, "#637CAB"));
-        AutomationProperties.SetName(key, "Licence key");
+        AutomationProperties.SetName(key, "License key");
         panel.Children.Add(key);
         message.Text = client.Message;
         panel.Children.Add(message);
@@ -36,7 +36,7 @@ public sealed class SubscriptionWindow : Window
         activate.Click += async (_, _) =>
         {
             activate.IsEnabled = false;
-            message.Text = "Checking your licence…";
+            message.Text = "Checking your license…";
             if (await client.RefreshAsync(key.Text, true)) { DialogResult = true; return; }
             message.Text = client.Message;
             activate.IsEnabled = true;

@@ -5,7 +5,7 @@ namespace ZenviTix.WebShell;
 /// <summary>The signed-in transfer account, saved as <c>transfer-session.v1</c>; Token is the bearer for the transfer API.</summary>
 public sealed record TransferIdentity(Guid UserId, string? Token, string? Email);
 
-/// <summary>A portable setup together with the licence key that goes with it: <c>{"Version":2,"LicenseKey":…,"Setup":…}</c>.</summary>
+/// <summary>A portable setup together with the license key that goes with it: <c>{"Version":2,"LicenseKey":…,"Setup":…}</c>.</summary>
 public static class TransferSetupEnvelope
 {
     public static byte[] Serialize(string licenseKey, PortableSetup setup)

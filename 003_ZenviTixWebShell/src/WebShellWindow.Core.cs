@@ -144,13 +144,13 @@ public sealed partial class WebShellWindow : Window
         finally { updateCheckRunning = false; }
     }
 
-    /// <summary>Activates the licence key that came with a restored setup; true when there was none or it activated.</summary>
+    /// <summary>Activates the license key that came with a restored setup; true when there was none or it activated.</summary>
     async Task<bool> ImportBackupEntitlement(Window owner, string? productKey)
     {
         if (productKey is null || subscription is null) return true;
         if (await subscription.RefreshAsync(productKey, true)) { ApplyEntitlementState(); return true; }
         ApplyEntitlementState();
-        MessageBox.Show(owner, subscription.Message + " Your mailboxes were restored; activate this computer from the licence button.", "Licence not activated");
+        MessageBox.Show(owner, subscription.Message + " Your mailboxes were restored; activate this computer from the license button.", "License not activated");
         return false;
     }
 }

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using ZenviTix.Infrastructure;
@@ -20,20 +22,70 @@ public class SubscriptionTests
         Assert.Null(client.BackupProductKey);
     }
 
+    static readonly string DeviceKey = DeviceIdentity.Hash("test-computer");
+    static readonly RSA Vendor = RSA.Create(3072);
+    static readonly string VendorKey = Convert.ToBase64String(Vendor.ExportSubjectPublicKeyInfo());
+
+    static SignedLicense Sign(LicenseLease lease)
+    {
+        var payload = JsonSerializer.SerializeToUtf8Bytes(lease);
+        return new(Convert.ToBase64String(payload), Convert.ToBase64String(Vendor.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pss)));
+    }
+
+    static LicenseLease Lease(TimeSpan refreshIn, TimeSpan expiresIn, DateTimeOffset? accessEndsAt = null)
+    {
+        var now = DateTimeOffset.UtcNow;
+        return new(1, "zenvitix-desktop", "lic-1", DeviceIdentity.InstallationId(DeviceKey), now.AddDays(-1), now + refreshIn, now + expiresIn, AccessEndsAt: accessEndsAt);
+    }
+
+    static void Save(string folder, string key, LicenseLease lease) =>
+        new ProtectedStore(Path.Combine(folder, "settings")).Write("license.v1", JsonSerializer.SerializeToUtf8Bytes(new { Key = key, Lease = Sign(lease) }));
+
+    sealed class LicenseServer(Func<string, HttpResponseMessage> answer) : HttpMessageHandler
+    {
+        public List<string> Asked { get; } = [];
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Asked.Add(request.RequestUri!.Segments[^1]);
+            return Task.FromResult(answer(request.RequestUri.Segments[^1]));
+        }
+    }
+
     [Fact]
-    public void StoredLeasePastItsEndGivesNoAccess()
+    public async Task LeasePastItsEndGivesNoAccessWhenTheServerCannotBeReached()
     {
         using var temp = new TempFolder();
-        using var rsa = RSA.Create(3072);
-        var now = DateTimeOffset.UtcNow;
-        var lease = new LicenseLease(1, "zenvitix-desktop", "lic-1", Guid.NewGuid(), now.AddDays(-8), now.AddDays(-7), now.AddMinutes(-1));
-        var payload = JsonSerializer.SerializeToUtf8Bytes(lease);
-        var signed = new SignedLicense(Convert.ToBase64String(payload), Convert.ToBase64String(rsa.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pss)));
-        new ProtectedStore(Path.Combine(temp.Path, "settings")).Write("license.v1", JsonSerializer.SerializeToUtf8Bytes(new { Key = LicenseAuthority.CreateProductKey(), Lease = signed }));
-        using var client = new SubscriptionClient(temp.Path, Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo()));
+        Save(temp.Path, LicenseAuthority.CreateProductKey(), Lease(TimeSpan.FromHours(-1), TimeSpan.FromDays(3), DateTimeOffset.UtcNow.AddMinutes(-1)));
+        using var client = new SubscriptionClient(temp.Path, VendorKey, new LicenseServer(_ => throw new HttpRequestException("offline")), DeviceKey);
+        Assert.False(await client.RefreshAsync(null, false));
         Assert.Null(client.Current);
-        Assert.False(client.HasAccess);
         Assert.False(client.HasReferralLicense);
+    }
+
+    [Fact]
+    public async Task ForcedRefreshAsksTheServerAndARefusedActivationKeepsTheSavedLease()
+    {
+        using var temp = new TempFolder();
+        var savedKey = LicenseAuthority.CreateProductKey();
+        Save(temp.Path, savedKey, Lease(TimeSpan.FromHours(12), TimeSpan.FromDays(3)));
+        var renewed = Lease(TimeSpan.FromHours(24), TimeSpan.FromDays(7));
+        var server = new LicenseServer(action => action == "refresh"
+            ? new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(Sign(renewed)) }
+            : new HttpResponseMessage(HttpStatusCode.Forbidden));
+        using var client = new SubscriptionClient(temp.Path, VendorKey, server, DeviceKey);
+
+        Assert.True(await client.RefreshAsync(null, false));
+        Assert.Empty(server.Asked);
+        Assert.True(await client.RefreshAsync(null, true));
+        Assert.Equal(["refresh"], server.Asked);
+        Assert.Equal(renewed.ExpiresAt, client.Current!.ExpiresAt);
+
+        Assert.False(await client.RefreshAsync(LicenseAuthority.CreateProductKey(), true));
+        Assert.Equal("activate", server.Asked[^1]);
+        Assert.NotNull(client.Current);
+        using var reopened = new SubscriptionClient(temp.Path, VendorKey, server, DeviceKey);
+        Assert.Equal(savedKey, reopened.BackupProductKey);
+        Assert.NotNull(reopened.Current);
     }
 
     [Fact]
@@ -42,7 +94,7 @@ public class SubscriptionTests
         using var temp = new TempFolder();
         using var client = new SubscriptionClient(temp.Path);
         Assert.False(await client.RefreshAsync("IDK-not-a-key", true));
-        Assert.StartsWith("Enter the licence key", client.Message);
+        Assert.StartsWith("Enter the license key", client.Message);
         Assert.False(client.LastVerificationSucceeded);
     }
 }
