@@ -236,7 +236,7 @@ public sealed partial class WebShellWindow : Window
                 session.currentCode = active.Code; view.ShowCode(active.Code, active.ExpiresAt);
                 var countdown = new TransferCountdown { state = active, request = new TransferStatusRequest { stop = stop, sessionId = active.Id, session = session } };
                 countdown.UpdateCountdown(); ticker.Tick += (_, _) => countdown.UpdateCountdown(); ticker.Start();
-                view.WaitingForApproval(); active = await TransferPolling.WaitAsync(active, ["requested", "paired"], "ready", async () => await TransferCall("status", new { id = active.Id }, stop.Token), stop.Token); ticker.Stop();
+                view.WaitingForApproval(); active = await TransferPolling.WaitAsync(active, ["requested"], "paired", async () => await TransferCall("status", new { id = active.Id }, stop.Token), stop.Token); ticker.Stop();
                 encrypted = TransferKeys.Seal(active, payload); await TransferRequest("send", null, stop.Token, encrypted, active.Id);
                 view.ShowTransferring();
                 await TransferCall("complete", new { id = active.Id }, stop.Token); view.HideCode(); active = null;
@@ -287,7 +287,7 @@ public sealed partial class WebShellWindow : Window
             await ImportPortableSetup(owner, envelope.Setup, message, false);
         }
         catch (OperationCanceledException) { message.Text = "Transfer canceled or expired. Generate a new code to try again."; }
-        catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidOperationException or CryptographicException or JsonException or FormatException or NotSupportedException or ArgumentException) { message.Text = ex is InvalidOperationException ? ex.Message : TransferError(""); }
+        catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidOperationException or CryptographicException or JsonException or FormatException or NotSupportedException or ArgumentException or InvalidDataException) { message.Text = ex is InvalidOperationException ? ex.Message : TransferError(""); }
         finally
         {
             owner.Closed -= closed;

@@ -93,7 +93,7 @@ public sealed partial class WebShellWindow : Window
     private Button? signInBack;
     private readonly WrapPanel signInTools;
     private string? transferTicket;
-    private TransferIdentity? transferIdentity;
+    private TransferIdentity transferIdentity = new(Guid.Empty, null, null);
     private readonly Dictionary<WebView2,BrowserProbe> unreadProbes = [];
     private readonly DispatcherTimer updateTimer;
     private bool updateCheckRunning;
@@ -466,6 +466,11 @@ public sealed partial class WebShellWindow : Window
                 message.Text = "This backup could not be unlocked. Check the recovery passphrase; your inboxes are unchanged.";
                 return;
             }
+            catch (InvalidDataException)
+            {
+                message.Text = "The decrypted backup is unreadable or uses a newer unsupported format.";
+                return;
+            }
             PortableSetup parsed;
             string? entitlementProductKey;
             try
@@ -473,12 +478,12 @@ public sealed partial class WebShellWindow : Window
                 parsed = OfflineSetupPayload.ParseSetup(plain, out entitlementProductKey);
                 PortableSetupStore.Validate(parsed);
             }
-            catch (ArgumentException)
+            catch (Exception error) when (error is ArgumentException or InvalidDataException)
             {
                 message.Text = "The decrypted backup is unreadable or uses a newer unsupported format.";
                 return;
             }
-            await ImportPortableSetup(owner, parsed, message);
+            if (!await ImportPortableSetup(owner, parsed, message)) return;
             if (!await ImportBackupEntitlement(owner, entitlementProductKey)) return;
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException or System.Text.Json.JsonException or ArgumentException or NotSupportedException)
