@@ -460,23 +460,18 @@ public sealed partial class WebShellWindow : Window
                 message.Text = "This backup could not be read. Choose the .icbackup file created by ZendaZa.";
                 return;
             }
-            try { plain = await Task.Run(new dy { encrypted = encrypted, aer = choice }.aes); }
-            catch (System.Security.Cryptography.CryptographicException)
-            {
-                message.Text = "This backup could not be unlocked. Check the recovery passphrase; your inboxes are unchanged.";
-                return;
-            }
-            catch (InvalidDataException)
-            {
-                message.Text = "The decrypted backup is unreadable or uses a newer unsupported format.";
-                return;
-            }
             PortableSetup parsed;
             string? entitlementProductKey;
             try
             {
+                plain = await Task.Run(new dy { encrypted = encrypted, aer = choice }.aes);
                 parsed = OfflineSetupPayload.ParseSetup(plain, out entitlementProductKey);
                 PortableSetupStore.Validate(parsed);
+            }
+            catch (System.Security.Cryptography.CryptographicException)
+            {
+                message.Text = "This backup could not be unlocked. Check the recovery passphrase; your inboxes are unchanged.";
+                return;
             }
             catch (Exception error) when (error is ArgumentException or InvalidDataException)
             {
