@@ -17,11 +17,16 @@ public static class ProfileMigration
         if(sources.Any(c=>c.State.Accounts.Any(a=>!string.IsNullOrWhiteSpace(a.Email) && !ids.Contains(a.Id))))
             throw new InvalidDataException("Multiple saved account stores need recovery. No profiles were changed.");
         var temp = destination + ".migration-" + Guid.NewGuid().ToString("N");
-        Directory.CreateDirectory(temp); CopyTree(winner.Path, temp);
-        if(!new AccountCatalog(new(Path.Combine(temp,"settings"))).Load().Accounts.Select(a=>a.Id).SequenceEqual(winner.State.Accounts.Select(a=>a.Id)))
-            throw new InvalidDataException("Account migration verification failed.");
-        File.WriteAllText(Path.Combine(temp,"storage-migration.txt"),"InboxCabin physical storage v1. Original store retained. "+DateTimeOffset.UtcNow.ToString("O"));
-        Directory.Move(temp,destination);
+        Directory.CreateDirectory(temp);
+        try
+        {
+            CopyTree(winner.Path, temp);
+            if(!new AccountCatalog(new(Path.Combine(temp,"settings"))).Load().Accounts.Select(a=>a.Id).SequenceEqual(winner.State.Accounts.Select(a=>a.Id)))
+                throw new InvalidDataException("Account migration verification failed.");
+            File.WriteAllText(Path.Combine(temp,"storage-migration.txt"),"InboxCabin physical storage v1. Original store retained. "+DateTimeOffset.UtcNow.ToString("O"));
+            Directory.Move(temp,destination);
+        }
+        catch { try { Directory.Delete(temp, true); } catch { } throw; }
     }
     private static void CopyTree(string source,string destination)
     {

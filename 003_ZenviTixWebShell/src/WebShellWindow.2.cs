@@ -339,7 +339,10 @@ public sealed partial class WebShellWindow : Window
                 // The extra view copies this view's creation properties, so it uses the same
                 // profile and cookies. The auth page can complete its handoff there without moving
                 // the visible mailbox away from its mail page.
-                var naked = new WebView2 { CreationProperties = view.CreationProperties };
+                var naked = new WebView2 { CreationProperties = view.CreationProperties, Visibility = Visibility.Hidden };
+                // It stays hidden in the viewport only until its handoff page has loaded.
+                viewport.Children.Add(naked);
+                naked.NavigationCompleted += (_, _) => { viewport.Children.Remove(naked); naked.Dispose(); };
                 await naked.EnsureCoreWebView2Async(await GetEnvironmentAsync());
                 naked.Source = new Uri(e.Uri);
                 return;
@@ -489,10 +492,10 @@ public sealed partial class WebShellWindow : Window
             // logout handoff. Never inject script into the provider logout
             // endpoint, whose form could otherwise trigger a blocking dialog.
             if (!resumingPersonal && BrowserPolicy.IsInitialExternalSignOutCompletion(
-                core.Source, account.Provider, accountState.PersonalHint(account.ProviderId) != null))
+                core.Source, account.Provider, accountState.PersonalHint(account.Id) != null))
             {
                 resumingPersonal = true;
-                try { accountState.ClearPersonalHint(account.ProviderId); core.Navigate(BrowserPolicy.ProviderSignOutCompletionUrl); }
+                try { accountState.ClearPersonalHint(account.Id); core.Navigate(BrowserPolicy.ProviderSignOutCompletionUrl); }
                 catch { resumingPersonal = false; }
             }
             // The checks below apply only to a main view, not a mail popup, that currently shows a
@@ -882,8 +885,9 @@ public sealed partial class WebShellWindow : Window
                 if (cloud.DeviceId == null)
                 {
                     var request = await CloudApi<JsonElement>("/api/desktop/device/request", new DeviceRequest(cloud.DevicePublicKey!, cloud.ParentInstallationId!), false);
-                    cloudStatus = "Confirm this code in your browser:";
+                    message.Text = cloudStatus = "Confirm this code in your browser:";
                     connectionCode.Text = request.GetProperty("verificationCode").GetString() ?? "";
+                    connectionCode.Visibility = copyCode.Visibility = Visibility.Visible;
                     // Saving the code as PendingConnectionCode keeps the copy button working after
                     // the dialog is closed and opened again.
                     SaveCloud(cloud with { PendingConnectionCode = connectionCode.Text });
@@ -908,11 +912,11 @@ public sealed partial class WebShellWindow : Window
                     readiness.Text = "Checking local and cloud protection…";
                     await refreshReadiness!();
                 }
-            } catch (Exception exception) { cloudStatus = BackupTransferRecovery.Sanitized(exception.Message); }
-            // Assigning DialogResult closes the dialog, and it is true only when a device is
-            // paired and backup is on; the catch absorbs the error that WPF raises when the window
-            // is not shown modally.
-            try { dialog.DialogResult = cloud.DeviceId != null && cloud.Enabled; } catch { }
+            } catch (Exception exception) { message.Text = cloudStatus = BackupTransferRecovery.Sanitized(exception.Message); }
+            // Once a device is paired, assigning DialogResult closes the dialog, true only when
+            // backup is on; a device still waiting for its code keeps the dialog open. The catch
+            // absorbs the error that WPF raises when the window is not shown modally.
+            if (cloud.DeviceId != null) try { dialog.DialogResult = cloud.Enabled; } catch { }
         };
         Text("Recovery key: save it in your password manager. It never goes to our server. Email access alone cannot decrypt your saved passwords, and we cannot recover a lost key.");
         Text("Recovery key from your original computer (needed only to restore)");
@@ -985,7 +989,7 @@ public sealed partial class WebShellWindow : Window
                 // dialog is ignored.
                 Restart(); try { dialog.DialogResult = true; } catch { }
             }
-            catch (Exception exception) { cloudStatus = BackupTransferRecovery.Sanitized(exception.Message); }
+            catch (Exception exception) { message.Text = cloudStatus = BackupTransferRecovery.Sanitized(exception.Message); }
         };
         var backup = new Button { Content = "Back up now" };
         panel.Children.Add(backup);

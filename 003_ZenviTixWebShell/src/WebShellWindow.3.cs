@@ -138,8 +138,9 @@ public sealed partial class WebShellWindow : Window
             // `subscriptionHiddenPopups` so the unlocked branch can show the same ones again.
             foreach (UIElement child in viewport.Children) child.Visibility = Visibility.Hidden;
             foreach (Window popup in popups.Where(p => p.IsVisible).ToArray()) { subscriptionHiddenPopups.Add(popup); popup.Hide(); }
-            // The gate is built once, the first time access is lost. Its title, text and button
-            // target depend on `requiredUpdateVersion` at that moment.
+            // The gate is built again each time access is lost, so its title, text and button
+            // label follow `requiredUpdateVersion` at that moment.
+            if (entitlementGate is not null) { viewport.Children.Remove(entitlementGate); entitlementGate = null; }
             if (entitlementGate is null)
             {
                 var activate = ShellVisuals.Action(requiredUpdateVersion is null ? "Trial / subscription" : "Download update", "key", false);
@@ -318,7 +319,7 @@ public sealed partial class WebShellWindow : Window
         // Loads the local cache first so a directory is in place even offline, then tries the
         // network. Every failure is ignored on purpose, leaving the last good directory in use.
         var cache = Path.Combine(root, "provider-directory.json"); var now = DateTimeOffset.UtcNow;
-        var appVersion = new Version(0, 7, 0);
+        var appVersion = InstalledVersion;
         // Cache files over 32 KB are skipped without being read.
         try { if (File.Exists(cache) && new FileInfo(cache).Length <= 32 * 1024) providerDirectory.Apply(JsonSerializer.Deserialize<ProviderManifest>(File.ReadAllText(cache))!, now, appVersion); }
         catch { }
@@ -450,14 +451,16 @@ public sealed partial class WebShellWindow : Window
             // Messages that are not strings or not valid JSON are ignored. The root is cloned so
             // it stays usable after the document is disposed.
             try { using var document = JsonDocument.Parse(args.TryGetWebMessageAsString() ?? ""); m = document.RootElement.Clone(); } catch { return; }
-            var welcome = m.TryGetProperty("welcome", out var invitedProperty) && invitedProperty.GetBoolean();
-            var source = m.TryGetProperty("source", out var sourceProperty) ? sourceProperty.GetString() : null;
+            var welcome = m.TryGetProperty("welcome", out var invitedProperty) && invitedProperty.ValueKind == JsonValueKind.True;
+            var source = m.TryGetProperty("source", out var sourceProperty) && sourceProperty.ValueKind == JsonValueKind.String ? sourceProperty.GetString() : null;
             // Each message is exactly one kind: nav, ended, proxyOpen, or otherwise a credential.
             // Each of the first three returns after handling.
-            if (m.TryGetProperty("nav", out _))
+            if (m.TryGetProperty("nav", out var navProperty))
             {
-                if (!AccountExternal(account, source ?? core.Source, args.Uri)) return;
-                AddTrustedExternalTab(args.Uri, account);
+                // The clicked link is the message's nav value; args.Uri is the page that sent it.
+                var target = navProperty.ValueKind == JsonValueKind.String ? navProperty.GetString() : null;
+                if (target is null || !AccountExternal(account, source ?? core.Source, target)) return;
+                AddTrustedExternalTab(target, account);
                 return;
             }
             if (m.TryGetProperty("ended", out _))

@@ -97,6 +97,8 @@ public sealed partial class WebShellWindow : Window
         {
             foreach (UIElement child in viewport.Children) child.Visibility = Visibility.Hidden;
             foreach (var popup in popups.Where(p => p.IsVisible).ToArray()) { subscriptionHiddenPopups.Add(popup); popup.Hide(); }
+            // Built again each time access is lost, so the title, text and button label follow requiredUpdateVersion.
+            if (entitlementGate is not null) { viewport.Children.Remove(entitlementGate); entitlementGate = null; }
             if (entitlementGate is null)
             {
                 entitlementGate = new Border
@@ -232,7 +234,7 @@ public sealed partial class WebShellWindow : Window
     private async Task RefreshProviderDirectoryAsync()
     {
         var cache = Path.Combine(root, "provider-directory.json");
-        var now = DateTimeOffset.UtcNow; var client = new Version(0, 7, 0);
+        var now = DateTimeOffset.UtcNow; var client = InstalledVersion;
         try
         {
             if (File.Exists(cache) && new FileInfo(cache).Length <= 32 * 1024)

@@ -230,12 +230,15 @@ public sealed partial class WebShellWindow : Window
         else request.Headers.Authorization = new("Bearer", cloud.Token);
         if (body is not null) request.Content = JsonContent.Create(body);
         using var response = await CloudHttp.SendAsync(request);
-        // The body is parsed before the status check, because error responses also carry JSON.
-        var value = await response.Content.ReadFromJsonAsync<JsonElement>();
+        // The body is parsed before the status check, because error responses also carry JSON; an
+        // error response whose body is not JSON gets the generic retry text below.
+        JsonElement value = default;
+        try { value = await response.Content.ReadFromJsonAsync<JsonElement>(); }
+        catch (JsonException) when (!response.IsSuccessStatusCode) { }
         if (!response.IsSuccessStatusCode) {
             // Underscores in the error code become spaces for display, for example "invalid_code"
             // becomes "invalid code". A missing error field gives the generic retry text.
-            var message = value.TryGetProperty("error", out var error) ? error.GetString()?.Replace('_', ' ') : "Please retry shortly.";
+            var message = value.ValueKind == JsonValueKind.Object && value.TryGetProperty("error", out var error) ? error.GetString()?.Replace('_', ' ') : "Please retry shortly.";
             // A 401 always gets the reconnect message, whatever error the server sent.
             throw new InvalidOperationException(response.StatusCode == System.Net.HttpStatusCode.Unauthorized ? "Reconnect your primary ZendaZa account." : message);
         }

@@ -15,6 +15,7 @@ public sealed partial class WebShellWindow : Window
         pane.Children.Add(message);
         if (cloud.Token == null && subscription?.HasReferralLicense != true)
         {
+            message.Visibility = Visibility.Collapsed;
             Note("Connect your primary InboxCabin account to get your own referral link.", false);
             Button(pane, "Connect primary account", () => ShowCloudAccess(owner));
             return;
@@ -81,7 +82,7 @@ public sealed partial class WebShellWindow : Window
                 Button(tabs, System.Globalization.CultureInfo.CurrentCulture.TextInfo.ToTitleCase(tab), () => RenderReferrals(tab));
             }
             RenderReferrals("pending");
-            Button(rewarding, "Refresh referrals", () => { message.Visibility = Visibility.Visible; ShowReferralPane(host, owner); });
+            Button(rewarding, "Refresh referrals", () => { message.Visibility = Visibility.Visible; host.Children.Remove(pane); ShowReferralPane(host, owner); });
             Button(rewarding, "Program terms & support", () => Process.Start(new ProcessStartInfo("https://mailrail.example/referral-terms") { UseShellExecute = true }));
             rewarding.Children.Add(Text("Amazon does not sponsor or endorse this program. One reward per qualifying first purchase. No self-referrals, renewals, refunds, or related accounts.", 12, false));
             message.Visibility = Visibility.Collapsed;
@@ -89,7 +90,7 @@ public sealed partial class WebShellWindow : Window
         catch (Exception error) when (error is HttpRequestException or TaskCanceledException or InvalidOperationException or System.Text.Json.JsonException)
         {
             Note(error.Message, true);
-            Button(pane, "Retry", () => ShowReferralPane(host, owner));
+            Button(pane, "Retry", () => { host.Children.Remove(pane); ShowReferralPane(host, owner); });
         }
     }
     private SavedLogin? ReadSavedLogin(WebAccount account)
@@ -169,6 +170,7 @@ public sealed partial class WebShellWindow : Window
                 var unlocked = AskPasswordManagerLock(account, this);
                 if (unlocked == null) { message.Text = "Password save did not run."; return; }
                 SaveAppLogin(account, new SavedLogin(saved?.Origin ?? account.Url, saved?.Username ?? account.Email ?? "", passwordText), unlocked);
+                ((System.Windows.Controls.PasswordBox)password).Password = passwordText;
                 ((UIElement)password).Visibility = Visibility.Visible; shown.Visibility = Visibility.Collapsed;
                 reveal.Content = ShellVisuals.ActionContent("Show", "lock"); message.Text = "Saved.";
             }

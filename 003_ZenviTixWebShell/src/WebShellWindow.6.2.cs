@@ -8,7 +8,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 namespace ZenviTix.WebShell;
 public sealed partial class WebShellWindow:Window{
- void BuildShell(){ShellVisuals.Theme(this);Title="InboxCabin";Background=ShellVisuals.Brush("#F4F8FC");ResizeMode=ResizeMode.CanResize;WindowChrome.SetWindowChrome(this,new WindowChrome{CaptionHeight=40,ResizeBorderThickness=new Thickness(8),CornerRadius=new CornerRadius(12),GlassFrameThickness=new Thickness(0),UseAeroCaptionButtons=false});var root=new Grid();
+ void BuildShell(){ShellVisuals.Theme(this);Title="InboxCabin";Background=ShellVisuals.Brush("#F4F8FC");ResizeMode=ResizeMode.CanResize;WindowChrome.SetWindowChrome(this,new WindowChrome{CaptionHeight=32,ResizeBorderThickness=new Thickness(8),CornerRadius=new CornerRadius(12),GlassFrameThickness=new Thickness(0),UseAeroCaptionButtons=false});var root=new Grid();
  root.RowDefinitions.Add(new RowDefinition{Height=new GridLength(32)});root.RowDefinitions.Add(new RowDefinition());root.RowDefinitions.Add(footerRow);root.ColumnDefinitions.Add(railColumn);root.ColumnDefinitions.Add(new ColumnDefinition());
  var resizeFrame=new Border{Background=ShellVisuals.Brush("#123A61"),Padding=new Thickness(2),Child=root};Content=resizeFrame;var handlers=new BrowserChromeBuilder{shell=this,resizeFrame=resizeFrame};StateChanged+=(_,_)=>resizeFrame.Padding=new Thickness(WindowState==WindowState.Maximized?0:2);ShellVisuals.RoundWindow(this,WindowState!=WindowState.Maximized);
  var railContainer=new Grid{ClipToBounds=true};Grid.SetRowSpan(railContainer,2);root.Children.Add(railContainer);railContainer.Children.Add(railBackdrop);railContainer.Children.Add(left);WindowChrome.SetIsHitTestVisibleInChrome(left,true);

@@ -225,9 +225,14 @@ public sealed partial class WebShellWindow : Window
         view.Print.Click += session.PrintToPhysical;
         view.Generate.Click += async (_, _) =>
         {
-            if (!await PrepareTransfer(owner, view.PasswordStatus)) return;
-            view.PasswordStatus.Text = "Creating a protected code...";
-            var payload = OfflineSetupPayload.Serialize(PortableSetupStore.Capture(accounts, preferences, store, root, true), subscription.BackupProductKey);
+            byte[] payload;
+            try
+            {
+                if (!await PrepareTransfer(owner, view.PasswordStatus)) return;
+                view.PasswordStatus.Text = "Creating a protected code...";
+                payload = OfflineSetupPayload.Serialize(PortableSetupStore.Capture(accounts, preferences, store, root, true), subscription.BackupProductKey);
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException) { view.PasswordStatus.Text = ex is InvalidOperationException ? ex.Message : TransferError(""); return; }
             var stop = running = new CancellationTokenSource(TimeSpan.FromMinutes(5)); EventHandler closed = (_, _) => stop.Cancel(); owner.Closed += closed;
             byte[] encrypted = null; var ticker = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             try

@@ -30,9 +30,9 @@ public sealed partial class WebShellWindow : Window
 		ShellVisuals.Theme(this);Title="InboxCabin";
 		Background=ShellVisuals.Brush("#F4F8FC");
 		ResizeMode=ResizeMode.CanResize;
-		// A CaptionHeight of 40 makes the top 40 pixels drag the window, so any control placed
-		// there needs SetIsHitTestVisibleInChrome to receive clicks.
-		WindowChrome.SetWindowChrome(this,new WindowChrome {CaptionHeight=40,ResizeBorderThickness=new Thickness(8),CornerRadius=new CornerRadius(12),GlassFrameThickness=new Thickness(0),UseAeroCaptionButtons=false});
+		// A CaptionHeight of 32, the caption row's height, makes the top 32 pixels drag the window,
+		// so any control placed there needs SetIsHitTestVisibleInChrome to receive clicks.
+		WindowChrome.SetWindowChrome(this,new WindowChrome {CaptionHeight=32,ResizeBorderThickness=new Thickness(8),CornerRadius=new CornerRadius(12),GlassFrameThickness=new Thickness(0),UseAeroCaptionButtons=false});
 		var body=new Grid();
 		// Rows are a fixed 32-pixel caption, the content area, and footerRow, whose height
 		// ApplyShellTheme sets to 35 or 70.
@@ -137,8 +137,8 @@ public sealed partial class WebShellWindow : Window
 			footerActions.Add((button,label,icon));
 		}
 		// The update check runs on a pool thread, and the continuation goes back through
-		// Dispatcher.Invoke because OpenUpdateDecision works with the UI.
-		Action("Check for Updates","refresh-cw",() => Task.Run(() => UpdateService.Inspect(false)).ContinueWith(t => Dispatcher.Invoke(() => OpenUpdateDecision(t.Result)), TaskScheduler.Default));
+		// Dispatcher.Invoke because OpenUpdateDecision works with the UI; a failed check says so.
+		Action("Check for Updates","refresh-cw",() => Task.Run(() => UpdateService.Inspect(false)).ContinueWith(t => Dispatcher.Invoke(() => { if (t.IsFaulted) MessageBox.Show(this, "Updates could not be checked. Check the internet connection, then try again.", "Check for Updates"); else OpenUpdateDecision(t.Result); }), TaskScheduler.Default));
 		// Selects the mailbox marked IsDefault, otherwise the first mailbox, and passes null when
 		// there are no mailboxes.
 		Action("Inbox","mail",delegate{Select(accounts.FirstOrDefault(x=>x.IsDefault)?.Id??accounts.FirstOrDefault()?.Id);SaveAccounts();});

@@ -209,6 +209,8 @@ public sealed partial class WebShellWindow : Window
             var loginUrl = login.Text.Trim().TrimEnd('/');
             if (AccountIdentity.EmailFromLabel(normalized) != normalized) { error.Text = "Enter a valid email address."; return; }
             if (!ProviderDirectory.PublicHttps(inbox)) { error.Text = "Enter the HTTPS inbox website address, not a signup link."; return; }
+            // A blank sign-in website means the provider signs in on the inbox website itself.
+            if (loginUrl.Length == 0) loginUrl = new Uri(inbox).GetLeftPart(UriPartial.Authority);
             if (!ProviderDirectory.ValidOther(inbox, loginUrl)) { error.Text = "The login website must look like https://accounts.example.com. Do not enter a password here."; return; }
             if (routeId == null && MessageBox.Show(dialog, "Allow manual password filling only on " + loginUrl + " for this mailbox? Check this matches your provider's official sign-in page.", "Confirm sign-in website", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
             created = new WebAccount(Guid.NewGuid(), string.IsNullOrWhiteSpace(name.Text) ? AccountIdentity.CompanyName(normalized) : name.Text.Trim(), "Other", normalized, null, null, null, null, null, null, PlaceholderPalette.Next(this.accounts), inbox, loginUrl, routeId);

@@ -162,10 +162,12 @@ public sealed partial class WebShellWindow
             request.Headers.Authorization = new("Bearer", cloud.Token!);
         if (body is not null) request.Content = JsonContent.Create(body);
         using var response = await CloudHttp.SendAsync(request);
-        var result = await response.Content.ReadFromJsonAsync<JsonElement>();
+        JsonElement result = default;
+        try { result = await response.Content.ReadFromJsonAsync<JsonElement>(); }
+        catch (JsonException) when (!response.IsSuccessStatusCode) { }
         if (!response.IsSuccessStatusCode)
         {
-            var message = result.TryGetProperty("error", out var code) ? code.GetString()?.Replace('_', ' ') : "Please retry shortly.";
+            var message = result.ValueKind == JsonValueKind.Object && result.TryGetProperty("error", out var code) ? code.GetString()?.Replace('_', ' ') : "Please retry shortly.";
             throw new InvalidOperationException(response.StatusCode == System.Net.HttpStatusCode.Unauthorized ? "Reconnect your primary ZendaZa account." : message);
         }
         return result;
