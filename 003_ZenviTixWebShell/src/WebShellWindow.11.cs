@@ -1,8 +1,8 @@
 /*
  * Handles the buttons of the cloud backup settings dialog: linking the computer to an online
  * account, creating the first encrypted backup, restoring from one, uploading a backup on demand
- * and copying the recovery key. All the handlers share the connection state in aak.cloud, which is
- * replaced whole through aak.SaveCloud, and the aak.cloudBusy flag, which stops create and restore
+ * and copying the recovery key. All the handlers share the connection state in window.cloud, which is
+ * replaced whole through window.SaveCloud, and the window.cloudBusy flag, which stops create and restore
  * from overlapping. Connecting must happen before the other actions, because it is what stores the
  * token and user id. After a change, most handlers call refreshReadiness, if it is set, so the
  * dialog can update.
@@ -34,19 +34,19 @@ namespace ZenviTix.WebShell;
 
 public sealed partial class WebShellWindow : Window
 {
-    private sealed partial class cr
+    private sealed partial class CloudBackupForm
     {
         internal void CopyRecoveryClicked(object sender, RoutedEventArgs e)
         {
             try {
                 // A missing key returns silently and leaves the message as it was.
-                if (aak.cloud.RecoveryKey == null) {
+                if (window.cloud.RecoveryKey == null) {
                     return;
                 }
 
                 // Clipboard.SetText can throw while another process holds the clipboard, so the
                 // catch below turns that into a retry prompt.
-                System.Windows.Clipboard.SetText(aak.cloud.RecoveryKey);
+                System.Windows.Clipboard.SetText(window.cloud.RecoveryKey);
 
                 message.Text = "Recovery key copied. Save it in your password manager and keep it private.";
             }
@@ -70,7 +70,7 @@ public sealed partial class WebShellWindow : Window
 
             // This is read before any await, so the setting saved on success is the one that held
             // when the button was pressed.
-            bool cloudWasEnabled = aak.cloud.Enabled;
+            bool cloudWasEnabled = window.cloud.Enabled;
 
             using CancellationTokenSource stop = new();
             // Closing the dialog cancels the pending Task.Delay. That throws an
@@ -81,7 +81,7 @@ public sealed partial class WebShellWindow : Window
 
             try {
                 JsonElement pending =
-                  await aak.CloudApi<JsonElement>(
+                  await window.CloudApi<JsonElement>(
                     "/api/desktop/connect",
                     new {
                         codeChallenge = challenge,
@@ -113,7 +113,7 @@ public sealed partial class WebShellWindow : Window
                     await Task.Delay(5000, stop.Token);
 
                     JsonElement result =
-                      await aak.CloudApi<JsonElement>(
+                      await window.CloudApi<JsonElement>(
                         "/api/desktop/connect/poll",
                         new {
                             deviceCode =
@@ -137,16 +137,16 @@ public sealed partial class WebShellWindow : Window
                         // Guid.Empty means this computer has never been linked. A different
                         // non-empty id is refused, so one computer's backups are never mixed
                         // across two accounts.
-                        if (aak.cloud.UserId != Guid.Empty &&
-                            aak.cloud.UserId != user.Id) {
+                        if (window.cloud.UserId != Guid.Empty &&
+                            window.cloud.UserId != user.Id) {
                             throw new InvalidOperationException(
                               "This computer is connected to another account. Use that account to avoid mixing backups.");
                         }
 
                         // Only the connection fields change, and the recovery key, revision and
-                        // other fields are kept from the current aak.cloud.
-                        aak.SaveCloud(
-                          aak.cloud with {
+                        // other fields are kept from the current window.cloud.
+                        window.SaveCloud(
+                          window.cloud with {
                               Enabled = cloudWasEnabled,
                               Token = token.GetString(),
                               UserId = user.Id,
@@ -184,12 +184,12 @@ public sealed partial class WebShellWindow : Window
         {
             // The same flag guards restore, so the two vault operations never run at the same
             // time.
-            if (aak.cloudBusy) {
+            if (window.cloudBusy) {
                 message.Text = "Wait for the current backup to finish.";
                 return;
             }
 
-            aak.cloudBusy = true;
+            window.cloudBusy = true;
             create.IsEnabled = false;
 
             bool created = false;
@@ -197,10 +197,10 @@ public sealed partial class WebShellWindow : Window
             try {
                 // The identity is refreshed before the vault is read, so the check below uses the
                 // current account.
-                await aak.RefreshCloudIdentity();
+                await window.RefreshCloudIdentity();
 
                 CloudRemote remote =
-                  await aak.CloudApi<CloudRemote>("/api/desktop/vault", null, true);
+                  await window.CloudApi<CloudRemote>("/api/desktop/vault", null, true);
 
                 // A revision of zero is taken to mean that no backup exists yet. Any other value
                 // stops the flow and points the user to Restore, so no new key can replace an
@@ -245,14 +245,14 @@ public sealed partial class WebShellWindow : Window
 
                 // Revision is reset to 0 and LastHash to null, so the first upload starts from a
                 // clean state for the new key.
-                aak.SaveCloud(aak.cloud with { RecoveryKey = key, Revision = 0, LastHash = null });
+                window.SaveCloud(window.cloud with { RecoveryKey = key, Revision = 0, LastHash = null });
                 created = true;
                 copyRecovery.IsEnabled = true;
                 message.Text = "Recovery key saved locally. Uploading your first encrypted backup…";
             } catch (Exception ex) {
                 message.Text = ex.Message;
             } finally {
-                aak.cloudBusy = false;
+                window.cloudBusy = false;
                 create.IsEnabled = true;
             }
 
@@ -261,8 +261,8 @@ public sealed partial class WebShellWindow : Window
             if (!created)
                 return;
 
-            await aak.BackupCloudAsync();
-            message.Text = aak.cloudStatus;
+            await window.BackupCloudAsync();
+            message.Text = window.cloudStatus;
 
             if (refreshReadiness != null)
                 await refreshReadiness();
@@ -270,21 +270,21 @@ public sealed partial class WebShellWindow : Window
 
         internal async void RestoreClicked(object sender, RoutedEventArgs e)
         {
-            if (aak.cloudBusy) {
+            if (window.cloudBusy) {
                 message.Text = "Wait for the current backup to finish.";
                 return;
             }
 
-            aak.cloudBusy = true;
+            window.cloudBusy = true;
             restore.IsEnabled = false;
 
             byte[]? plaintext = null;
 
             try {
-                await aak.RefreshCloudIdentity();
+                await window.RefreshCloudIdentity();
 
                 CloudRemote remote =
-                  await aak.CloudApi<CloudRemote>("/api/desktop/vault", null, true);
+                  await window.CloudApi<CloudRemote>("/api/desktop/vault", null, true);
 
                 if (remote.Envelope == null)
                     throw new InvalidOperationException("No cloud backup exists yet.");
@@ -292,7 +292,7 @@ public sealed partial class WebShellWindow : Window
                 // A key typed into the password box takes priority, and the key stored locally is
                 // the fallback.
                 string? key = string.IsNullOrWhiteSpace(recovery.Password)
-                  ? aak.cloud.RecoveryKey
+                  ? window.cloud.RecoveryKey
                   : recovery.Password;
 
                 if (key == null)
@@ -301,7 +301,7 @@ public sealed partial class WebShellWindow : Window
                 // The account's user id is passed along with the key. A wrong key or a changed
                 // envelope surfaces as a CryptographicException, which the catch below reports as
                 // "nothing was imported".
-                plaintext = CloudVaultCrypto.Open(remote.Envelope, key, aak.cloud.UserId);
+                plaintext = CloudVaultCrypto.Open(remote.Envelope, key, window.cloud.UserId);
 
                 CloudSnapshot snapshot =
                   JsonSerializer.Deserialize<CloudSnapshot>(plaintext)
@@ -318,11 +318,11 @@ public sealed partial class WebShellWindow : Window
                       MessageBoxButton.YesNo) != MessageBoxResult.Yes)
                     return;
 
-                // Whatever aak.CloudPlaintext returns is stored before any local list or
+                // Whatever window.CloudPlaintext returns is stored before any local list or
                 // preference is changed.
-                aak.store.Write("cloud-before-restore.v1", aak.CloudPlaintext());
+                window.store.Write("cloud-before-restore.v1", window.CloudPlaintext());
 
-                List<WebAccount> mailboxes = aak.accounts.ToList();
+                List<WebAccount> mailboxes = window.accounts.ToList();
 
                 foreach (CloudMailbox mailbox in snapshot.Mailboxes) {
                     // A backup mailbox matches a local one by id or by the same email, so the same
@@ -336,8 +336,8 @@ public sealed partial class WebShellWindow : Window
                         // overwritten.
                         if (mailbox.Login != null &&
                             existing.Provider == mailbox.Provider &&
-                            aak.store.Read("manual-login:" + existing.Id.ToString("N")) == null)
-                            aak.store.Write(
+                            window.store.Read("manual-login:" + existing.Id.ToString("N")) == null)
+                            window.store.Write(
                               "manual-login:" + existing.Id.ToString("N"),
                               JsonSerializer.SerializeToUtf8Bytes<SavedLogin>(mailbox.Login));
                     } else {
@@ -348,13 +348,13 @@ public sealed partial class WebShellWindow : Window
 
                         // If the id is still waiting in PendingRemoval, the import gets a fresh
                         // id, so it cannot be confused with the entry being removed.
-                        if (aak.accountState.PendingRemoval.Any(x => x.Id == imported.Id))
+                        if (window.accountState.PendingRemoval.Any(x => x.Id == imported.Id))
                             imported = imported with { Id = Guid.NewGuid() };
 
                         mailboxes.Add(imported);
 
                         if (mailbox.Login != null)
-                            aak.store.Write(
+                            window.store.Write(
                               "manual-login:" + imported.Id.ToString("N"),
                               JsonSerializer.SerializeToUtf8Bytes<SavedLogin>(mailbox.Login));
                     }
@@ -362,28 +362,28 @@ public sealed partial class WebShellWindow : Window
 
                 // Adding mailboxes is the only change made to the lists. The pending removals and
                 // the current selection are passed back as they were.
-                aak.catalog.CommitLists(
-                  aak.accountState, mailboxes, aak.accountState.PendingRemoval, aak.selected?.Id);
+                window.catalog.CommitLists(
+                  window.accountState, mailboxes, window.accountState.PendingRemoval, window.selected?.Id);
                 // Preferences come from the backup, except for the download folder, which stays
                 // local.
-                aak.preferences = snapshot.Preferences with {
-                    DownloadFolder = aak.preferences.DownloadFolder
+                window.preferences = snapshot.Preferences with {
+                    DownloadFolder = window.preferences.DownloadFolder
                 };
-                aak.store.Write(
+                window.store.Write(
                   "preferences.v1",
-                  JsonSerializer.SerializeToUtf8Bytes<ShellPreferences>(aak.preferences));
-                aak.ApplyPreferences();
+                  JsonSerializer.SerializeToUtf8Bytes<ShellPreferences>(window.preferences));
+                window.ApplyPreferences();
                 // The revision is taken from the server and LastHash is cleared, so later uploads
                 // continue from the restored revision.
-                aak.SaveCloud(aak.cloud with {
+                window.SaveCloud(window.cloud with {
                     RecoveryKey = key,
                     Revision = remote.Revision,
                     LastHash = null
                 });
                 recovery.Clear();
                 copyRecovery.IsEnabled = true;
-                aak.RenderRail();
-                aak.RefreshSignInTools();
+                window.RenderRail();
+                window.RefreshSignInTools();
                 message.Text = "Your mailboxes are restored in the sidebar. Select each mailbox and use ZendaZa saved emails → Use saved login on its sign-in screen. Complete Microsoft/Google sign-in and MFA where requested. Existing sessions were preserved.";
             } catch (CryptographicException) {
                 message.Text = "This recovery key cannot unlock the backup, or the backup was changed. Nothing was imported.";
@@ -394,7 +394,7 @@ public sealed partial class WebShellWindow : Window
                 // snapshot bytes never stay in memory after the handler ends.
                 if (plaintext != null)
                     CryptographicOperations.ZeroMemory(plaintext);
-                aak.cloudBusy = false;
+                window.cloudBusy = false;
                 restore.IsEnabled = true;
             }
         }
@@ -406,8 +406,8 @@ public sealed partial class WebShellWindow : Window
             backup.IsEnabled = false;
 
             try {
-                await aak.BackupCloudAsync();
-                message.Text = aak.cloudStatus;
+                await window.BackupCloudAsync();
+                message.Text = window.cloudStatus;
 
                 if (refreshReadiness != null)
                     await refreshReadiness();
@@ -420,7 +420,7 @@ public sealed partial class WebShellWindow : Window
         {
             // This key has the same shape that restore writes: the id in "N" format, which is 32
             // hex digits without hyphens.
-            return aak.store.Read(
+            return window.store.Read(
               "manual-login:" + account.Id.ToString("N")) != null;
         }
 
@@ -431,7 +431,7 @@ public sealed partial class WebShellWindow : Window
 
         internal void OpenAccountClicked(object sender, RoutedEventArgs e)
         {
-            aak.OpenExternal("https://account.example/account/");
+            window.OpenExternal("https://account.example/account/");
         }
 
         internal void DialogClosed(object? sender, EventArgs e)

@@ -2,8 +2,8 @@
  * Builds the settings page inside the dialog's content panel, either for one mailbox or, when no
  * mailbox is given, for the global options. ShowAccount tears the page down and rebuilds it from scratch
  * each time. It moves a fixed set of shared controls into freshly built sections, fills them from
- * the account or from aeu.preferences, and ends with loading and dirty cleared. A theme click
- * previews the change at once on aeu.preferences. Opening a page or leaving for the transfer pane
+ * the account or from window.preferences, and ends with loading and dirty cleared. A theme click
+ * previews the change at once on window.preferences. Opening a page or leaving for the transfer pane
  * copies committedPreferences back, so previews that were never saved are discarded. The remaining
  * handlers pick a download folder, open the cloud account or the renewal page, format the expiry
  * text and switch the dialog to the transfer pane.
@@ -39,20 +39,20 @@ namespace ZenviTix.WebShell
                 referralPage = false;
                 save.Visibility = Visibility.Visible;
                 cancel.Content = "Cancel";
-                // If afo returns false, nothing below runs and the current page and its edits stay
+                // If ConfirmDiscard returns false, nothing below runs and the current page and its edits stay
                 // as they are.
-                if (!afo())
+                if (!ConfirmDiscard())
                 {
                     return;
                 }
                 // loading stays true while the controls are filled; it is cleared, together with
-                // dirty, just before age runs at the end.
+                // dirty, just before BuildSidebar runs at the end.
                 loading = true;
 
                 // Starting from the committed preferences drops any theme that was previewed on an
                 // earlier page but never saved.
-                aeu.preferences = committedPreferences;
-                aeu.ApplyPreferences();
+                window.preferences = committedPreferences;
+                window.ApplyPreferences();
                 dirty = false;
                 editing = account;
                 // chosenIcon starts from the account's current icon, and pendingIcon is cleared so
@@ -75,10 +75,10 @@ namespace ZenviTix.WebShell
                     email.Text = account.Email ?? "";
                     // A null per-account choice falls back to the global setting; for example,
                     // null with a global value of true shows the box checked.
-                    password.IsChecked = account.SavePasswords ?? aeu.preferences.SavePasswords;
-                    preview.Source = BrandArt.AccountImage(account, aeu.root);
+                    password.IsChecked = account.SavePasswords ?? window.preferences.SavePasswords;
+                    preview.Source = BrandArt.AccountImage(account, window.root);
                     DockPanel identity = new DockPanel { Margin = new Thickness(10, 0, 0, 8) };
-                    identity.Children.Add(ShellVisuals.Avatar(BrandArt.AccountImage(account, aeu.root), 92));
+                    identity.Children.Add(ShellVisuals.Avatar(BrandArt.AccountImage(account, window.root), 92));
                     StackPanel nameStack = new StackPanel { Margin = new Thickness(22, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
                     nameStack.Children.Add(ShellVisuals.Text(WebShellWindow.DisplayName(account), 20, "#102345", true));
                     nameStack.Children.Add(ShellVisuals.Text(account.Email ?? "Sign in to identify your mailbox", 14, "#647694"));
@@ -88,17 +88,17 @@ namespace ZenviTix.WebShell
                     identity.Children.Add(nameStack);
                     content.Children.Add(identity);
 
-                    StackPanel identitySection = aft("Mailbox Identity", "user");
-                    afu(identitySection, "Display name", name, "Leave empty to use the automatic company name.");
-                    afu(identitySection, "Email label", email, "Used for the name and icon only. This does not change the signed-in account.");
-                    if (aeu.cloud.Email != null)
+                    StackPanel identitySection = AddSection("Mailbox Identity", "user");
+                    AddRow(identitySection, "Display name", name, "Leave empty to use the automatic company name.");
+                    AddRow(identitySection, "Email label", email, "Used for the name and icon only. This does not change the signed-in account.");
+                    if (window.cloud.Email != null)
                     {
                         identitySection.Children.Add(WebShellWindow.Note(
-                            string.Equals(account.Email, aeu.cloud.Email, StringComparison.OrdinalIgnoreCase)
-                                ? "Primary account email · " + aeu.cloud.Email + " · managed on the website"
-                                : "Primary InboxCabin account: " + aeu.cloud.Email + " · managed on the website"));
+                            string.Equals(account.Email, window.cloud.Email, StringComparison.OrdinalIgnoreCase)
+                                ? "Primary account email · " + window.cloud.Email + " · managed on the website"
+                                : "Primary InboxCabin account: " + window.cloud.Email + " · managed on the website"));
                     }
-                    StackPanel imageSection = aft("Profile Image", "image");
+                    StackPanel imageSection = AddSection("Profile Image", "image");
                     DockPanel previewRow = new DockPanel();
                     imageSection.Children.Add(previewRow);
                     // The shared preview control keeps its margin from earlier pages, so the
@@ -110,13 +110,13 @@ namespace ZenviTix.WebShell
                     WrapPanel actions = new WrapPanel();
                     photoActions.Children.Add(actions);
                     Button choose = ShellVisuals.Action("Change image…", "upload", false);
-                    choose.Click += (_, _) => afv();
+                    choose.Click += (_, _) => ChooseIcon();
                     choose.Margin = new Thickness(0, 0, 8, 8);
                     actions.Children.Add(choose);
                     Button useEmail = ShellVisuals.Action("Use email profile picture", "building", false);
                     // Clearing the custom image shows the picture taken from the mailbox's own email.
-                    var accountActions = new eb { account = account, ago = this };
-                    useEmail.Click += accountActions.agp;
+                    var accountActions = new AccountActions { account = account, session = this };
+                    useEmail.Click += accountActions.DefaultIconClicked;
                     actions.Children.Add(useEmail);
                     photoActions.Children.Add(WebShellWindow.Note("Uses the photo displayed in Gmail, Outlook or Yahoo when available. Custom images override it. Square image recommended (256 × 256)."));
 
@@ -124,39 +124,39 @@ namespace ZenviTix.WebShell
                     // provider.
                     if (account.Provider == "Other")
                     {
-                        StackPanel webmail = aft("Webmail address", "globe");
+                        StackPanel webmail = AddSection("Webmail address", "globe");
                         webmail.Children.Add(WebShellWindow.Note(account.WebmailUrl + "\nPassword filling: " + account.LoginOrigin));
                         Button editUrl = ShellVisuals.Action("Edit webmail address", "settings", false);
-                        editUrl.Click += accountActions.agq;
+                        editUrl.Click += accountActions.EditAddressClicked;
                         webmail.Children.Add(editUrl);
                     }
 
-                    StackPanel passwordSection = aft("Saved Login & Password", "lock");
+                    StackPanel passwordSection = AddSection("Saved Login & Password", "lock");
                     passwordSection.Children.Add(password);
                     passwordSection.Children.Add(WebShellWindow.Note("Save passwords in InboxCabin after a successful sign-in. Saved logins are encrypted for your Windows user and included in transfers. Passwords saved only by older browser prompts must be saved again once."));
                     Button savedFields = ShellVisuals.Action("View saved logins…", "key", false);
                     savedFields.HorizontalAlignment = HorizontalAlignment.Left;
-                    savedFields.Click += accountActions.agr;
+                    savedFields.Click += accountActions.SavedLoginClicked;
                     passwordSection.Children.Add(savedFields);
-                    agj();
+                    AddTermsCard();
                 }
                 else
                 {
                     // Stored values outside the slider ranges are clamped for display only; for
                     // example, a saved width of 200 shows as 164 and an icon size of 30 shows as
                     // 44.
-                    sidebarWidth.Value = Math.Clamp(aeu.preferences.SidebarWidth, 72, 164);
-                    downloadFolder.Text = aeu.preferences.DownloadFolder ?? "";
-                    thin.IsChecked = aeu.preferences.Thin;
-                    thinLower.IsChecked = aeu.preferences.ThinLowerBar;
-                    accent.IsChecked = aeu.preferences.ShowAccent;
-                    iconSize.Value = Math.Clamp(aeu.preferences.IconSize, 44, 90);
-                    globalPasswords.IsChecked = aeu.preferences.SavePasswords;
+                    sidebarWidth.Value = Math.Clamp(window.preferences.SidebarWidth, 72, 164);
+                    downloadFolder.Text = window.preferences.DownloadFolder ?? "";
+                    thin.IsChecked = window.preferences.Thin;
+                    thinLower.IsChecked = window.preferences.ThinLowerBar;
+                    accent.IsChecked = window.preferences.ShowAccent;
+                    iconSize.Value = Math.Clamp(window.preferences.IconSize, 44, 90);
+                    globalPasswords.IsChecked = window.preferences.SavePasswords;
                     TextBlock title = ShellVisuals.Text("Global Settings", 22, "#102345", true);
                     title.Margin = new Thickness(0, 8, 0, 18);
                     content.Children.Add(title);
-                    StackPanel appearance = aft("Appearance", "palette");
-                    selectedTheme = aeu.preferences.ThemeId;
+                    StackPanel appearance = AddSection("Appearance", "palette");
+                    selectedTheme = window.preferences.ThemeId;
                     UniformGrid themeGrid = new UniformGrid { Columns = 3, Margin = new Thickness(0, 0, 0, 8) };
                     appearance.Children.Add(themeGrid);
                     // Every theme button is collected here so that a click on any one of them can
@@ -188,21 +188,21 @@ namespace ZenviTix.WebShell
                         AutomationProperties.SetName(option, "Theme: " + theme.Name);
                         themeButtons.Add((option, theme));
                         themeGrid.Children.Add(option);
-                        // A click only previews the theme: it writes a copy of aeu.preferences
+                        // A click only previews the theme: it writes a copy of window.preferences
                         // with the new ThemeId, applies it and sets dirty, while
                         // committedPreferences stays unchanged so cancelling or leaving restores
                         // the old theme.
                         option.Click += (_, _) =>
                         {
                             selectedTheme = theme.Id;
-                            aeu.preferences = aeu.preferences with { ThemeId = selectedTheme };
-                            aeu.ApplyPreferences();
+                            window.preferences = window.preferences with { ThemeId = selectedTheme };
+                            window.ApplyPreferences();
                             dirty = true;
                             foreach (var picker in themeButtons)
                             {
                                 picker.Button.BorderBrush = ShellVisuals.Brush(picker.Theme.Id == selectedTheme ? "#0785FF" : "#DCE6F0");
                             }
-                            afb();
+                            MarkDirty();
                         };
                     }
                     appearance.Children.Add(thin);
@@ -212,7 +212,7 @@ namespace ZenviTix.WebShell
                     appearance.Children.Add(iconSize);
                     appearance.Children.Add(WebShellWindow.Note("Sidebar width"));
                     appearance.Children.Add(sidebarWidth);
-                    StackPanel downloads = aft("Downloads", "download");
+                    StackPanel downloads = AddSection("Downloads", "download");
                     Button choose = ShellVisuals.Action("Choose folder…", "download", false);
                     choose.Click += (_, _) =>
                     {
@@ -231,32 +231,32 @@ namespace ZenviTix.WebShell
                     downloads.Children.Add(folderRow);
                     downloads.Children.Add(WebShellWindow.Note("Applies to new downloads as soon as you click Save Settings. No restart needed."));
 
-                    StackPanel security = aft("New mailboxes", "shield");
+                    StackPanel security = AddSection("New mailboxes", "shield");
                     security.Children.Add(globalPasswords);
                     security.Children.Add(WebShellWindow.Note("Each existing mailbox can override this preference in its own settings."));
-                    StackPanel passwords = aft("Password manager password", "lock");
-                    aeu.AddPasswordManagerSettings(passwords, dialog);
-                    StackPanel startupSection = aft("Windows startup", "settings");
+                    StackPanel passwords = AddSection("Password manager password", "lock");
+                    window.AddPasswordManagerSettings(passwords, dialog);
+                    StackPanel startupSection = AddSection("Windows startup", "settings");
                     startupSection.Children.Add(startup);
                     // The cloud backup section is shown only while TransferFeatures.Enabled is
                     // false.
                     if (!TransferFeatures.Enabled)
                     {
-                        StackPanel cloud = aft("Primary account & cloud backup", "lock");
-                        cloud.Children.Add(WebShellWindow.Note("Primary email: " + (aeu.cloud.Email ?? "Not connected") + ". Encrypted backup is " + (aeu.cloud.Enabled ? "enabled after setup." : "off on this computer.")));
+                        StackPanel cloud = AddSection("Primary account & cloud backup", "lock");
+                        cloud.Children.Add(WebShellWindow.Note("Primary email: " + (window.cloud.Email ?? "Not connected") + ". Encrypted backup is " + (window.cloud.Enabled ? "enabled after setup." : "off on this computer.")));
                         Button manage = ShellVisuals.Action("Manage account & encrypted backup", "lock", false);
                         manage.Click += (_, _) =>
                         {
-                            // Same order as afz: the afo check, then dirty cleared, then the
+                            // Same order as ManageAccountClicked: the ConfirmDiscard check, then dirty cleared, then the
                             // dialog closed, and only after that the cloud account view is shown.
-                            if (!afo()) return;
+                            if (!ConfirmDiscard()) return;
                             dirty = false;
                             dialog.Close();
-                            aeu.ShowCloudAccount(aeu);
+                            window.ShowCloudAccount(window);
                         };
                         cloud.Children.Add(manage);
                     }
-                    StackPanel info = aft("About", "help-circle");
+                    StackPanel info = AddSection("About", "help-circle");
                     // Reads the first assembly metadata entry whose key is ReleaseDate, and shows
                     // "Not available" when there is none.
                     string releaseDate = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyMetadataAttribute), false)
@@ -264,12 +264,12 @@ namespace ZenviTix.WebShell
                     info.Children.Add(WebShellWindow.Note("InboxCabin " + WebShellWindow.InstalledVersion + " · Released " + releaseDate));
                     // A null subscription means the internal development build text is shown in
                     // place of a license key.
-                    info.Children.Add(WebShellWindow.Note("License: " + (aeu.subscription?.LicenseKeyDisplay ?? "Internal development build")));
-                    LicenseLease lease = aeu.subscription?.Current;
-                    // The expiry line is built by aga from the current lease.
-                    var expiry = WebShellWindow.Note(aga());
+                    info.Children.Add(WebShellWindow.Note("License: " + (window.subscription?.LicenseKeyDisplay ?? "Internal development build")));
+                    LicenseLease lease = window.subscription?.Current;
+                    // The expiry line is built by ExpiryText from the current lease.
+                    var expiry = WebShellWindow.Note(ExpiryText());
                     info.Children.Add(expiry);
-                    _ = new ec { lease = lease, expiry = expiry, ags = new eb { ago = this } }.agt();
+                    _ = new AppearancePage { lease = lease, expiry = expiry, actions = new AccountActions { session = this } }.RefreshExpiryAsync();
                     Button updates = ShellVisuals.Action("Check for Updates", "refresh-cw", false);
                     updates.Click += async (_, _) =>
                     {
@@ -277,20 +277,20 @@ namespace ZenviTix.WebShell
                         // re-enables it and restores its label even if the check throws.
                         updates.IsEnabled = false;
                         updates.Content = "Checking…";
-                        try { await aeu.CheckForUpdatesAsync(silent: false); }
+                        try { await window.CheckForUpdatesAsync(silent: false); }
                         finally { updates.IsEnabled = true; updates.Content = "Check for Updates"; }
                     };
                     info.Children.Add(updates);
 
-                    StackPanel license = aft("Subscription", "key");
-                    var currentLease = aeu.subscription?.Current;
+                    StackPanel license = AddSection("Subscription", "key");
+                    var currentLease = window.subscription?.Current;
                     // The checks run in priority order: a grace date wins over Trial and Lifetime.
                     // For example, a Trial lease that has BillingGraceUntil set shows the payment
                     // message. Dates use the local short date format.
-                    string accessText = aeu.subscription == null
+                    string accessText = window.subscription == null
                         ? "Internal development build - no billing connected"
                         : currentLease == null
-                            ? (aeu.subscription.InstallTrialActive ? aeu.subscription.StatusLabel : "Subscription is not active")
+                            ? (window.subscription.InstallTrialActive ? window.subscription.StatusLabel : "Subscription is not active")
                         : currentLease.BillingGraceUntil.HasValue
                             ? "Payment needs attention - Update billing by " + currentLease.BillingGraceUntil.Value.ToLocalTime().ToString("d")
                         : currentLease.Kind == "Trial"
@@ -304,14 +304,14 @@ namespace ZenviTix.WebShell
                     // The renew button appears only when billing is connected and the lease is
                     // missing, a trial or in its grace period; active paid and lifetime leases get
                     // no button.
-                    if (aeu.subscription != null && (currentLease == null || currentLease.Kind == "Trial" || currentLease.BillingGraceUntil.HasValue))
+                    if (window.subscription != null && (currentLease == null || currentLease.Kind == "Trial" || currentLease.BillingGraceUntil.HasValue))
                     {
                         // Trial users see a label about choosing a plan, and everyone else sees
                         // Renew Online.
                         Button renew = ShellVisuals.Action(currentLease?.Kind == "Trial" ? "Choose a plan online" : "Renew Online", "key", false);
                         renew.HorizontalAlignment = HorizontalAlignment.Left;
                         renew.Margin = new Thickness(0, 12, 0, 0);
-                        renew.Click += (_, _) => aeu.OpenExternal("https://mailbox-vendor.example/account/");
+                        renew.Click += (_, _) => window.OpenExternal("https://mailbox-vendor.example/account/");
                         license.Children.Add(renew);
                     }
                 }
@@ -319,17 +319,17 @@ namespace ZenviTix.WebShell
                 // leave it unchanged and not dirty.
                 loading = false;
                 dirty = false;
-                age();
+                BuildSidebar();
             }
             /// <summary>
             /// Runs the same image chooser as the Change image button.
             /// </summary>
-            internal void afx(object a, RoutedEventArgs b)
+            internal void ChooseIconClicked(object a, RoutedEventArgs b)
             {
-                afv();
+                ChooseIcon();
             }
 
-            internal void afy(object a, RoutedEventArgs b)
+            internal void ChooseDownloadFolderClicked(object a, RoutedEventArgs b)
             {
                 // Same folder picker as the inline handler; GetValueOrDefault treats a null dialog
                 // result as cancelled.
@@ -341,18 +341,18 @@ namespace ZenviTix.WebShell
             }
 
             /// <summary>
-            /// Same sequence as the Manage account button: the afo check, then dirty cleared, the
+            /// Same sequence as the Manage account button: the ConfirmDiscard check, then dirty cleared, the
             /// dialog closed and the cloud account view shown.
             /// </summary>
-            internal void afz(object a, RoutedEventArgs b)
+            internal void ManageAccountClicked(object a, RoutedEventArgs b)
             {
-                if (!afo())
+                if (!ConfirmDiscard())
                 {
                     return;
                 }
                 dirty = false;
                 dialog.Close();
-                aeu.ShowCloudAccount(aeu);
+                window.ShowCloudAccount(window);
             }
 
             /// <summary>
@@ -361,9 +361,9 @@ namespace ZenviTix.WebShell
             /// set still reads "Lifetime access". Times use the local general short date and time
             /// format.
             /// </summary>
-            internal string aga()
+            internal string ExpiryText()
             {
-                LicenseLease current = aeu.subscription?.Current;
+                LicenseLease current = window.subscription?.Current;
                 if (current != null)
                 {
                     if (current.Lifetime)
@@ -382,19 +382,19 @@ namespace ZenviTix.WebShell
                 }
                 // This check is true both for a null subscription and for an inactive install
                 // trial, so StatusLabel below is reached only when the subscription exists.
-                if (aeu.subscription?.InstallTrialActive != true)
+                if (window.subscription?.InstallTrialActive != true)
                 {
                     return "Access needs activation";
                 }
-                return aeu.subscription.StatusLabel;
+                return window.subscription.StatusLabel;
             }
 
             /// <summary>
             /// Opens the same external account page as the renew button.
             /// </summary>
-            internal void agc(object a, RoutedEventArgs b)
+            internal void RenewClicked(object a, RoutedEventArgs b)
             {
-                aeu.OpenExternal("https://mailbox-vendor.example/account/");
+                window.OpenExternal("https://mailbox-vendor.example/account/");
             }
 
             /// <summary>
@@ -402,13 +402,13 @@ namespace ZenviTix.WebShell
             /// </summary>
             internal void ShowTransferPage()
             {
-                // If afo returns false, the settings page stays as it is.
-                if (!afo()) return;
+                // If ConfirmDiscard returns false, the settings page stays as it is.
+                if (!ConfirmDiscard()) return;
 
                 // Leaving Settings discards unsaved changes and restores
                 // the committed appearance.
-                aeu.preferences = committedPreferences;
-                aeu.ApplyPreferences();
+                window.preferences = committedPreferences;
+                window.ApplyPreferences();
                 dirty = false;
                 // With no account being edited and transferPage set, the dialog is in transfer
                 // mode; ShowAccount resets these flags when a settings page is opened again.
@@ -421,10 +421,10 @@ namespace ZenviTix.WebShell
                 remove.Visibility = Visibility.Collapsed;
                 save.Visibility = Visibility.Collapsed;
                 cancel.Content = "Close";
-                // age runs on the cleared, reconfigured dialog before the transfer pane fills the
+                // BuildSidebar runs on the cleared, reconfigured dialog before the transfer pane fills the
                 // content panel.
-                age();
-                aeu.ShowTransferPane(content, dialog);
+                BuildSidebar();
+                window.ShowTransferPane(content, dialog);
             }
         }
     }

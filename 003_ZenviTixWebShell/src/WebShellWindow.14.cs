@@ -1,11 +1,11 @@
 /*
- * Builds the settings dialog's sidebar and runs its save, remove and page-switch actions. `age`
+ * Builds the settings dialog's sidebar and runs its save, remove and page-switch actions. `BuildSidebar`
  * rebuilds the sidebar from the shared `SettingsSession` state (`editing`, `referralPage`, `transferPage`), and
  * the click handlers change that state before calling it again. The save handler `OnSaveClick` has two
  * branches. It either stores one mailbox's label, email, icon and password choice through
- * `aeu.catalog`, or writes the global preferences to `aeu.store` and keeps `committedPreferences`
+ * `window.catalog`, or writes the global preferences to `window.store` and keeps `committedPreferences`
  * in step. The small helper classes carry one captured account, theme, lease or id into click
- * handlers and into predicates over `aeu.accounts`.
+ * handlers and into predicates over `window.accounts`.
  */
 using System;
 using System.Collections.Generic;
@@ -27,10 +27,10 @@ namespace ZenviTix.WebShell;
 public sealed partial class WebShellWindow : Window {
     private sealed partial class SettingsSession {
         /// <summary>
-        /// Both panels are cleared first so that calling this again after a state change, as `agg`
+        /// Both panels are cleared first so that calling this again after a state change, as `ReferralClicked`
         /// does, replaces the entries instead of adding a second copy of them.
         /// </summary>
-        internal void age() {
+        internal void BuildSidebar() {
             nav.Children.Clear();
             navBottom.Children.Clear();
             var titleRow = new DockPanel {
@@ -45,15 +45,15 @@ public sealed partial class WebShellWindow : Window {
             titleRow.Children.Add(add);
             titleRow.Children.Add(ShellVisuals.Text("Mailboxes", 16, "#102345", true));
             nav.Children.Add(titleRow);
-            add.Click += agf;
-            // Adds one button per mailbox, in the same order as `aeu.accounts`.
-            foreach (var account in aeu.accounts) {
+            add.Click += AddClicked;
+            // Adds one button per mailbox, in the same order as `window.accounts`.
+            foreach (var account in window.accounts) {
                 var row = new DockPanel();
                 var chevron = ShellVisuals.Text("›", 23, "#50739B");
                 chevron.Margin = new(6, 0, 2, 0);
                 DockPanel.SetDock(chevron, Dock.Right);
                 row.Children.Add(chevron);
-                row.Children.Add(ShellVisuals.Avatar(BrandArt.AccountImage(account, aeu.root), 50));
+                row.Children.Add(ShellVisuals.Avatar(BrandArt.AccountImage(account, window.root), 50));
                 var labels = new StackPanel {
                     VerticalAlignment = VerticalAlignment.Center,
                     Margin = new(12, 0, 4, 0)
@@ -76,9 +76,9 @@ public sealed partial class WebShellWindow : Window {
                     BorderThickness = new(3, 0, 0, 0)
                 };
                 // The account is looked up again by Id when clicked, so `ShowAccount` receives the record
-                // currently in `aeu.accounts` and not the one captured when the sidebar was built.
+                // currently in `window.accounts` and not the one captured when the sidebar was built.
                 // `First` throws if that Id is no longer in the list.
-                b.Click += new((_, _) => ShowAccount(aeu.accounts.First(x => x.Id == account.Id)));
+                b.Click += new((_, _) => ShowAccount(window.accounts.First(x => x.Id == account.Id)));
                 nav.Children.Add(b);
             }
             var referral = new DockPanel();
@@ -100,7 +100,7 @@ public sealed partial class WebShellWindow : Window {
                 BorderThickness = new(3, 0, 0, 0)
             };
             AutomationProperties.SetName(referralButton, "Referral");
-            referralButton.Click += agg;
+            referralButton.Click += ReferralClicked;
             navBottom.Children.Add(referralButton);
             // The Backup & Transfer entry is added only when `TransferFeatures.Enabled` is true.
             if (TransferFeatures.Enabled) {
@@ -125,7 +125,7 @@ public sealed partial class WebShellWindow : Window {
                     BorderBrush = transferPage ? ShellVisuals.Brush("#0785FF") : System.Windows.Media.Brushes.Transparent
                 };
                 AutomationProperties.SetName(transferButton, "Backup & Transfer - Move to a new computer");
-                transferButton.Click += agh;
+                transferButton.Click += TransferClicked;
                 navBottom.Children.Add(transferButton);
             }
             var settingsRow = new DockPanel();
@@ -149,51 +149,51 @@ public sealed partial class WebShellWindow : Window {
                 BorderThickness = new(3, 0, 0, 0)
             };
             AutomationProperties.SetName(settingsButton, "Global Settings");
-            settingsButton.Click += agi;
+            settingsButton.Click += GlobalSettingsClicked;
             navBottom.Children.Add(settingsButton);
         }
 
-        internal void agf(object a, RoutedEventArgs b) {
-            // Stops at once when `afo()` returns false. `agg` and `OnRemoveClick` use the same check.
-            if (!afo()) {
+        internal void AddClicked(object a, RoutedEventArgs b) {
+            // Stops at once when `ConfirmDiscard()` returns false. `ReferralClicked` and `OnRemoveClick` use the same check.
+            if (!ConfirmDiscard()) {
                 return;
             }
             // `dirty` is cleared before `Close`, in the same order as `OnRemoveClick` and `OnSaveClick`. The add
-            // menu is then opened with `aeu.@add`.
+            // menu is then opened with `window.@add`.
             dirty = false;
             dialog.Close();
-            aeu.ShowAddMenu(aeu.@add);
+            window.ShowAddMenu(window.@add);
         }
-        internal void agg(object a, RoutedEventArgs b) {
-            if (!afo()) return;
-            // Restores `committedPreferences` into `aeu.preferences` and reapplies them. This
-            // undoes any unsaved preview, such as a theme picked through `ed.agv`, before leaving
+        internal void ReferralClicked(object a, RoutedEventArgs b) {
+            if (!ConfirmDiscard()) return;
+            // Restores `committedPreferences` into `window.preferences` and reapplies them. This
+            // undoes any unsaved preview, such as a theme picked through `ThemeChoice.ThemeClicked`, before leaving
             // the settings page.
-            aeu.preferences = committedPreferences;
-            aeu.ApplyPreferences();
+            window.preferences = committedPreferences;
+            window.ApplyPreferences();
             dirty = false;
             editing = null;
             transferPage = false;
             referralPage = true;
-            // Resets the content area and the buttons before `age()` redraws the sidebar with
+            // Resets the content area and the buttons before `BuildSidebar()` redraws the sidebar with
             // Referral highlighted. `ShowReferralPane` then fills `content`.
             content.Children.Clear();
             remove.Visibility = Visibility.Collapsed;
             save.Visibility = Visibility.Visible;
             cancel.Content = "Cancel";
-            age();
-            aeu.ShowReferralPane(content, dialog);
+            BuildSidebar();
+            window.ShowReferralPane(content, dialog);
         }
-        internal void agh(object a, RoutedEventArgs b) => ShowTransferPage();
+        internal void TransferClicked(object a, RoutedEventArgs b) => ShowTransferPage();
         /// <summary>
-        /// Passing null to `ShowAccount` selects no mailbox, which `age` shows as Global Settings being
+        /// Passing null to `ShowAccount` selects no mailbox, which `BuildSidebar` shows as Global Settings being
         /// selected.
         /// </summary>
-        internal void agi(object a, RoutedEventArgs b) => ShowAccount(null);
-        internal void agj() {
+        internal void GlobalSettingsClicked(object a, RoutedEventArgs b) => ShowAccount(null);
+        internal void AddTermsCard() {
             // Adds a Terms & Conditions card whose button opens the agreement with `dialog` passed
             // as the owner.
-            var card = aft("Terms & Conditions", "shield");
+            var card = AddSection("Terms & Conditions", "shield");
             var read = new Button {
                 Content = "Read the agreement",
                 HorizontalAlignment = HorizontalAlignment.Left
@@ -202,14 +202,14 @@ public sealed partial class WebShellWindow : Window {
             card.Children.Add(read);
         }
         internal async void OnRemoveClick(object a, RoutedEventArgs b) {
-            // Acts only while a mailbox is being edited and `afo()` returns true. The Id is copied
+            // Acts only while a mailbox is being edited and `ConfirmDiscard()` returns true. The Id is copied
             // to a local before the dialog closes, and removal is awaited only after the dialog
             // has closed.
-            if (editing is not null && afo()) {
+            if (editing is not null && ConfirmDiscard()) {
                 Guid id = editing.Id;
                 dirty = false;
                 dialog.Close();
-                await aeu.RemoveAccountAsync(id);
+                await window.RemoveAccountAsync(id);
             }
         }
         internal void OnSaveClick(object a, RoutedEventArgs b) {
@@ -232,7 +232,7 @@ public sealed partial class WebShellWindow : Window {
                     }
                     // The mailbox being edited is excluded, so re-entering its own address does
                     // not count as a duplicate.
-                    if (address.Length > 0 && aeu.accounts.Any(x => x.Id != account.Id
+                    if (address.Length > 0 && window.accounts.Any(x => x.Id != account.Id
                         && SignInPolicy.SameEmail(x.Email, address))) {
                         MessageBox.Show(dialog, "That email already has a mailbox. Select it in the sidebar.");
                         return;
@@ -243,18 +243,18 @@ public sealed partial class WebShellWindow : Window {
                     // if the folder already exists, and `using var` closes the file when this
                     // block ends.
                     if (pendingIcon is not null) {
-                        Directory.CreateDirectory(Path.Combine(aeu.root, "Icons"));
+                        Directory.CreateDirectory(Path.Combine(window.root, "Icons"));
                         Guid imageId = Guid.NewGuid();
                         savedIcon = imageId.ToString("N") + ".png";
                         PngBitmapEncoder encoder = new();
                         encoder.Frames.Add(BitmapFrame.Create(pendingIcon));
-                        using var file = File.Create(Path.Combine(aeu.root, "Icons",
+                        using var file = File.Create(Path.Combine(window.root, "Icons",
                             savedIcon));
                         encoder.Save(file);
                     }
-                    // The current record is read from `aeu.accounts` by Id, so the edit is applied
+                    // The current record is read from `window.accounts` by Id, so the edit is applied
                     // to the latest copy rather than to `editing`.
-                    var current = aeu.accounts.First(x => x.Id == account.Id);
+                    var current = window.accounts.First(x => x.Id == account.Id);
                     var labelled = current with {
                         CustomName = string.IsNullOrWhiteSpace(name.Text) ? null : name.Text.Trim(),
                         Email = address.Length == 0 ? current.Email : address.ToLowerInvariant(),
@@ -270,13 +270,13 @@ public sealed partial class WebShellWindow : Window {
                         updated = updated with { Name = AccountIdentity.CompanyName(updated.Email) };
                     // Commits the list with only the edited mailbox replaced, passing along the
                     // pending removals and the selected Id unchanged.
-                    aeu.catalog.CommitLists(aeu.accountState, aeu.accounts
-                        .Select(x => x.Id == account.Id ? updated : x), aeu.accountState.PendingRemoval,
-                        aeu.selected?.Id);
-                    // Keeps `aeu.selected` pointing at the new record when the edited mailbox is
+                    window.catalog.CommitLists(window.accountState, window.accounts
+                        .Select(x => x.Id == account.Id ? updated : x), window.accountState.PendingRemoval,
+                        window.selected?.Id);
+                    // Keeps `window.selected` pointing at the new record when the edited mailbox is
                     // the selected one.
-                    if (aeu.selected?.Id == account.Id) {
-                        aeu.selected = updated;
+                    if (window.selected?.Id == account.Id) {
+                        window.selected = updated;
                     }
                 } else {
                     // An empty folder box is allowed and stored as null. Non-empty text must name
@@ -285,7 +285,7 @@ public sealed partial class WebShellWindow : Window {
                         MessageBox.Show(dialog, "Choose an existing download folder.");
                         return;
                     }
-                    // Starts from `committedPreferences`, not from `aeu.preferences`, so the saved
+                    // Starts from `committedPreferences`, not from `window.preferences`, so the saved
                     // record comes only from the last committed values and these controls. The
                     // slider values are truncated by the int cast, so 47.8 becomes 47.
                     var updated = committedPreferences with {
@@ -299,16 +299,16 @@ public sealed partial class WebShellWindow : Window {
                         SidebarWidth = (int)sidebarWidth.Value
                     };
                     StartupRegistration.Set(startup.IsChecked ?? false);
-                    // `aeu.preferences` and `committedPreferences` are updated only after `Write`
+                    // `window.preferences` and `committedPreferences` are updated only after `Write`
                     // returns, so a write that throws leaves both unchanged.
-                    aeu.store.Write("preferences.v1", JsonSerializer.SerializeToUtf8Bytes(updated));
-                    aeu.preferences = updated;
+                    window.store.Write("preferences.v1", JsonSerializer.SerializeToUtf8Bytes(updated));
+                    window.preferences = updated;
                     committedPreferences = updated;
                 }
                 // Both branches end here: preferences are applied, `dirty` is cleared and the
                 // dialog closes. On `IOException` or `UnauthorizedAccessException` the dialog
                 // stays open with a message, and any other exception propagates.
-                aeu.ApplyPreferences();
+                window.ApplyPreferences();
                 dirty = false;
                 dialog.Close();
             } catch (IOException) {
@@ -321,36 +321,36 @@ public sealed partial class WebShellWindow : Window {
         /// Matches against `accountId` when it is set, otherwise against the selected mailbox. If
         /// both are null, the lifted comparison is false for every account.
         /// </summary>
-        internal bool IsRequestedAccount(WebAccount a) => a.Id == (accountId ?? aeu.selected?.Id);
+        internal bool IsRequestedAccount(WebAccount a) => a.Id == (accountId ?? window.selected?.Id);
     }
 
     /// <summary>
     /// Pairs one mailbox with the `SettingsSession` state so that its icon-reset, other-address and saved-login
     /// buttons reach both.
     /// </summary>
-    private sealed class eb {
+    private sealed class AccountActions {
         public WebAccount account;
-        public SettingsSession ago;
+        public SettingsSession session;
 
-        public eb() {
+        public AccountActions() {
         }
         /// <summary>
         /// Clears both the chosen and the pending icon, then previews the default image by passing
         /// a copy of the account whose `IconFile` is null.
         /// </summary>
-        internal void agp(object a, RoutedEventArgs b) {
-            ago.chosenIcon = null;
-            ago.pendingIcon = null;
-            ago.preview.Source = BrandArt.AccountImage(account with {
+        internal void DefaultIconClicked(object a, RoutedEventArgs b) {
+            session.chosenIcon = null;
+            session.pendingIcon = null;
+            session.preview.Source = BrandArt.AccountImage(account with {
                 IconFile = null
-            }, ago.aeu.root);
-            ago.afb();
+            }, session.window.root);
+            session.MarkDirty();
         }
-        internal void agq(object a, RoutedEventArgs b) {
-            ago.aeu.EditOtherAddress(account, ago.dialog);
+        internal void EditAddressClicked(object a, RoutedEventArgs b) {
+            session.window.EditOtherAddress(account, session.dialog);
         }
-        internal void agr(object a, RoutedEventArgs b) {
-            ago.aeu.ShowSavedLogin(account, ago.dialog, null);
+        internal void SavedLoginClicked(object a, RoutedEventArgs b) {
+            session.window.ShowSavedLogin(account, session.dialog, null);
         }
     }
 
@@ -358,22 +358,22 @@ public sealed partial class WebShellWindow : Window {
     /// Carries the theme buttons, the license lease and the expiry text shared by the appearance
     /// page's handlers.
     /// </summary>
-    private sealed class ec {
+    private sealed class AppearancePage {
         public List<(Button, AppearanceTheme)> themeButtons;
         public ZenviTix.Licensing.LicenseLease lease;
         public TextBlock expiry;
-        public eb ags;
+        public AccountActions actions;
 
-        public ec() {
+        public AppearancePage() {
         }
-        internal async Task agt() {
+        internal async Task RefreshExpiryAsync() {
             try {
                 // Refreshes only when a subscription service exists and the lease is a
                 // "Subscription" with no `AccessEndsAt`. A null lease skips the refresh.
-                if (ags.ago.aeu.subscription is not null && lease?.Kind == "Subscription"
+                if (actions.session.window.subscription is not null && lease?.Kind == "Subscription"
                     && !lease.AccessEndsAt.HasValue) {
-                    await ags.ago.aeu.subscription.RefreshAsync(null, true);
-                    expiry.Text = ags.ago.aga();
+                    await actions.session.window.subscription.RefreshAsync(null, true);
+                    expiry.Text = actions.session.ExpiryText();
                 }
             } catch {
                 expiry.Text = "Account expiration could not be refreshed. Saved access is unchanged.";
@@ -381,27 +381,27 @@ public sealed partial class WebShellWindow : Window {
         }
     }
 
-    private sealed class ed {
+    private sealed class ThemeChoice {
         public AppearanceTheme theme;
-        public ec agu;
+        public AppearancePage page;
 
-        public ed() {
+        public ThemeChoice() {
         }
         /// <summary>
-        /// Applies the theme to `aeu.preferences` at once as a live preview, without writing it to
-        /// the store. Only `OnSaveClick` saves it, and `agg` rolls it back to `committedPreferences`.
+        /// Applies the theme to `window.preferences` at once as a live preview, without writing it to
+        /// the store. Only `OnSaveClick` saves it, and `ReferralClicked` rolls it back to `committedPreferences`.
         /// </summary>
-        internal void agv(object a, RoutedEventArgs b) {
-            agu.ags.ago.selectedTheme = theme.Id;
-            agu.ags.ago.aeu.preferences = agu.ags.ago.aeu.preferences with {
-                ThemeId = agu.ags.ago.selectedTheme
+        internal void ThemeClicked(object a, RoutedEventArgs b) {
+            page.actions.session.selectedTheme = theme.Id;
+            page.actions.session.window.preferences = page.actions.session.window.preferences with {
+                ThemeId = page.actions.session.selectedTheme
             };
-            agu.ags.ago.aeu.ApplyPreferences();
-            agu.ags.ago.afb();
+            page.actions.session.window.ApplyPreferences();
+            page.actions.session.MarkDirty();
             // Re-borders every theme button so that only the one whose Id equals `selectedTheme`
             // is blue and all others are grey.
-            foreach (var item in agu.themeButtons) {
-                item.Item1.BorderBrush = ShellVisuals.Brush(item.Item2.Id == agu.ags.ago.selectedTheme ? "#0785FF" : "#DCE6F0");
+            foreach (var item in page.themeButtons) {
+                item.Item1.BorderBrush = ShellVisuals.Brush(item.Item2.Id == page.actions.session.selectedTheme ? "#0785FF" : "#DCE6F0");
             }
         }
     }
@@ -409,32 +409,32 @@ public sealed partial class WebShellWindow : Window {
     /// <summary>
     /// Carries one mailbox into a click handler that opens it through `ShowAccount`.
     /// </summary>
-    private sealed class ee {
+    private sealed class AccountLink {
         public WebAccount a;
-        public SettingsSession agw;
+        public SettingsSession session;
 
-        public ee() {
+        public AccountLink() {
         }
 
-        internal void agy(object b, RoutedEventArgs c) {
+        internal void OpenClicked(object b, RoutedEventArgs c) {
             // Looks the mailbox up again by Id, so `ShowAccount` gets the current record. `First` throws
             // if it has been removed.
-            agw.ShowAccount(agw.aeu.accounts.First(agz => agz.Id == a.Id));
+            session.ShowAccount(session.window.accounts.First(x => x.Id == a.Id));
         }
-        internal bool agz(WebAccount x) {
+        internal bool Matches(WebAccount x) {
             return x.Id == a.Id;
         }
     }
 
     /// <summary>
-    /// Holds the account whose Id the predicate `aha` matches.
+    /// Holds the account whose Id the predicate `Matches` matches.
     /// </summary>
-    private sealed class ef {
+    private sealed class AccountMatch {
         public WebAccount a;
 
-        public ef() {
+        public AccountMatch() {
         }
-        internal bool aha(WebAccount x) {
+        internal bool Matches(WebAccount x) {
             return x.Id == a.Id;
         }
     }
@@ -442,57 +442,57 @@ public sealed partial class WebShellWindow : Window {
     /// <summary>
     /// Holds the state for checking one mailbox's edited address and then replacing that mailbox.
     /// </summary>
-    private sealed class eg {
+    private sealed class AddressEdit {
         public string address;
         public WebAccount updated;
-        public ef ahb;
+        public AccountMatch match;
 
-        public eg() {
+        public AddressEdit() {
         }
-        internal bool ahc(WebAccount x) {
+        internal bool IsDuplicate(WebAccount x) {
             // Finds another mailbox with the same email, excluding the one being edited.
-            return x.Id != ahb.a.Id
+            return x.Id != match.a.Id
                         && SignInPolicy.SameEmail(x.Email, address);
         }
-        internal WebAccount ahd(WebAccount x) {
+        internal WebAccount Replace(WebAccount x) {
             // Swaps in `updated` for the edited mailbox and passes every other one through
             // unchanged.
-            return x.Id == ahb.a.Id ? updated : x;
+            return x.Id == match.a.Id ? updated : x;
         }
     }
 
     /// <summary>
-    /// Holds a mailbox Id. `ahe` matches that Id and `ahf` matches every other Id.
+    /// Holds a mailbox Id. `Matches` matches that Id and `IsOther` matches every other Id.
     /// </summary>
-    private sealed class eh {
+    private sealed class AccountIdMatch {
         public Guid id;
 
-        public eh() {
+        public AccountIdMatch() {
         }
-        internal bool ahe(WebAccount a) {
+        internal bool Matches(WebAccount a) {
             return a.Id == id;
         }
-        internal bool ahf(WebAccount a) {
+        internal bool IsOther(WebAccount a) {
             return a.Id != id;
         }
     }
 
     /// <summary>
-    /// Does the same duplicate check and replacement as `eg`, but keyed on the bare Id held by `eh`
+    /// Does the same duplicate check and replacement as `AddressEdit`, but keyed on the bare Id held by `AccountIdMatch`
     /// rather than on an account.
     /// </summary>
-    private sealed class ei {
+    private sealed class EmailEdit {
         public string email;
         public WebAccount updated;
-        public eh ahg;
+        public AccountIdMatch idMatch;
 
-        public ei() {
+        public EmailEdit() {
         }
-        internal bool ahh(WebAccount a) {
-            return a.Id != ahg.id && SignInPolicy.SameEmail(a.Email, email);
+        internal bool IsDuplicate(WebAccount a) {
+            return a.Id != idMatch.id && SignInPolicy.SameEmail(a.Email, email);
         }
-        internal WebAccount ahi(WebAccount a) {
-            return a.Id == ahg.id ? updated : a;
+        internal WebAccount Replace(WebAccount a) {
+            return a.Id == idMatch.id ? updated : a;
         }
     }
 }

@@ -32,14 +32,14 @@ public sealed partial class WebShellWindow:Window{
     /// the API call can tell whether it is still on screen.
     /// </summary>
     private async void ShowReferralPane(StackPanel host,Window owner){
-        var pane=new StackPanel();host.Children.Add(pane);pane.Children.Add(ReferralLayout.Header());var ado=new dn{adc=this,pane=pane,host=host,owner=owner};
+        var pane=new StackPanel();host.Children.Add(pane);pane.Children.Add(ReferralLayout.Header());var referralPane=new ReferralPane{window=this,pane=pane,host=host,owner=owner};
         var message=Label("Loading your referrals…",14,false);pane.Children.Add(message);
         // With no cloud token and no referral license (a null subscription also counts), the pane
         // shows a connect prompt and returns before calling the referral API.
         if(cloud.Token==null&&subscription?.HasReferralLicense!=true){
-            ado.adf("Connect your primary ZendaZa account to get your own referral link.",false);
+            referralPane.ShowStatus("Connect your primary ZendaZa account to get your own referral link.",false);
             // The pane is rebuilt once the account dialog closes.
-            AddButton(pane,"Connect primary account",()=>{ShowCloudAccount(owner);ado.adi();});
+            AddButton(pane,"Connect primary account",()=>{ShowCloudAccount(owner);referralPane.Reload();});
             return;
         }
         try{
@@ -52,36 +52,36 @@ public sealed partial class WebShellWindow:Window{
             var sharing=new StackPanel();var sharingExpander=new Expander{Header="Sharing eligibility & referral rules",Content=sharing,Margin=new Thickness(0,0,0,12),FontSize=14};
             // GetString() throws InvalidOperationException when "url" is not a JSON string; the
             // catch filter below turns that into the blocked message.
-            var referral=new dq{ado=ado,data=result,sig=sig,url=url,wallet=walletItems,sharing=sharingExpander,sharingApproved=sharingApproved};
-            var links=ReferralLayout.Overview(result,referral.adq,referral.adr,out var copyLink,out var openLink);
+            var referral=new ReferralScreen{referralPane=referralPane,data=result,sig=sig,url=url,wallet=walletItems,sharing=sharingExpander,sharingApproved=sharingApproved};
+            var links=ReferralLayout.Overview(result,referral.CopySignature,referral.CopyLink,out var copyLink,out var openLink);
             pane.Children.Add(links);
             pane.Children.Add(Label("One reward per qualifying first paid purchase, after a 90-day hold and eligibility review. Nothing is inserted into your emails automatically.",12,false));
             pane.Children.Add(sharingExpander);
             var joinConsent=new CheckBox{Content=Label("I am 18+, live in the United States, and agree to the referral rules in the Terms of Use. Participation is optional.",14,false),IsChecked=false};sharing.Children.Add(joinConsent);referral.joinConsent=joinConsent;
-            AddButton(sharing,"Read referral rules",ado.adk);AddButton(sharing,"Agree and enable sharing",referral.ads);
+            AddButton(sharing,"Read referral rules",referralPane.OpenTerms);AddButton(sharing,"Agree and enable sharing",referral.AcceptTerms);
             var wallet=new StackPanel();
             pane.Children.Add(new Expander{Header="Your rewards, wallet & history",Content=wallet,Margin=new Thickness(0,0,0,12),FontSize=14});
             // Totals are cast to decimal and divided by 100, so a total of 1250 is shown as
             // $12.50.
-            wallet.Children.Add(Label($"Wallet available: ${(decimal)referral.adt("available")/100m:0.00} · Sent to billing: ${(decimal)referral.adt("sent")/100m:0.00}",14,false));wallet.Children.Add(Label("Credit stays in your wallet until you choose Apply. Sent credit applies to the next finalized invoice. Clicks count consented visits, not email opens.",12,false));
-            var history=ado.ade("Your Rewards",wallet,"#FFFFFF");
+            wallet.Children.Add(Label($"Wallet available: ${(decimal)referral.WalletCents("available")/100m:0.00} · Sent to billing: ${(decimal)referral.WalletCents("sent")/100m:0.00}",14,false));wallet.Children.Add(Label("Credit stays in your wallet until you choose Apply. Sent credit applies to the next finalized invoice. Clicks count consented visits, not email opens.",12,false));
+            var history=referralPane.AddCard("Your Rewards",wallet,"#FFFFFF");
             var tabBar=new WrapPanel();history.Children.Add(tabBar);var listing=new StackPanel();history.Children.Add(listing);referral.list=listing;
             // Each button captures its own status string; ToTitleCase turns "pending" into
             // "Pending" for the label.
             foreach(var item in new[]{"pending","available","claimed","void"})
             {
                 var tab=item;
-                AddButton(tabBar,CultureInfo.CurrentCulture.TextInfo.ToTitleCase(tab),new dv{tab=tab,aeg=referral}.aeh);
+                AddButton(tabBar,CultureInfo.CurrentCulture.TextInfo.ToTitleCase(tab),new RewardTab{tab=tab,referral=referral}.Show);
             }
             // The history list opens on the pending tab.
-            referral.adv("pending");
-            AddButton(wallet,"Refresh referrals",ado.adi);AddButton(wallet,"Program terms & support",ado.adk);
+            referral.ShowTab("pending");
+            AddButton(wallet,"Refresh referrals",referralPane.Reload);AddButton(wallet,"Program terms & support",referralPane.OpenTerms);
             wallet.Children.Add(Label("Amazon does not sponsor or endorse this program. One reward per qualifying first purchase. No self-referrals, renewals, refunds, or related accounts.",12,false));
             // The loading line is hidden only on success; on failure it stays above the blocked
             // message and the Retry button.
             message.Visibility=Visibility.Collapsed;
         }catch(Exception error)when(error is HttpRequestException||error is TaskCanceledException||error is InvalidOperationException||error is JsonException){
-            ado.adf(error.Message,true);AddButton(pane,"Retry",ado.adi);
+            referralPane.ShowStatus(error.Message,true);AddButton(pane,"Retry",referralPane.Reload);
         }
     }
     private SavedLogin? ReadSavedLogin(WebAccount account)
@@ -117,10 +117,10 @@ public sealed partial class WebShellWindow:Window{
         message.Margin=new Thickness(0,8,0,16);body.Children.Add(message);
         body.Children.Add(BackupTransferView.Label("This password is saved in this mailbox's encrypted app storage and travels with your transfer. Changing it here does not change your password at your email provider.",13,"#637CAB",false));
         // Show, Copy and Save unlock the password manager first; Save uses the provider's sign-in origin.
-        var state=new dw{aei=this,dialog=dialog,account=account,locked=locked,masked=masked,plain=plain,reveal=reveal,message=message};
-        reveal.Click+=state.ael;
-        copy.Click+=state.aem;
-        save.Click+=state.aen;
+        var state=new SavedPasswordForm{window=this,dialog=dialog,account=account,locked=locked,masked=masked,plain=plain,reveal=reveal,message=message};
+        reveal.Click+=state.RevealClicked;
+        copy.Click+=state.CopyClicked;
+        save.Click+=state.SaveClicked;
         // Both password controls are cleared when the dialog closes, followed by a forced
         // collection.
         dialog.Closed+=(_,_)=>{masked.Password="";plain.Text="";GC.Collect();GC.WaitForPendingFinalizers();};dialog.ShowDialog();

@@ -27,7 +27,7 @@ public sealed partial class WebShellWindow : Window
     private Window CreateSettingsWindow(Guid? accountId = null, bool transferStart = false)
     {
         // A fresh session per call keeps two open dialogs from sharing controls or flags.
-        var session = new SettingsSession { aeu = this, accountId = accountId };
+        var session = new SettingsSession { window = this, accountId = accountId };
         session.dialog = new Window
         {
             Title = "InboxCabin settings",

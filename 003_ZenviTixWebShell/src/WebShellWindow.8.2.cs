@@ -63,10 +63,10 @@ public sealed partial class WebShellWindow : Window
         }
     }
 
-    private sealed partial class cr
+    private sealed partial class CloudBackupForm
     {
         public StackPanel panel;
-        public WebShellWindow aak;
+        public WebShellWindow window;
         public CheckBox enabled;
         public TextBlock message;
         public TextBox connectionCode;
@@ -94,8 +94,8 @@ public sealed partial class WebShellWindow : Window
         {
             try
             {
-                aak.SaveCloud(aak.cloud with { Enabled = enabled.IsChecked == true });
-                message.Text = aak.cloud.Enabled ? "Backup enabled after connection and recovery-key setup." : "Backup is off on this computer. Your existing encrypted cloud copy remains available.";
+                window.SaveCloud(window.cloud with { Enabled = enabled.IsChecked == true });
+                message.Text = window.cloud.Enabled ? "Backup enabled after connection and recovery-key setup." : "Backup is off on this computer. Your existing encrypted cloud copy remains available.";
             }
             catch
             {
@@ -119,7 +119,7 @@ public sealed partial class WebShellWindow : Window
         internal async void Connect(object sender, RoutedEventArgs e)
         {
             connect.IsEnabled = false;
-            var wasEnabled = aak.cloud.Enabled;
+            var wasEnabled = window.cloud.Enabled;
             var stop = new CancellationTokenSource();
             try
             {
@@ -130,7 +130,7 @@ public sealed partial class WebShellWindow : Window
                     var verifier = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
                     var challenge = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(verifier))).ToLowerInvariant();
                     var deviceName = Environment.MachineName.Length > 60 ? Environment.MachineName.Substring(0, 60) : Environment.MachineName;
-                    var started = await aak.CloudApi<JsonElement>("/api/desktop/connect", new { codeChallenge = challenge, deviceName }, false);
+                    var started = await window.CloudApi<JsonElement>("/api/desktop/connect", new { codeChallenge = challenge, deviceName }, false);
                     var code = started.GetProperty("userCode").GetString();
                     connectionCode.Text = code;
                     connectionCode.Visibility = copyCode.Visibility = Visibility.Visible;
@@ -140,11 +140,11 @@ public sealed partial class WebShellWindow : Window
                     for (var attempt = 0; attempt < 115; attempt++)
                     {
                         await Task.Delay(5000, stop.Token);
-                        var poll = await aak.CloudApi<JsonElement>("/api/desktop/connect/poll", new { deviceCode = started.GetProperty("deviceCode").GetString(), codeVerifier = verifier }, false);
+                        var poll = await window.CloudApi<JsonElement>("/api/desktop/connect/poll", new { deviceCode = started.GetProperty("deviceCode").GetString(), codeVerifier = verifier }, false);
                         if (!poll.TryGetProperty("token", out var token)) continue;
                         var user = JsonSerializer.Deserialize<CloudUser>(poll.GetProperty("user"), CloudJson);
-                        if (aak.cloud.UserId != Guid.Empty && aak.cloud.UserId != user.Id) throw new InvalidOperationException("This computer is connected to another account. Use that account to avoid mixing backups.");
-                        aak.SaveCloud(aak.cloud with { Enabled = wasEnabled, Token = token.GetString(), UserId = user.Id, Email = user.Email });
+                        if (window.cloud.UserId != Guid.Empty && window.cloud.UserId != user.Id) throw new InvalidOperationException("This computer is connected to another account. Use that account to avoid mixing backups.");
+                        window.SaveCloud(window.cloud with { Enabled = wasEnabled, Token = token.GetString(), UserId = user.Id, Email = user.Email });
                         identity.Text = "Primary email: " + user.Email;
                         message.Text = "Connected. Checking your encrypted backup…";
                         if (refreshReadiness != null) await refreshReadiness();
@@ -174,8 +174,8 @@ public sealed partial class WebShellWindow : Window
         {
             try
             {
-                if (aak.cloud.RecoveryKey == null) return;
-                Clipboard.SetText(aak.cloud.RecoveryKey);
+                if (window.cloud.RecoveryKey == null) return;
+                Clipboard.SetText(window.cloud.RecoveryKey);
                 message.Text = "Recovery key copied. Save it in your password manager and keep it private.";
             }
             catch
@@ -186,18 +186,18 @@ public sealed partial class WebShellWindow : Window
 
         internal async void CreateBackup(object sender, RoutedEventArgs e)
         {
-            if (aak.cloudBusy)
+            if (window.cloudBusy)
             {
                 message.Text = "Wait for the current backup to finish.";
                 return;
             }
-            aak.cloudBusy = true;
+            window.cloudBusy = true;
             create.IsEnabled = false;
             var uploadMyBackup = false;
             try
             {
-                await aak.RefreshCloudIdentity();
-                var current = await aak.CloudApi<CloudRemote>("/api/desktop/vault", null, true);
+                await window.RefreshCloudIdentity();
+                var current = await window.CloudApi<CloudRemote>("/api/desktop/vault", null, true);
                 if (current.Revision != 0) throw new InvalidOperationException("A backup already exists. Enter its recovery key and choose Restore.");
                 var key = CloudVaultCrypto.NewRecoveryKey();
                 Window saveKey = new() { Owner = dialog, Title = "Save your recovery key", Width = 580, Height = 290, WindowStartupLocation = WindowStartupLocation.CenterOwner };
@@ -210,7 +210,7 @@ public sealed partial class WebShellWindow : Window
                 saveKey.Content = keyPanel;
                 if (saveKey.ShowDialog() != true) return;
                 // Only enable backup after the user has locally confirmed this key.
-                aak.SaveCloud(aak.cloud with { RecoveryKey = key, Revision = 0, LastHash = null });
+                window.SaveCloud(window.cloud with { RecoveryKey = key, Revision = 0, LastHash = null });
                 uploadMyBackup = true;
                 copyRecovery.IsEnabled = true;
                 message.Text = "Recovery key saved locally. Uploading your first encrypted backup…";
@@ -218,18 +218,18 @@ public sealed partial class WebShellWindow : Window
             catch (Exception exception) { message.Text = exception.Message; }
             finally
             {
-                aak.cloudBusy = false;
+                window.cloudBusy = false;
                 create.IsEnabled = true;
             }
             if (!uploadMyBackup) return;
-            await aak.BackupCloudAsync();
-            message.Text = aak.cloudStatus;
+            await window.BackupCloudAsync();
+            message.Text = window.cloudStatus;
             if (refreshReadiness != null) await refreshReadiness();
         }
 
         internal bool HasManualLogin(WebAccount account)
         {
-            return aak.store.Read("manual-login:" + account.Id.ToString("N")) != null;
+            return window.store.Read("manual-login:" + account.Id.ToString("N")) != null;
         }
 
         internal async void RefreshReadinessClick(object sender, RoutedEventArgs e)
@@ -239,7 +239,7 @@ public sealed partial class WebShellWindow : Window
 
         internal void OpenAccount(object sender, RoutedEventArgs e)
         {
-            aak.OpenExternal("https://mailhub.example/account/");
+            window.OpenExternal("https://mailhub.example/account/");
         }
 
         internal void ClearRecovery(object sender, EventArgs e)

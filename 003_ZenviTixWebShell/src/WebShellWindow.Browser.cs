@@ -131,7 +131,7 @@ public sealed partial class WebShellWindow : Window
     {
         var (dialog, panel) = PortableDialog(owner, "Primary account & encrypted backup");
         dialog.Width = 610;
-        var form = new cr { aak = this, dialog = dialog, panel = panel };
+        var form = new CloudBackupForm { window = this, dialog = dialog, panel = panel };
         form.AddParagraph("Bring your InboxCabin to another computer").FontWeight = FontWeights.SemiBold;
         form.AddParagraph("1. On your original PC, connect your account, save a recovery key, and back up. 2. On the new PC, connect the same verified account and restore with that key. Your license activates the software; it does not unlock private passwords.");
         form.identity = form.AddParagraph("Primary email: " + (cloud.Email ?? "Not connected"));

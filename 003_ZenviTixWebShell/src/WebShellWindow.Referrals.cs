@@ -6,16 +6,16 @@ namespace ZenviTix.WebShell;
 public sealed partial class WebShellWindow : Window
 {
     /// <summary>One referral pane: where it is shown, its status line, its cards and its requests.</summary>
-    sealed partial class dn
+    sealed partial class ReferralPane
     {
-        public WebShellWindow adc = null!;
+        public WebShellWindow window = null!;
         public StackPanel host = null!;
         public StackPanel pane = null!;
         public Window owner = null!;
         TextBlock? status;
 
         /// <summary>Shows a note or an error on the pane's status line.</summary>
-        internal void adf(string text, bool isError)
+        internal void ShowStatus(string text, bool isError)
         {
             if (status is null) pane.Children.Add(status = WebShellWindow.Label("", 14, false));
             status.Text = text;
@@ -23,7 +23,7 @@ public sealed partial class WebShellWindow : Window
         }
 
         /// <summary>A titled card added to <paramref name="parent"/>; its content goes into the returned panel.</summary>
-        internal StackPanel ade(string title, Panel parent, string background)
+        internal StackPanel AddCard(string title, Panel parent, string background)
         {
             var card = new StackPanel();
             card.Children.Add(WebShellWindow.Label(title, 15, true));
@@ -36,14 +36,14 @@ public sealed partial class WebShellWindow : Window
         }
 
         /// <summary>Builds the pane again with fresh data.</summary>
-        internal void adi()
+        internal void Reload()
         {
             host.Children.Remove(pane);
-            adc.ShowReferralPane(host, owner);
+            window.ShowReferralPane(host, owner);
         }
 
-        internal void adj(string route, object payload) => _ = adg(route, payload);
+        internal void Send(string route, object payload) => _ = SendAsync(route, payload);
 
-        internal void adk() => adc.OpenExternal("https://mailrail.example/referral-terms");
+        internal void OpenTerms() => window.OpenExternal("https://mailrail.example/referral-terms");
     }
 }

@@ -441,9 +441,9 @@ public sealed partial class WebShellWindow : Window
         if (portableBusy) return;
         // The chooser takes a backup file, or hands over to the older cloud restore.
         var (chooser, options) = PortableDialog(owner, "Restore a backup");
-        var choice = new dx { dialog = chooser };
-        var pick = BackupTransferView.Action("Choose backup file…", "upload", true); pick.Click += choice.aep; options.Children.Add(pick);
-        var legacy = BackupTransferView.Action("Restore an older cloud backup", "cloud"); legacy.Click += choice.aeq; options.Children.Add(legacy);
+        var choice = new RestoreChoice { dialog = chooser };
+        var pick = BackupTransferView.Action("Choose backup file…", "upload", true); pick.Click += choice.ChooseFile; options.Children.Add(pick);
+        var legacy = BackupTransferView.Action("Restore an older cloud backup", "cloud"); legacy.Click += choice.ChooseLegacy; options.Children.Add(legacy);
         if (chooser.ShowDialog() != true) return;
         if (choice.legacy) { await RestoreLegacyBackup(owner, message); return; }
         choice.passphrase = AskBackupPassphrase(owner, false, out _);
@@ -464,7 +464,7 @@ public sealed partial class WebShellWindow : Window
             string? entitlementProductKey;
             try
             {
-                plain = await Task.Run(new dy { encrypted = encrypted, aer = choice }.aes);
+                plain = await Task.Run(new BackupOpener { encrypted = encrypted, choice = choice }.Open);
                 parsed = OfflineSetupPayload.ParseSetup(plain, out entitlementProductKey);
                 PortableSetupStore.Validate(parsed);
             }
