@@ -22,8 +22,8 @@ public sealed partial class WebShellWindow
             cancel.Content = "Cancel";
             if (!ConfirmAppearanceDiscard()) return;
             loading = true;
-            aep.preferences = committedPreferences;
-            aep.ApplyPreferences();
+            window.preferences = committedPreferences;
+            window.ApplyPreferences();
             dirty = false;
             editing = account;
             chosenIcon = account?.IconFile;
@@ -37,11 +37,11 @@ public sealed partial class WebShellWindow
             {
                 name.Text = account.CustomName ?? "";
                 email.Text = account.Email ?? "";
-                password.IsChecked = account.SavePasswords ?? aep.preferences.SavePasswords;
-                preview.Source = BrandArt.AccountImage(account, aep.root);
+                password.IsChecked = account.SavePasswords ?? window.preferences.SavePasswords;
+                preview.Source = BrandArt.AccountImage(account, window.root);
 
                 var headerPanel = new DockPanel { Margin = new Thickness(10,0,0,8) };
-                headerPanel.Children.Add(ShellVisuals.Avatar(BrandArt.AccountImage(account, aep.root), 92));
+                headerPanel.Children.Add(ShellVisuals.Avatar(BrandArt.AccountImage(account, window.root), 92));
                 var headerText = new StackPanel { Margin = new Thickness(22,0,0,0), VerticalAlignment = VerticalAlignment.Center };
                 headerText.Children.Add(ShellVisuals.Text(DisplayName(account), 20, "#102345", true));
                 headerText.Children.Add(ShellVisuals.Text(account.Email ?? "Sign in to identify your mailbox", 14, "#647694", false));
@@ -54,10 +54,10 @@ public sealed partial class WebShellWindow
                 var identity = Section("Mailbox Identity", "user");
                 SettingsTextField(identity, "Display name", name, "Leave empty to use the automatic company name.");
                 SettingsTextField(identity, "Email label", email, "Used for the name and icon only. This does not change the signed-in account.");
-                if (aep.cloud.Email != null) identity.Children.Add(Hint(
-                    string.Equals(account.Email, aep.cloud.Email, StringComparison.OrdinalIgnoreCase)
-                        ? "Primary account email · " + aep.cloud.Email + " · managed on the website"
-                        : "Primary InboxCabin account: " + aep.cloud.Email + " · managed on the website"));
+                if (window.cloud.Email != null) identity.Children.Add(Hint(
+                    string.Equals(account.Email, window.cloud.Email, StringComparison.OrdinalIgnoreCase)
+                        ? "Primary account email · " + window.cloud.Email + " · managed on the website"
+                        : "Primary InboxCabin account: " + window.cloud.Email + " · managed on the website"));
 
                 var visual = Section("Profile Image", "image");
                 var imageRow = new DockPanel(); visual.Children.Add(imageRow);
@@ -69,7 +69,7 @@ public sealed partial class WebShellWindow
                 fromEmail.Click += async (_, _) =>
                 {
                     fromEmail.IsEnabled = false;
-                    var file = await AccountAvatars.AttachAsync(account, aep.root);
+                    var file = await AccountAvatars.AttachAsync(account, window.root);
                     fromEmail.IsEnabled = true;
                     if (file == null)
                     {
@@ -78,10 +78,10 @@ public sealed partial class WebShellWindow
                         return;
                     }
                     chosenIcon = file; pendingIcon = null;
-                    preview.Source = BrandArt.AccountImage(account, aep.root);
-                    foreach (var candidate in aep.accounts)
+                    preview.Source = BrandArt.AccountImage(account, window.root);
+                    foreach (var candidate in window.accounts)
                         if (candidate.Webview != null && AccountAvatars.Matches(candidate.Webview, account))
-                            candidate.Webview.SetAvatar(account.ColorHex, AccountLabel(account), BrandArt.AccountImage(account, aep.root));
+                            candidate.Webview.SetAvatar(account.ColorHex, AccountLabel(account), BrandArt.AccountImage(account, window.root));
                     MarkSettingsChanged();
                 };
                 buttonRow.Children.Add(fromEmail);
@@ -105,16 +105,16 @@ public sealed partial class WebShellWindow
             }
             else
             {
-                sidebarWidth.Value = Math.Clamp(aep.preferences.SidebarWidth, 72, 164);
-                downloadFolder.Text = aep.preferences.DownloadFolder ?? "";
-                thin.IsChecked = aep.preferences.Thin;
-                thinLower.IsChecked = aep.preferences.ThinLowerBar;
-                accent.IsChecked = aep.preferences.ShowAccent; iconSize.Value = Math.Clamp(aep.preferences.IconSize, 44, 90);
-                globalPasswords.IsChecked = aep.preferences.SavePasswords;
+                sidebarWidth.Value = Math.Clamp(window.preferences.SidebarWidth, 72, 164);
+                downloadFolder.Text = window.preferences.DownloadFolder ?? "";
+                thin.IsChecked = window.preferences.Thin;
+                thinLower.IsChecked = window.preferences.ThinLowerBar;
+                accent.IsChecked = window.preferences.ShowAccent; iconSize.Value = Math.Clamp(window.preferences.IconSize, 44, 90);
+                globalPasswords.IsChecked = window.preferences.SavePasswords;
                 var heading = ShellVisuals.Text("Global Settings", 22, "#102345", true); heading.Margin = new Thickness(0,8,0,18); content.Children.Add(heading);
 
                 var appearance = Section("Appearance", "palette");
-                selectedTheme = aep.preferences.ThemeId;
+                selectedTheme = window.preferences.ThemeId;
                 var galleryPanel = new System.Windows.Controls.Primitives.UniformGrid { Columns = 3, Margin = new Thickness(0, 0, 0, 8) };
                 appearance.Children.Add(galleryPanel);
                 themeButtons = [];
@@ -177,20 +177,20 @@ public sealed partial class WebShellWindow
                 defaults.Children.Add(globalPasswords);
                 defaults.Children.Add(Hint("Each existing mailbox can override this preference in its own settings."));
                 var passwordManager = Section("Password manager password", "lock");
-                aep.AddPasswordManagerSettings(passwordManager, dialog);
+                window.AddPasswordManagerSettings(passwordManager, dialog);
                 var startupSection = Section("Windows startup", "settings");
                 startupSection.Children.Add(startup);
 
                 if (!TransferFeatures.Enabled)
                 {
                 var cloudSection = Section("Primary account & cloud backup", "lock");
-                cloudSection.Children.Add(Hint("Primary email: " + (aep.cloud.Email ?? "Not connected") +
-                    ". Encrypted backup is " + (aep.cloud.Enabled ? "enabled after setup." : "off on this computer.")));
+                cloudSection.Children.Add(Hint("Primary email: " + (window.cloud.Email ?? "Not connected") +
+                    ". Encrypted backup is " + (window.cloud.Enabled ? "enabled after setup." : "off on this computer.")));
                 var openCloud = ShellVisuals.Action("Manage account & encrypted backup", "lock");
                 openCloud.Click += (_, _) =>
                 {
                     if (!ConfirmAppearanceDiscard()) return;
-                    dirty = false; dialog.Close(); aep.ShowCloudAccount(aep);
+                    dirty = false; dialog.Close(); window.ShowCloudAccount(window);
                 };
                 cloudSection.Children.Add(openCloud);
                 }
@@ -199,8 +199,8 @@ public sealed partial class WebShellWindow
                 var releaseDate = typeof(WebShellWindow).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
                     .Cast<System.Reflection.AssemblyMetadataAttribute>().FirstOrDefault(x => x.Key == "ReleaseDate")?.Value ?? "Not available";
                 about.Children.Add(Hint("InboxCabin " + InstalledVersion + " · Released " + releaseDate));
-                about.Children.Add(Hint("License: " + (aep.subscription?.LicenseKeyDisplay ?? "Internal development build")));
-                this.lease = aep.subscription?.Current;
+                about.Children.Add(Hint("License: " + (window.subscription?.LicenseKeyDisplay ?? "Internal development build")));
+                this.lease = window.subscription?.Current;
                 expiry = Hint(DialogExpiryText()); about.Children.Add(expiry);
                 SettingsAlive();
                 var check = ShellVisuals.Action("Check for Updates", "refresh-cw");
@@ -208,8 +208,8 @@ public sealed partial class WebShellWindow
                 about.Children.Add(check);
 
                 var subscriptionSection = Section("Subscription", "key");
-                var lease = aep.subscription?.Current;
-                subscriptionSection.Children.Add(Hint(aep.subscription == null ? "Internal development build - no billing connected"
+                var lease = window.subscription?.Current;
+                subscriptionSection.Children.Add(Hint(window.subscription == null ? "Internal development build - no billing connected"
                     : lease == null
                         ? "Subscription is not active"
                     : lease.BillingGraceUntil != null
@@ -221,11 +221,11 @@ public sealed partial class WebShellWindow
                         : lease.AccessEndsAt != null
                             ? "Subscription Active - Valid through " + lease.AccessEndsAt.Value.ToLocalTime().ToString("d")
                             : "Subscription Active - Connect to refresh the validity date"));
-                if (aep.subscription != null && !(lease != null && lease.Kind != "Trial" && lease.BillingGraceUntil == null))
+                if (window.subscription != null && !(lease != null && lease.Kind != "Trial" && lease.BillingGraceUntil == null))
                 {
                     var extend = ShellVisuals.Action(lease?.Kind == "Trial" ? "Choose a plan online" : "Renew Online", "key");
                     extend.HorizontalAlignment = HorizontalAlignment.Left; extend.Margin = new Thickness(0,12,0,0);
-                    extend.Click += (_,_) => aep.OpenExternal("https://mailapp.example/account/");
+                    extend.Click += (_,_) => window.OpenExternal("https://mailapp.example/account/");
                     subscriptionSection.Children.Add(extend);
                 }
             }
@@ -237,7 +237,7 @@ public sealed partial class WebShellWindow
 
         internal string DialogExpiryText()
         {
-            var lease = aep.subscription?.Current;
+            var lease = window.subscription?.Current;
             if (lease == null) return "Access needs activation";
             if (lease.Lifetime) return "Expiration: Lifetime access";
             if (lease.TrialEndsAt is { } trialEnd) return "Trial expires: " + trialEnd.ToLocalTime().ToString("g");
@@ -248,8 +248,8 @@ public sealed partial class WebShellWindow
         internal void ShowTransferPage()
         {
             if (!ConfirmAppearanceDiscard()) return;
-            aep.preferences = committedPreferences;
-            aep.ApplyPreferences();
+            window.preferences = committedPreferences;
+            window.ApplyPreferences();
             dirty = false;
             editing = null;
             referralPage = false;
@@ -259,7 +259,7 @@ public sealed partial class WebShellWindow
             save.Visibility = Visibility.Collapsed;
             cancel.Content = "Close";
             UpdateSettingsState();
-            aep.ShowTransferPane(content, dialog);
+            window.ShowTransferPane(content, dialog);
         }
     }
 }
