@@ -1,8 +1,8 @@
 /*
  * Other versions of WebShellWindow members, kept out of the build (see README). The program's
  * copies: Configure and ShowCloudAccount in WebShellWindow.Browser.cs, password capture through
- * AttachPasswordCapture in WebShellWindow.9.2.cs. BackupPanelState (a password-only transfer panel) has
- * no place in this version: its transfer is WireTransferView in WebShellWindow.7.2.cs.
+ * AttachPasswordCapture in WebShellWindow.CloudAndCapture.cs. BackupPanelState (a password-only transfer panel) has
+ * no place in this version: its transfer is WireTransferView in WebShellWindow.SignInAndTransfer.cs.
  */
 namespace ZenviTix.WebShell;
 
