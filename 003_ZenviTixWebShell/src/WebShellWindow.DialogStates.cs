@@ -35,7 +35,7 @@ public sealed partial class WebShellWindow : Window
   /// propagates, and finally re-enables pane in every case.
   /// </summary>
   internal async Task SendAsync(string route,object payload){
-   ((UIElement)this.pane).IsEnabled = false;
+   this.pane.IsEnabled = false;
    try{
     await this.window.ReferralApi(route,payload);
     this.Reload();
@@ -45,7 +45,7 @@ public sealed partial class WebShellWindow : Window
     this.ShowStatus(error.Message,true);
    }
    finally{
-    ((UIElement)this.pane).IsEnabled = true;
+    this.pane.IsEnabled = true;
    }
   }
  }
@@ -77,7 +77,7 @@ public sealed partial class WebShellWindow : Window
   /// When sharing is not approved, opens and scrolls to the sharing section and posts a non-error
   /// hint. It returns false so the copy methods stop early.
   /// </summary>
-  internal bool EnsureSharing(){if(this.sharingApproved)return true;this.sharing.IsExpanded=true;((FrameworkElement)this.sharing).BringIntoView();this.referralPane.ShowStatus("Review the referral rules and enable sharing below before copying your signature.",false);return false;}
+  internal bool EnsureSharing(){if(this.sharingApproved)return true;this.sharing.IsExpanded=true;this.sharing.BringIntoView();this.referralPane.ShowStatus("Review the referral rules and enable sharing below before copying your signature.",false);return false;}
   /// <summary>
   /// Puts HTML and Unicode text on one DataObject so the paste target can pick the format it
   /// supports, and the true argument keeps the data after the app exits. Any failure, including a

@@ -122,10 +122,10 @@ public sealed partial class WebShellWindow : Window
         emailLabel.Margin = new Thickness(0, 8, 0, 20);
         panel.Children.Add(emailLabel);
         panel.Children.Add(BackupTransferView.Label("Password", 14, "#091C50", true));
-        object password = new System.Windows.Controls.PasswordBox { Password = login?.Password ?? "", MaxLength = 4096, Padding = new Thickness(12), Margin = new Thickness(0, 10, 0, 10) };
+        var password = new System.Windows.Controls.PasswordBox { Password = login?.Password ?? "", MaxLength = 4096, Padding = new Thickness(12), Margin = new Thickness(0, 10, 0, 10) };
         System.Windows.Controls.TextBox shown = new()
-        { MaxLength = 4096, Padding = new Thickness(12), Margin = ((System.Windows.Controls.Control)password).Margin, Visibility = Visibility.Collapsed };
-        panel.Children.Add((UIElement)password); panel.Children.Add(shown);
+        { MaxLength = 4096, Padding = new Thickness(12), Margin = password.Margin, Visibility = Visibility.Collapsed };
+        panel.Children.Add(password); panel.Children.Add(shown);
         var actions = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         panel.Children.Add(actions);
         var reveal = ShellVisuals.Action("Show", "lock", false);
@@ -143,8 +143,8 @@ public sealed partial class WebShellWindow : Window
             var unlocked = AskPasswordManagerLock(account, this);
             if (unlocked == null) return;
             shown.Text = ReadSavedLogin(account, unlocked)?.Password ?? "";
-            var visible = ((UIElement)password).Visibility == Visibility.Visible;
-            ((UIElement)password).Visibility = visible ? Visibility.Collapsed : Visibility.Visible;
+            var visible = password.Visibility == Visibility.Visible;
+            password.Visibility = visible ? Visibility.Collapsed : Visibility.Visible;
             shown.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
             if (popupTarget?.CoreWebView2 == null) SystemPopupPasswordAccess(true);
             reveal.Content = visible ? ShellVisuals.ActionContent("Show", "lock") : ShellVisuals.ActionContent("Hide", "eye-off");
@@ -153,7 +153,7 @@ public sealed partial class WebShellWindow : Window
         {
             if (popupTarget?.CoreWebView2 != null && !TakePopupMailboxGrant(popupTarget, account)) return;
             if (!AllowUnmaskedAccess(account)) return;
-            Clipboard.SetText(((UIElement)password).Visibility == Visibility.Visible ? ((System.Windows.Controls.PasswordBox)password).Password : shown.Text);
+            Clipboard.SetText(password.Visibility == Visibility.Visible ? password.Password : shown.Text);
             if (popupTarget?.CoreWebView2 == null) SystemPopupPasswordAccess(true);
             message.Text = "Copied.";
         };
@@ -162,7 +162,7 @@ public sealed partial class WebShellWindow : Window
             SavedLogin? saved = login;
             try
             {
-                var passwordText = ((UIElement)password).Visibility == Visibility.Visible ? ((System.Windows.Controls.PasswordBox)password).Password : shown.Text;
+                var passwordText = password.Visibility == Visibility.Visible ? password.Password : shown.Text;
                 if (passwordText.Length is 0 or > 4096) throw new InvalidOperationException("Password must be 1 to 4096 characters.");
                 if (popupTarget?.CoreWebView2 != null && !TakePopupMailboxGrant(popupTarget, account)) return;
                 if (popupTarget?.CoreWebView2 == null) SystemPopupPasswordAccess(true);
@@ -170,8 +170,8 @@ public sealed partial class WebShellWindow : Window
                 var unlocked = AskPasswordManagerLock(account, this);
                 if (unlocked == null) { message.Text = "Password save did not run."; return; }
                 SaveAppLogin(account, new SavedLogin(saved?.Origin ?? account.Url, saved?.Username ?? account.Email ?? "", passwordText), unlocked);
-                ((System.Windows.Controls.PasswordBox)password).Password = passwordText;
-                ((UIElement)password).Visibility = Visibility.Visible; shown.Visibility = Visibility.Collapsed;
+                password.Password = passwordText;
+                password.Visibility = Visibility.Visible; shown.Visibility = Visibility.Collapsed;
                 reveal.Content = ShellVisuals.ActionContent("Show", "lock"); message.Text = "Saved.";
             }
             catch (Exception failure) when (failure is InvalidOperationException or System.Text.Json.JsonException or

@@ -92,7 +92,7 @@ public sealed partial class WebShellWindow : Window
             if (closing) return;
             if (views.TryGetValue(account.Id, out var failed) && ReferenceEquals(failed, view)) views.Remove(account.Id);
             viewport.Children.Remove(view);
-            ((IDisposable)view).Dispose();
+            view.Dispose();
             if (environment?.IsFaulted == true) environment = null;
             if (selected?.Id == account.Id)
                 status.Text = "The web view could not start. Check the Edge WebView2 Runtime, then select this mailbox to retry. Saved data is unchanged.";
@@ -130,7 +130,7 @@ public sealed partial class WebShellWindow : Window
                     if (views.TryGetValue(account.Id, out var failed) &&
                         ReferenceEquals(failed, view)) views.Remove(account.Id);
                     viewport.Children.Remove(view);
-                    ((IDisposable)view).Dispose();
+                    view.Dispose();
                     if (environment?.IsFaulted == true) environment = null;
                     if (selected?.Id == account.Id)
                         status.Text = "This mailbox could not start. Select it again to retry. Saved data is unchanged.";
@@ -158,7 +158,7 @@ public sealed partial class WebShellWindow : Window
                 foreach (var view in views.Values)
                 {
                     viewport.Children.Remove(view);
-                    ((IDisposable)view).Dispose();
+                    view.Dispose();
                 }
                 views.Clear();
                 failedViews.Clear();
