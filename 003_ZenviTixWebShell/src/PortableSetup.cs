@@ -25,7 +25,7 @@ public static class PortableSetupStore
 
     public static PortableSetup Read(byte[] plain)
     {
-        if (plain.Length > 25165824)
+        if (plain.Length > OfflineBackupCrypto.MaxPayload)
             throw new InvalidDataException("Backup is too large.");
         var setup = JsonSerializer.Deserialize<PortableSetup>(plain, Json)
             ?? throw new InvalidDataException("Invalid backup.");
@@ -40,7 +40,7 @@ public static class PortableSetupStore
         {
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
         });
-        if (bytes.Length > 25165824)
+        if (bytes.Length > OfflineBackupCrypto.MaxPayload)
             throw new InvalidDataException("Backup is too large.");
         return bytes;
     }

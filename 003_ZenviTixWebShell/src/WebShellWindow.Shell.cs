@@ -17,9 +17,9 @@ public sealed partial class WebShellWindow:Window{
  settingsButton.Style=(Style)FindResource("BareButton");settingsButton.Margin=new Thickness(8,18,8,18);settingsButton.Content=RailAction("Settings","settings",50);
  settingsButton.ToolTip="Settings";AutomationProperties.SetName(settingsButton,"Settings");settingsButton.Click+=handlers.SettingsButton_Click;
  DockPanel.SetDock(settingsButton,Dock.Bottom);left.Children.Add(settingsButton);
- var rs2=new StackPanel();rs2.Children.Add(rail);add.Style=(Style)FindResource("BareButton");add.Content=RailAction("Add Email","plus",53);
- add.Margin=new Thickness(8,18,8,20);add.ToolTip="Add Email";AutomationProperties.SetName(add,"Add Email");add.Click+=handlers.AddButton_Click;rs2.Children.Add(add);
- left.Children.Add(new ScrollViewer{Content=rs2,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled});
+ var railStack=new StackPanel();railStack.Children.Add(rail);add.Style=(Style)FindResource("BareButton");add.Content=RailAction("Add Email","plus",53);
+ add.Margin=new Thickness(8,18,8,20);add.ToolTip="Add Email";AutomationProperties.SetName(add,"Add Email");add.Click+=handlers.AddButton_Click;railStack.Children.Add(add);
+ left.Children.Add(new ScrollViewer{Content=railStack,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled});
  var titleBar=shellCaption;titleBar.Background=ShellVisuals.Gradient("#EEF6FD","#1C79B3",0);Grid.SetColumn(titleBar,1);root.Children.Add(titleBar);
  entitlementButton.Style=(Style)FindResource("BareButton");entitlementButton.Content=subscription?.StatusLabel??"";entitlementButton.Foreground=Brushes.White;
  entitlementButton.Click+=handlers.SubscriptionButton_Click;WindowChrome.SetIsHitTestVisibleInChrome(entitlementButton,true);titleBar.Children.Add(entitlementButton);

@@ -391,8 +391,8 @@ public sealed partial class WebShellWindow : Window
                 // The verifier is 32 random bytes written as 64 lowercase hex characters. Only its
                 // SHA-256 hex goes out with the start request, and the verifier itself is sent
                 // only with each poll, tying the polls to the request that sent the challenge.
-                var veri=Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
-                var challenge=Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(veri))).ToLowerInvariant();
+                var verifier=Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+                var challenge=Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(verifier))).ToLowerInvariant();
                 // The machine name is cut to at most 60 characters. The Min keeps the range valid
                 // for shorter names.
                 var d=await CloudApi<JsonElement>("/api/desktop/connect",new{challenge,deviceName=Environment.MachineName[..Math.Min(60,Environment.MachineName.Length)]});
@@ -404,7 +404,7 @@ public sealed partial class WebShellWindow : Window
                 for(int i=0;i<115;i++)
                 {
                     await Task.Delay(5000,cancel.Token);
-                    var poll=await CloudApi<JsonElement>("/api/desktop/connect/poll",new{deviceCode=d.GetProperty("deviceCode").GetString(),verifier=veri});
+                    var poll=await CloudApi<JsonElement>("/api/desktop/connect/poll",new{deviceCode=d.GetProperty("deviceCode").GetString(),verifier});
                     // Checked again after the poll, so a dialog closed during the request saves
                     // nothing.
                     cancel.Token.ThrowIfCancellationRequested();
