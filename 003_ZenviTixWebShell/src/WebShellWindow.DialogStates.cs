@@ -216,20 +216,20 @@ public sealed partial class WebShellWindow : Window
   /// Moves the text between the boxes on each toggle. Hiding clears the plain TextBox, so the
   /// password is not left in a collapsed control.
   /// </summary>
-  internal void RevealClicked(object a,System.Windows.RoutedEventArgs b){if(!this.Unlock())return;if(this.plain.Visibility==System.Windows.Visibility.Visible){this.masked.Password=this.plain.Text;this.plain.Clear();this.plain.Visibility=System.Windows.Visibility.Collapsed;this.masked.Visibility=System.Windows.Visibility.Visible;this.reveal.Content="Show";}else{this.plain.Text=this.masked.Password;this.masked.Visibility=System.Windows.Visibility.Collapsed;this.plain.Visibility=System.Windows.Visibility.Visible;this.reveal.Content="Hide";}}
+  internal void RevealClicked(object sender,System.Windows.RoutedEventArgs e){if(!this.Unlock())return;if(this.plain.Visibility==System.Windows.Visibility.Visible){this.masked.Password=this.plain.Text;this.plain.Clear();this.plain.Visibility=System.Windows.Visibility.Collapsed;this.masked.Visibility=System.Windows.Visibility.Visible;this.reveal.Content="Show";}else{this.plain.Text=this.masked.Password;this.masked.Visibility=System.Windows.Visibility.Collapsed;this.plain.Visibility=System.Windows.Visibility.Visible;this.reveal.Content="Hide";}}
   /// <summary>
   /// An empty value after unlock shows a not-found message instead of copying.
   /// </summary>
-  internal void CopyClicked(object a,System.Windows.RoutedEventArgs b){if(!this.Unlock())return;if(this.CurrentPassword().Length==0){this.message.Text="No Password Found";}else{try{Clipboard.SetText(this.CurrentPassword());this.message.Text="Password copied.";}catch{this.message.Text="Could not copy the password. Try again.";}}}
+  internal void CopyClicked(object sender,System.Windows.RoutedEventArgs e){if(!this.Unlock())return;if(this.CurrentPassword().Length==0){this.message.Text="No Password Found";}else{try{Clipboard.SetText(this.CurrentPassword());this.message.Text="Password copied.";}catch{this.message.Text="Could not copy the password. Try again.";}}}
   /// <summary>
   /// Does not call Unlock. Any exception from LoginFor, SavedLogin or SaveAppLogin shows the same
   /// hint, and a missing Email is passed as an empty string.
   /// </summary>
-  internal void SaveClicked(object a,System.Windows.RoutedEventArgs b){try{var provider=ProviderDirectory.LoginFor(this.account);this.window.SaveAppLogin(this.account,new SavedLogin(provider,this.account.Email??"",this.CurrentPassword()));this.message.Text="Password saved.";}catch{this.message.Text="Enter a password and make sure this mailbox has its email label set.";}}
+  internal void SaveClicked(object sender,System.Windows.RoutedEventArgs e){try{var provider=ProviderDirectory.LoginFor(this.account);this.window.SaveAppLogin(this.account,new SavedLogin(provider,this.account.Email??"",this.CurrentPassword()));this.message.Text="Password saved.";}catch{this.message.Text="Enter a password and make sure this mailbox has its email label set.";}}
   /// <summary>
   /// Empties both boxes, so neither keeps the password.
   /// </summary>
-  internal void ClearBoxes(object a,EventArgs b){this.masked.Clear();this.plain.Clear();}
+  internal void ClearBoxes(object sender,EventArgs e){this.masked.Clear();this.plain.Clear();}
  }
  /// <summary>
  /// Result of the restore chooser. path is set only when a file is picked, and legacy only by ChooseLegacy,
@@ -243,8 +243,8 @@ public sealed partial class WebShellWindow : Window
   /// <summary>
   /// Cancelling the file picker leaves the chooser open with path unchanged.
   /// </summary>
-  internal void ChooseFile(object a,System.Windows.RoutedEventArgs b){var d=new Microsoft.Win32.OpenFileDialog{Title="Choose InboxCabin backup",Filter="InboxCabin encrypted backup (*.icbackup)|*.icbackup",CheckFileExists=true};if(d.ShowDialog(this.dialog)==true){this.path=d.FileName;this.dialog.DialogResult=true;}}
-  internal void ChooseLegacy(object a,System.Windows.RoutedEventArgs b){this.legacy=true;this.dialog.DialogResult=true;}
+  internal void ChooseFile(object sender,System.Windows.RoutedEventArgs e){var d=new Microsoft.Win32.OpenFileDialog{Title="Choose InboxCabin backup",Filter="InboxCabin encrypted backup (*.icbackup)|*.icbackup",CheckFileExists=true};if(d.ShowDialog(this.dialog)==true){this.path=d.FileName;this.dialog.DialogResult=true;}}
+  internal void ChooseLegacy(object sender,System.Windows.RoutedEventArgs e){this.legacy=true;this.dialog.DialogResult=true;}
  }
  sealed class BackupOpener{
   public byte[] encrypted;
@@ -300,40 +300,40 @@ public sealed partial class WebShellWindow : Window
   /// Re-clips to the new size with 13-pixel corners on every resize, since a fixed clip would cut
   /// or expose the edges.
   /// </summary>
-  internal void OnLayerSizeChanged(object a,System.Windows.SizeChangedEventArgs b){this.resizeLayer.Clip=new RectangleGeometry(new Rect(0,0,this.resizeLayer.ActualWidth,this.resizeLayer.ActualHeight),13,13);}
+  internal void OnLayerSizeChanged(object sender,System.Windows.SizeChangedEventArgs e){this.resizeLayer.Clip=new RectangleGeometry(new Rect(0,0,this.resizeLayer.ActualWidth,this.resizeLayer.ActualHeight),13,13);}
   /// <summary>
   /// Drags only with the left button and not when the press started on a Button. DragMove throws
   /// InvalidOperationException when the button is no longer pressed, so that exception is ignored.
   /// </summary>
-  internal void OnHeaderMouseDown(object a,System.Windows.Input.MouseButtonEventArgs e){if(e.ChangedButton==System.Windows.Input.MouseButton.Left&&e.OriginalSource is not System.Windows.Controls.Button){try{this.dialog.DragMove();}catch(System.InvalidOperationException){}}}
+  internal void OnHeaderMouseDown(object sender,System.Windows.Input.MouseButtonEventArgs e){if(e.ChangedButton==System.Windows.Input.MouseButton.Left&&e.OriginalSource is not System.Windows.Controls.Button){try{this.dialog.DragMove();}catch(System.InvalidOperationException){}}}
   /// <summary>
   /// On the transfer page, reloads preferences.v1 from the store and keeps the old value if it
   /// deserializes to null. Reassigning committedPreferences and applying it discards uncommitted
   /// previews.
   /// </summary>
-  internal void OnDialogClosed(object a,EventArgs b){if(this.transferPage){var saved=this.window.store.Read("preferences.v1");if(saved!=null)this.committedPreferences=JsonSerializer.Deserialize<ShellPreferences>(saved)??this.committedPreferences;}this.window.preferences=this.committedPreferences;this.window.ApplyPreferences();}
+  internal void OnDialogClosed(object sender,EventArgs e){if(this.transferPage){var saved=this.window.store.Read("preferences.v1");if(saved!=null)this.committedPreferences=JsonSerializer.Deserialize<ShellPreferences>(saved)??this.committedPreferences;}this.window.preferences=this.committedPreferences;this.window.ApplyPreferences();}
   /// <summary>
   /// Marks dirty and previews the width, with the cast truncating the slider value. For example,
   /// 231.7 becomes SidebarWidth 231.
   /// </summary>
-  internal void OnSidebarWidthChanged(object a,System.Windows.RoutedPropertyChangedEventArgs<double> b){this.MarkDirty();if(!this.loading){this.window.preferences=this.window.preferences with{SidebarWidth=(int)this.sidebarWidth.Value};this.window.ApplyPreferences();}}
+  internal void OnSidebarWidthChanged(object sender,System.Windows.RoutedPropertyChangedEventArgs<double> e){this.MarkDirty();if(!this.loading){this.window.preferences=this.window.preferences with{SidebarWidth=(int)this.sidebarWidth.Value};this.window.ApplyPreferences();}}
   internal void MarkDirty(){if(!this.loading)this.dirty=true;}
-  internal void OnNameChanged(object a,System.Windows.Controls.TextChangedEventArgs b)=>this.MarkDirty();
-  internal void OnEmailChanged(object a,System.Windows.Controls.TextChangedEventArgs b)=>this.MarkDirty();
-  internal void OnDownloadFolderChanged(object a,System.Windows.Controls.TextChangedEventArgs b)=>this.MarkDirty();
-  internal void OnIconSizeChanged(object a,System.Windows.RoutedPropertyChangedEventArgs<double> b){this.MarkDirty();if(!this.loading){this.window.preferences=this.window.preferences with{IconSize=(int)this.iconSize.Value};this.window.ApplyPreferences();}}
+  internal void OnNameChanged(object sender,System.Windows.Controls.TextChangedEventArgs e)=>this.MarkDirty();
+  internal void OnEmailChanged(object sender,System.Windows.Controls.TextChangedEventArgs e)=>this.MarkDirty();
+  internal void OnDownloadFolderChanged(object sender,System.Windows.Controls.TextChangedEventArgs e)=>this.MarkDirty();
+  internal void OnIconSizeChanged(object sender,System.Windows.RoutedPropertyChangedEventArgs<double> e){this.MarkDirty();if(!this.loading){this.window.preferences=this.window.preferences with{IconSize=(int)this.iconSize.Value};this.window.ApplyPreferences();}}
   /// <summary>
   /// These checked and unchecked pairs set a single flag to true or false and preview it, and they
   /// do not call MarkDirty.
   /// </summary>
-  internal void OnThinLowerChecked(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.window.preferences=this.window.preferences with{ThinLowerBar=true};this.window.ApplyPreferences();}}
-  internal void OnThinLowerUnchecked(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.window.preferences=this.window.preferences with{ThinLowerBar=false};this.window.ApplyPreferences();}}
-  internal void OnThinChecked(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.window.preferences=this.window.preferences with{Thin=true};this.window.ApplyPreferences();}}
-  internal void OnThinUnchecked(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.window.preferences=this.window.preferences with{Thin=false};this.window.ApplyPreferences();}}
-  internal void OnAccentChecked(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.window.preferences=this.window.preferences with{ShowAccent=true};this.window.ApplyPreferences();}}
-  internal void OnAccentUnchecked(object a,System.Windows.RoutedEventArgs b){if(!this.loading){this.window.preferences=this.window.preferences with{ShowAccent=false};this.window.ApplyPreferences();}}
-  internal void OnOptionChecked(object a,System.Windows.RoutedEventArgs b)=>this.MarkDirty();
-  internal void OnOptionUnchecked(object a,System.Windows.RoutedEventArgs b)=>this.MarkDirty();
+  internal void OnThinLowerChecked(object sender,System.Windows.RoutedEventArgs e){if(!this.loading){this.window.preferences=this.window.preferences with{ThinLowerBar=true};this.window.ApplyPreferences();}}
+  internal void OnThinLowerUnchecked(object sender,System.Windows.RoutedEventArgs e){if(!this.loading){this.window.preferences=this.window.preferences with{ThinLowerBar=false};this.window.ApplyPreferences();}}
+  internal void OnThinChecked(object sender,System.Windows.RoutedEventArgs e){if(!this.loading){this.window.preferences=this.window.preferences with{Thin=true};this.window.ApplyPreferences();}}
+  internal void OnThinUnchecked(object sender,System.Windows.RoutedEventArgs e){if(!this.loading){this.window.preferences=this.window.preferences with{Thin=false};this.window.ApplyPreferences();}}
+  internal void OnAccentChecked(object sender,System.Windows.RoutedEventArgs e){if(!this.loading){this.window.preferences=this.window.preferences with{ShowAccent=true};this.window.ApplyPreferences();}}
+  internal void OnAccentUnchecked(object sender,System.Windows.RoutedEventArgs e){if(!this.loading){this.window.preferences=this.window.preferences with{ShowAccent=false};this.window.ApplyPreferences();}}
+  internal void OnOptionChecked(object sender,System.Windows.RoutedEventArgs e)=>this.MarkDirty();
+  internal void OnOptionUnchecked(object sender,System.Windows.RoutedEventArgs e)=>this.MarkDirty();
   /// <summary>
   /// Returns true when nothing changed or when the user agrees to discard.
   /// </summary>
@@ -341,13 +341,13 @@ public sealed partial class WebShellWindow : Window
   /// <summary>
   /// Setting Cancel keeps the dialog open when the user declines to discard.
   /// </summary>
-  internal void OnDialogClosing(object a,System.ComponentModel.CancelEventArgs e){if(!this.ConfirmDiscard())e.Cancel=true;}
-  internal void OnCloseClick(object a,System.Windows.RoutedEventArgs b){this.dialog.Close();}
-  internal void OnCancelClick(object a,System.Windows.RoutedEventArgs b){this.dialog.Close();}
+  internal void OnDialogClosing(object sender,System.ComponentModel.CancelEventArgs e){if(!this.ConfirmDiscard())e.Cancel=true;}
+  internal void OnCloseClick(object sender,System.Windows.RoutedEventArgs e){this.dialog.Close();}
+  internal void OnCancelClick(object sender,System.Windows.RoutedEventArgs e){this.dialog.Close();}
   /// <summary>
   /// Marks Escape handled, so it does not reach other handlers, and then closes.
   /// </summary>
-  internal void OnDialogPreviewKeyDown(object a,System.Windows.Input.KeyEventArgs e){if(e.Key==System.Windows.Input.Key.Escape){e.Handled=true;this.dialog.Close();}}
+  internal void OnDialogPreviewKeyDown(object sender,System.Windows.Input.KeyEventArgs e){if(e.Key==System.Windows.Input.Key.Escape){e.Handled=true;this.dialog.Close();}}
   /// <summary>
   /// Adds a bordered section with a glyph header to content and returns the inner panel that
   /// callers fill with rows.

@@ -324,12 +324,12 @@ namespace ZenviTix.WebShell
             /// <summary>
             /// Runs the same image chooser as the Change image button.
             /// </summary>
-            internal void ChooseIconClicked(object a, RoutedEventArgs b)
+            internal void ChooseIconClicked(object sender, RoutedEventArgs e)
             {
                 ChooseIcon();
             }
 
-            internal void ChooseDownloadFolderClicked(object a, RoutedEventArgs b)
+            internal void ChooseDownloadFolderClicked(object sender, RoutedEventArgs e)
             {
                 // Same folder picker as the inline handler; GetValueOrDefault treats a null dialog
                 // result as cancelled.
@@ -344,7 +344,7 @@ namespace ZenviTix.WebShell
             /// Same sequence as the Manage account button: the ConfirmDiscard check, then dirty cleared, the
             /// dialog closed and the cloud account view shown.
             /// </summary>
-            internal void ManageAccountClicked(object a, RoutedEventArgs b)
+            internal void ManageAccountClicked(object sender, RoutedEventArgs e)
             {
                 if (!ConfirmDiscard())
                 {
@@ -392,7 +392,7 @@ namespace ZenviTix.WebShell
             /// <summary>
             /// Opens the same external account page as the renew button.
             /// </summary>
-            internal void RenewClicked(object a, RoutedEventArgs b)
+            internal void RenewClicked(object sender, RoutedEventArgs e)
             {
                 window.OpenExternal("https://mailbox-vendor.example/account/");
             }

@@ -153,7 +153,7 @@ public sealed partial class WebShellWindow : Window {
             navBottom.Children.Add(settingsButton);
         }
 
-        internal void AddClicked(object a, RoutedEventArgs b) {
+        internal void AddClicked(object sender, RoutedEventArgs e) {
             // Stops at once when `ConfirmDiscard()` returns false. `ReferralClicked` and `OnRemoveClick` use the same check.
             if (!ConfirmDiscard()) {
                 return;
@@ -164,7 +164,7 @@ public sealed partial class WebShellWindow : Window {
             dialog.Close();
             window.ShowAddMenu(window.@add);
         }
-        internal void ReferralClicked(object a, RoutedEventArgs b) {
+        internal void ReferralClicked(object sender, RoutedEventArgs e) {
             if (!ConfirmDiscard()) return;
             // Restores `committedPreferences` into `window.preferences` and reapplies them. This
             // undoes any unsaved preview, such as a theme picked through `ThemeChoice.ThemeClicked`, before leaving
@@ -184,12 +184,12 @@ public sealed partial class WebShellWindow : Window {
             BuildSidebar();
             window.ShowReferralPane(content, dialog);
         }
-        internal void TransferClicked(object a, RoutedEventArgs b) => ShowTransferPage();
+        internal void TransferClicked(object sender, RoutedEventArgs e) => ShowTransferPage();
         /// <summary>
         /// Passing null to `ShowAccount` selects no mailbox, which `BuildSidebar` shows as Global Settings being
         /// selected.
         /// </summary>
-        internal void GlobalSettingsClicked(object a, RoutedEventArgs b) => ShowAccount(null);
+        internal void GlobalSettingsClicked(object sender, RoutedEventArgs e) => ShowAccount(null);
         internal void AddTermsCard() {
             // Adds a Terms & Conditions card whose button opens the agreement with `dialog` passed
             // as the owner.
@@ -201,7 +201,7 @@ public sealed partial class WebShellWindow : Window {
             read.Click += (_, _) => TermsAcceptance.ShowAgreement(dialog);
             card.Children.Add(read);
         }
-        internal async void OnRemoveClick(object a, RoutedEventArgs b) {
+        internal async void OnRemoveClick(object sender, RoutedEventArgs e) {
             // Acts only while a mailbox is being edited and `ConfirmDiscard()` returns true. The Id is copied
             // to a local before the dialog closes, and removal is awaited only after the dialog
             // has closed.
@@ -212,7 +212,7 @@ public sealed partial class WebShellWindow : Window {
                 await window.RemoveAccountAsync(id);
             }
         }
-        internal void OnSaveClick(object a, RoutedEventArgs b) {
+        internal void OnSaveClick(object sender, RoutedEventArgs e) {
             // On the referral page there is nothing to store, so Save just closes the dialog.
             if (referralPage) {
                 dirty = false;
@@ -338,7 +338,7 @@ public sealed partial class WebShellWindow : Window {
         /// Clears both the chosen and the pending icon, then previews the default image by passing
         /// a copy of the account whose `IconFile` is null.
         /// </summary>
-        internal void DefaultIconClicked(object a, RoutedEventArgs b) {
+        internal void DefaultIconClicked(object sender, RoutedEventArgs e) {
             session.chosenIcon = null;
             session.pendingIcon = null;
             session.preview.Source = BrandArt.AccountImage(account with {
@@ -346,10 +346,10 @@ public sealed partial class WebShellWindow : Window {
             }, session.window.root);
             session.MarkDirty();
         }
-        internal void EditAddressClicked(object a, RoutedEventArgs b) {
+        internal void EditAddressClicked(object sender, RoutedEventArgs e) {
             session.window.EditOtherAddress(account, session.dialog);
         }
-        internal void SavedLoginClicked(object a, RoutedEventArgs b) {
+        internal void SavedLoginClicked(object sender, RoutedEventArgs e) {
             session.window.ShowSavedLogin(account, session.dialog, null);
         }
     }
@@ -391,7 +391,7 @@ public sealed partial class WebShellWindow : Window {
         /// Applies the theme to `window.preferences` at once as a live preview, without writing it to
         /// the store. Only `OnSaveClick` saves it, and `ReferralClicked` rolls it back to `committedPreferences`.
         /// </summary>
-        internal void ThemeClicked(object a, RoutedEventArgs b) {
+        internal void ThemeClicked(object sender, RoutedEventArgs e) {
             page.actions.session.selectedTheme = theme.Id;
             page.actions.session.window.preferences = page.actions.session.window.preferences with {
                 ThemeId = page.actions.session.selectedTheme
@@ -416,7 +416,7 @@ public sealed partial class WebShellWindow : Window {
         public AccountLink() {
         }
 
-        internal void OpenClicked(object b, RoutedEventArgs c) {
+        internal void OpenClicked(object sender, RoutedEventArgs e) {
             // Looks the mailbox up again by Id, so `ShowAccount` gets the current record. `First` throws
             // if it has been removed.
             session.ShowAccount(session.window.accounts.First(x => x.Id == a.Id));
