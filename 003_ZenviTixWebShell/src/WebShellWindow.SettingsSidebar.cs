@@ -332,8 +332,6 @@ public sealed partial class WebShellWindow : Window {
         public WebAccount account;
         public SettingsSession session;
 
-        public AccountActions() {
-        }
         /// <summary>
         /// Clears both the chosen and the pending icon, then previews the default image by passing
         /// a copy of the account whose `IconFile` is null.
@@ -364,8 +362,6 @@ public sealed partial class WebShellWindow : Window {
         public TextBlock expiry;
         public AccountActions actions;
 
-        public AppearancePage() {
-        }
         internal async Task RefreshExpiryAsync() {
             try {
                 // Refreshes only when a subscription service exists and the lease is a
@@ -385,8 +381,6 @@ public sealed partial class WebShellWindow : Window {
         public AppearanceTheme theme;
         public AppearancePage page;
 
-        public ThemeChoice() {
-        }
         /// <summary>
         /// Applies the theme to `window.preferences` at once as a live preview, without writing it to
         /// the store. Only `OnSaveClick` saves it, and `ReferralClicked` rolls it back to `committedPreferences`.
@@ -410,19 +404,16 @@ public sealed partial class WebShellWindow : Window {
     /// Carries one mailbox into a click handler that opens it through `ShowAccount`.
     /// </summary>
     private sealed class AccountLink {
-        public WebAccount a;
+        public WebAccount account;
         public SettingsSession session;
-
-        public AccountLink() {
-        }
 
         internal void OpenClicked(object sender, RoutedEventArgs e) {
             // Looks the mailbox up again by Id, so `ShowAccount` gets the current record. `First` throws
             // if it has been removed.
-            session.ShowAccount(session.window.accounts.First(x => x.Id == a.Id));
+            session.ShowAccount(session.window.accounts.First(x => x.Id == account.Id));
         }
         internal bool Matches(WebAccount x) {
-            return x.Id == a.Id;
+            return x.Id == account.Id;
         }
     }
 
@@ -430,12 +421,10 @@ public sealed partial class WebShellWindow : Window {
     /// Holds the account whose Id the predicate `Matches` matches.
     /// </summary>
     private sealed class AccountMatch {
-        public WebAccount a;
+        public WebAccount account;
 
-        public AccountMatch() {
-        }
         internal bool Matches(WebAccount x) {
-            return x.Id == a.Id;
+            return x.Id == account.Id;
         }
     }
 
@@ -447,17 +436,15 @@ public sealed partial class WebShellWindow : Window {
         public WebAccount updated;
         public AccountMatch match;
 
-        public AddressEdit() {
-        }
         internal bool IsDuplicate(WebAccount x) {
             // Finds another mailbox with the same email, excluding the one being edited.
-            return x.Id != match.a.Id
+            return x.Id != match.account.Id
                         && SignInPolicy.SameEmail(x.Email, address);
         }
         internal WebAccount Replace(WebAccount x) {
             // Swaps in `updated` for the edited mailbox and passes every other one through
             // unchanged.
-            return x.Id == match.a.Id ? updated : x;
+            return x.Id == match.account.Id ? updated : x;
         }
     }
 
@@ -467,8 +454,6 @@ public sealed partial class WebShellWindow : Window {
     private sealed class AccountIdMatch {
         public Guid id;
 
-        public AccountIdMatch() {
-        }
         internal bool Matches(WebAccount a) {
             return a.Id == id;
         }
@@ -486,8 +471,6 @@ public sealed partial class WebShellWindow : Window {
         public WebAccount updated;
         public AccountIdMatch idMatch;
 
-        public EmailEdit() {
-        }
         internal bool IsDuplicate(WebAccount a) {
             return a.Id != idMatch.id && SignInPolicy.SameEmail(a.Email, email);
         }
