@@ -294,8 +294,6 @@ public sealed partial class WebShellWindow : Window
   public StackPanel nav;
   public StackPanel navBottom;
   public Guid? accountId;
-  public RoutedEventHandler aev;
-  public RoutedEventHandler aew;
   /// <summary>
   /// Re-clips to the new size with 13-pixel corners on every resize, since a fixed clip would cut
   /// or expose the edges.
