@@ -61,7 +61,7 @@ public sealed partial class WebShellWindow:Window{
             AddButton(sharing,"Read referral rules",referralPane.OpenTerms);AddButton(sharing,"Agree and enable sharing",referral.AcceptTerms);
             var wallet=new StackPanel();
             pane.Children.Add(new Expander{Header="Your rewards, wallet & history",Content=wallet,Margin=new Thickness(0,0,0,12),FontSize=14});
-            // Totals are cast to decimal and divided by 100, so a total of 1250 is shown as
+            // Totals are divided by the decimal 100m, so a total of 1250 is shown as
             // $12.50.
             wallet.Children.Add(Label($"Wallet available: ${referral.WalletCents("available")/100m:0.00} · Sent to billing: ${referral.WalletCents("sent")/100m:0.00}",14,false));wallet.Children.Add(Label("Credit stays in your wallet until you choose Apply. Sent credit applies to the next finalized invoice. Clicks count consented visits, not email opens.",12,false));
             var history=referralPane.AddCard("Your Rewards",wallet,"#FFFFFF");
